@@ -1,0 +1,33 @@
+using System;
+
+namespace JaldaRel.Host;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        var options = new HostOptions();
+        for (int i = 0; i < args.Length; i++)
+        {
+            switch (args[i])
+            {
+                case "--admin": options.Admin = true; break;
+                case "--profile": options.ProfilePath = args[++i]; break;
+                case "--config": options.ConfigDir = args[++i]; break;
+                default:
+                    System.Console.Error.WriteLine("usage: Host [--admin] [--profile <character.json>] [--config <dir>]");
+                    return 2;
+            }
+        }
+
+        var host = GameBoot.Boot(options);
+        string line;
+        while ((line = System.Console.ReadLine()) != null)
+        {
+            if (line.Trim().Length == 0) continue;
+            System.Console.WriteLine("> " + line);
+            host.Run(line);
+        }
+        return 0;
+    }
+}
