@@ -26,7 +26,14 @@ public static class Program
         {
             if (line.Trim().Length == 0) continue;
             System.Console.WriteLine("> " + line);
-            host.Run(line);
+            try
+            {
+                host.Run(line);
+            }
+            catch (Exception e)
+            {
+                System.Console.WriteLine($"error: {e.GetBaseException().Message}");
+            }
         }
         return 0;
     }

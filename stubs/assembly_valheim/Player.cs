@@ -121,6 +121,10 @@ public class Player : Humanoid
             {
                 jump = false;
             }
+            if (Input.GetKeyDown(KeyCode.E))
+            {
+                Interact();
+            }
         }
         SetControls(move, attack, attack, secondary, secondary, block, block, jump, false, run, false, dodge);
     }
@@ -156,6 +160,25 @@ public class Player : Humanoid
         else if (secondaryAttack)
         {
             StartAttack(null, true);
+        }
+    }
+
+    private void Interact()
+    {
+        CookingStation nearest = null;
+        float best = 3f;
+        foreach (CookingStation station in Object.FindObjectsOfType<CookingStation>())
+        {
+            float d = Vector3.Distance(station.transform.position, transform.position);
+            if (d <= best)
+            {
+                best = d;
+                nearest = station;
+            }
+        }
+        if (nearest != null)
+        {
+            nearest.Interact(this, false, false);
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZoneSystem, Floating and LiquidType: flat ground at height 0, the world's water level, and liquid depth.
+// Stand-in for the game's ZoneSystem, Floating and LiquidType: flat ground at height 0 with the sea 10 m below it, and liquid depth.
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
@@ -7,7 +7,7 @@ public class ZoneSystem : MonoBehaviour
 
     internal const float GroundHeight = 0f;
 
-    public float m_waterLevel = 30f;
+    public float m_waterLevel = GroundHeight - 10f;
 
     private BoxCollider m_terrain;
 
@@ -57,7 +57,7 @@ public class Floating : MonoBehaviour
 {
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
     {
-        return -10000f;
+        return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
     }
 }
 
