@@ -1,6 +1,8 @@
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using JaldaRel.SkillTree;
 
 namespace JaldaRel;
 
@@ -22,6 +24,7 @@ public class Plugin : BaseUnityPlugin
     public static bool IsSkillTreeOpen { get; internal set; }
 
     private Harmony _harmony;
+    private ConfigEntry<float> _serverSyncTimeout;
 
     private void Awake()
     {
@@ -29,10 +32,26 @@ public class Plugin : BaseUnityPlugin
         Instance = this;
         IsSkillTreeOpen = false;
 
+        SkillTreeConfig.Initialize(Config);
+        Melee_Config.Initialize(Config);
+        Ranged_Config.Initialize(Config);
+        RiftCard_Config.Initialize(Config);
+        _serverSyncTimeout = Config.Bind("Server Sync", "ServerSync_TimeoutSeconds", 30f,
+            "Seconds other mods' ServerSync waits for the server's config before giving up (the library's own wait is 30).");
+
         _harmony = new Harmony(PluginGUID);
         _harmony.PatchAll();
         int patched = 0;
         foreach (var _ in _harmony.GetPatchedMethods()) patched++;
         Log.LogInfo($"{PluginName} {PluginVersion} loaded: {patched} methods patched");
+
+        new SkillTreeManager();
+        gameObject.AddComponent<SkillTreeInputListener>();
+    }
+
+    // After every plug-in's Awake, so the ServerSync copies of other mods are loaded.
+    private void Start()
+    {
+        ServerSyncTimeoutPatch.Apply(_serverSyncTimeout);
     }
 }
