@@ -13,6 +13,7 @@ public class HostOptions
     public string ProfilePath;
     public string ConfigDir;
     public string PlayerName = "Player";
+    public long ServerPeerId;
 }
 
 // Does what BepInEx and the game do at start: loads the plug-in, makes the world, spawns the local player.
@@ -23,6 +24,7 @@ public static class GameBoot
         Paths.ConfigPath = options.ConfigDir ?? Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
         GameHost.ProfilePath = options.ProfilePath;
         GameHost.LocalIsAdmin = options.Admin;
+        GameHost.ServerPeerId = options.ServerPeerId;
 
         LoadPlugins(Path.Combine(AppContext.BaseDirectory, "JaldaRel.dll"));
 

@@ -14,8 +14,9 @@ public static class Program
                 case "--admin": options.Admin = true; break;
                 case "--profile": options.ProfilePath = args[++i]; break;
                 case "--config": options.ConfigDir = args[++i]; break;
+                case "--server": options.ServerPeerId = long.Parse(args[++i]); break;
                 default:
-                    System.Console.Error.WriteLine("usage: Host [--admin] [--profile <character.json>] [--config <dir>]");
+                    System.Console.Error.WriteLine("usage: Host [--admin] [--profile <character.json>] [--config <dir>] [--server <peer id>]");
                     return 2;
             }
         }

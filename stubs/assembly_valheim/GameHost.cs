@@ -11,6 +11,7 @@ public static class GameHost
 {
     public static long LocalPeerId = 1;
     public static bool LocalIsAdmin;
+    public static long ServerPeerId;             // 0: the local peer hosts the world; else the local peer is a client of that server
     public static string ProfilePath;
     public static readonly List<(long target, string method, object[] args)> SentRpcs = new List<(long target, string method, object[] args)>();
 

@@ -39,7 +39,7 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer()
     {
-        return true;
+        return GameHost.ServerPeerId == 0 || GameHost.ServerPeerId == s_uid;
     }
 
     public bool IsAdmin(string hostName)

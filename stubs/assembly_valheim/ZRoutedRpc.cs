@@ -24,7 +24,7 @@ public class ZRoutedRpc
 
     public long GetServerPeerID()
     {
-        return m_id;
+        return GameHost.ServerPeerId != 0 ? GameHost.ServerPeerId : m_id;
     }
 
     public void Register(string name, Action<long> f)
