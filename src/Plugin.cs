@@ -36,6 +36,11 @@ public class Plugin : BaseUnityPlugin
         Melee_Config.Initialize(Config);
         Ranged_Config.Initialize(Config);
         RiftCard_Config.Initialize(Config);
+        Hook_Config.Initialize(Config);
+        PaladinJudgment_Config.Initialize(Config);
+        Paladin_Config.Initialize(Config);
+        RogueStormStrike_Config.Initialize(Config);
+        Tanker_Config.Initialize(Config);
         _serverSyncTimeout = Config.Bind("Server Sync", "ServerSync_TimeoutSeconds", 30f,
             "Seconds other mods' ServerSync waits for the server's config before giving up (the library's own wait is 30).");
 
@@ -47,6 +52,7 @@ public class Plugin : BaseUnityPlugin
 
         new SkillTreeManager();
         gameObject.AddComponent<SkillTreeInputListener>();
+        new UnityEngine.GameObject("ActiveSkillHUD").AddComponent<Gui.ActiveSkillHUD>();
     }
 
     // After every plug-in's Awake, so the ServerSync copies of other mods are loaded.

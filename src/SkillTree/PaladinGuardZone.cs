@@ -239,7 +239,7 @@ namespace JaldaRel.SkillTree
                 }
                 else if (!nowInside && _inside)
                 {
-                    PaladinHealFx.Stop(me, playEnd: false);
+                    PaladinHealFx.Stop(me);
                 }
                 _inside = nowInside;
 

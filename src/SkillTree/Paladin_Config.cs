@@ -10,6 +10,64 @@ using UnityEngine;
 namespace JaldaRel.SkillTree
 {
     // ================================================================
+    // 성기사 패시브: 저항 감소, 불굴의 기도
+    // ================================================================
+    public static class Paladin_Config
+    {
+        private const string Section = "Paladin Job Skills";
+        // Undying is learned at Paladin level 3; each level above it shortens the cooldown and raises the heal.
+        private const int UndyingMinLevel = 3;
+        private const float UndyingCooldownCutPerLevel = 30f;
+        private const float UndyingHealPercentPerLevel = 5f;
+
+        public static ConfigEntry<float> ResistanceReductionPerLevel;
+        public static ConfigEntry<float> UndyingInvulnSeconds;
+        public static ConfigEntry<float> UndyingCooldown;
+        public static ConfigEntry<float> UndyingHealPercent;
+
+        public static float UndyingInvulnSecondsValue => SkillTreeConfig.GetEffectiveValue("Paladin_Undying_InvulnSeconds", UndyingInvulnSeconds?.Value ?? 3f);
+
+        /// <summary>Percent more damage a monster hit by the Paladin takes: the per-level value times the level.</summary>
+        public static float GetResistanceReduction(int paladinLevel)
+        {
+            float perLevel = SkillTreeConfig.GetEffectiveValue("Paladin_ResistanceReduction_PerLevel", ResistanceReductionPerLevel?.Value ?? 5f);
+            return Mathf.Max(0f, perLevel * Mathf.Max(0, paladinLevel));
+        }
+
+        public static float GetUndyingCooldown(int level)
+        {
+            float cooldown = SkillTreeConfig.GetEffectiveValue("Paladin_Undying_Cooldown", UndyingCooldown?.Value ?? 300f);
+            return Mathf.Max(0f, cooldown - UndyingCooldownCutPerLevel * Mathf.Max(0, level - UndyingMinLevel));
+        }
+
+        public static float GetUndyingHealPercent(int level)
+        {
+            float heal = SkillTreeConfig.GetEffectiveValue("Paladin_Undying_HealPercent", UndyingHealPercent?.Value ?? 25f);
+            return Mathf.Clamp(heal + UndyingHealPercentPerLevel * Mathf.Max(0, level - UndyingMinLevel), 0f, 100f);
+        }
+
+        public static void Initialize(ConfigFile config)
+        {
+            try
+            {
+                ResistanceReductionPerLevel = SkillTreeConfig.BindServerSync(config, Section, "Paladin_ResistanceReduction_PerLevel", 5f, SkillTreeConfig.GetConfigDescription("Paladin_ResistanceReduction_PerLevel"), -44);
+                UndyingInvulnSeconds = SkillTreeConfig.BindServerSync(config, Section, "Paladin_Undying_InvulnSeconds", 3f, SkillTreeConfig.GetConfigDescription("Paladin_Undying_InvulnSeconds"), -45);
+                UndyingCooldown = SkillTreeConfig.BindServerSync(config, Section, "Paladin_Undying_Cooldown", 300f, SkillTreeConfig.GetConfigDescription("Paladin_Undying_Cooldown"), -46);
+                UndyingHealPercent = SkillTreeConfig.BindServerSync(config, Section, "Paladin_Undying_HealPercent", 25f, SkillTreeConfig.GetConfigDescription("Paladin_Undying_HealPercent"), -47);
+            }
+            catch (Exception e) { Plugin.Log.LogError($"[Paladin_Config] init failed: {e.Message}"); }
+        }
+
+        public static void AppendSyncData(Dictionary<string, float> d)
+        {
+            d["Paladin_ResistanceReduction_PerLevel"] = ResistanceReductionPerLevel?.Value ?? 5f;
+            d["Paladin_Undying_InvulnSeconds"] = UndyingInvulnSeconds?.Value ?? 3f;
+            d["Paladin_Undying_Cooldown"] = UndyingCooldown?.Value ?? 300f;
+            d["Paladin_Undying_HealPercent"] = UndyingHealPercent?.Value ?? 25f;
+        }
+    }
+
+    // ================================================================
     // 성기사 판단
     // ================================================================
     public static class PaladinJudgment_Config

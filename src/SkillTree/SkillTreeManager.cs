@@ -19,6 +19,9 @@ public class SkillTreeManager
     public SkillTreeManager()
     {
         Instance = this;
+        PaladinJudgment.RegisterNode();
+        RogueStormStrike.RegisterNode();
+        TankerHook.RegisterHookNode();
     }
 
     /// <summary>Adds a node, replacing one with the same id.</summary>
@@ -56,9 +59,10 @@ public class SkillTreeManager
         return false;
     }
 
-    /// <summary>The base points from the config (the quest and rift-coin points join with their files).</summary>
+    /// <summary>The base points from the config plus the local player's permanent quest and rift-coin points.</summary>
     public int GetTotalMaxPoints()
     {
-        return SkillTreeConfig.BaseSkillPointsValue;
+        Player player = Player.m_localPlayer;
+        return SkillTreeConfig.BaseSkillPointsValue + NpcQuestPoints.GetPermanentPoints(player) + RiftCoinPoints.GetPermanentPoints(player);
     }
 }

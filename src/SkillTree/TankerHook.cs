@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
-using JaldaRel.Utilities;
 using JaldaRel.Localization;
 using UnityEngine;
 using System;

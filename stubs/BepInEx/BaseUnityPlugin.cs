@@ -63,6 +63,11 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Info = new PluginInfo { Metadata = meta, Instance = this };
+            // As the Chainloader does, a loaded plug-in is listed under its GUID.
+            if (meta != null)
+            {
+                Bootstrap.Chainloader.PluginInfos[meta.GUID] = Info;
+            }
             Logger = new ManualLogSource(meta?.Name ?? GetType().Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().Name) + ".cfg"), true);
         }

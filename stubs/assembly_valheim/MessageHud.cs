@@ -87,6 +87,24 @@ public class DamageText : MonoBehaviour
         System.Console.WriteLine("[damage] " + text + " at " + pos);
     }
 
+    public enum TextType
+    {
+        Normal,
+        Resistant,
+        Weak,
+        Immune,
+        Heal,
+        TooHard,
+        Blocked,
+        Bonus
+    }
+
+    public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
+    {
+        m_worldTexts.Add(new WorldTextInstance { m_text = text, m_position = pos });
+        System.Console.WriteLine("[text] " + text + " at " + pos);
+    }
+
     private class WorldTextInstance
     {
         public string m_text;

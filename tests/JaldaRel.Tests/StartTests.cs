@@ -14,6 +14,23 @@ public class StartTests
         _host = host;
     }
 
+    // What a console line prints.
+    private string Printed(string line)
+    {
+        var output = new StringWriter();
+        var old = System.Console.Out;
+        System.Console.SetOut(output);
+        try
+        {
+            _host.Session.Run(line);
+        }
+        finally
+        {
+            System.Console.SetOut(old);
+        }
+        return output.ToString();
+    }
+
     [Fact]
     public void PluginStartsAndItsPatchesApply()
     {
@@ -27,17 +44,15 @@ public class StartTests
     [Fact]
     public void HelpListsTheRegisteredCommands()
     {
-        var output = new StringWriter();
-        var old = System.Console.Out;
-        System.Console.SetOut(output);
-        try
-        {
-            _host.Session.Run("help");
-        }
-        finally
-        {
-            System.Console.SetOut(old);
-        }
-        Assert.Contains("help - ", output.ToString());
+        string output = Printed("help");
+        Assert.Contains("help - ", output);
+    }
+
+    [Fact]
+    public void SkillconfigPrintsTheValuesInForce()
+    {
+        string output = Printed("skillconfig");
+        Assert.Contains("[skillconfig]", output);
+        Assert.Contains("Paladin_Judgment_Cooldown = 45", output);
     }
 }

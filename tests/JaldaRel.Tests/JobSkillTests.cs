@@ -1,0 +1,174 @@
+using System.Collections;
+using System.Linq;
+using JaldaRel.SkillTree;
+using JaldaRel.SkillTree.JobRestriction;
+using UnityEngine;
+using Xunit;
+
+namespace JaldaRel.Tests;
+
+[Collection("host")]
+public class JobSkillTests
+{
+    private readonly HostFixture _host;
+
+    public JobSkillTests(HostFixture host)
+    {
+        _host = host;
+    }
+
+    // A fresh local player with the given job and learned nodes, its skills off cooldown.
+    private Player NewPlayer(params string[] nodes)
+    {
+        _host.Session.Run("wait 310");
+        Player player = GameHost.SpawnLocalPlayer("Player", Vector3.zero);
+        foreach (string key in player.m_customData.Keys.Where(k => k.StartsWith(SkillTreeManager.LevelKeyPrefix)).ToList())
+            player.m_customData.Remove(key);
+        player.m_customData.Remove("CST_PaladinUndyingUntil");
+        foreach (string node in nodes)
+            player.m_customData[SkillTreeManager.LevelKeyPrefix + node] = node == "Paladin" ? "3" : "1";
+        return player;
+    }
+
+    private static string LastCenterMessage() => MessageHud.instance.m_shownMessages.Last(m => m.type == MessageHud.MessageType.Center).text;
+
+    [Fact]
+    public void JudgmentNeedsAWeaponThenDamagesMonstersAndStartsItsCooldown()
+    {
+        NewPlayer("Paladin", "paladin_judgment");
+        _host.Session.Run("spawn JudgeTarget 0 4");
+        Character target = GameHost.FindCharacter("JudgeTarget");
+
+        _host.Session.Run("key V");
+        Assert.Equal("Requires a mace, sword or spear!", LastCenterMessage());
+        Assert.Equal(0f, ActiveSkillCooldownRegistry.GetCooldownRemaining("JUDGE"));
+
+        _host.Session.Run("equip MaceIron Clubs 40");
+        GameHost.SentRpcs.Clear();
+        _host.Session.Run("key V");
+        _host.Session.Run("wait 3");
+        Assert.True(target.GetHealth() < target.GetMaxHealth());
+        Assert.Contains(GameHost.SentRpcs, r => r.method == "JaldaRel_VFXManager_Play" && ((string)r.args[0]).StartsWith("|sfx_sledge_hit"));
+        Assert.InRange(ActiveSkillCooldownRegistry.GetCooldownRemaining("JUDGE"), 40f, 45f);
+
+        _host.Session.Run("key V");
+        Assert.StartsWith("Cooldown:", LastCenterMessage());
+    }
+
+    [Fact]
+    public void TheSharedKeyCastsStormStrikeForARogue()
+    {
+        NewPlayer("Rogue", "rogue_storm_strike");
+        _host.Session.Run("equip KnifeFlint Knives 20");
+        _host.Session.Run("spawn StormTarget 3 3");
+        Character target = GameHost.FindCharacter("StormTarget");
+        _host.Session.Run("key V");
+        _host.Session.Run("wait 4");
+        Assert.True(target.GetHealth() < target.GetMaxHealth());
+        Assert.True(ActiveSkillCooldownRegistry.GetSkillCooldownRemaining("rogue_storm_strike") > 0f);
+        Assert.Equal(0f, ActiveSkillCooldownRegistry.GetSkillCooldownRemaining("paladin_judgment"));
+    }
+
+    [Fact]
+    public void HookPullsItsTargetAndTheTankerPassiveCutsDamage()
+    {
+        Player player = NewPlayer("Tanker", "tanker_hook");
+        _host.Session.Run("move 100 0");
+        _host.Session.Run("spawn HookTarget 0 10");
+        Character target = GameHost.FindCharacter("HookTarget");
+        _host.Session.Run("key CapsLock");
+        _host.Session.Run("wait 2");
+        Assert.InRange(target.transform.position.z, 1.5f, 3f);
+        Assert.True(ActiveSkillCooldownRegistry.GetCooldownRemaining("HOOK") > 0f);
+
+        float before = player.GetHealth();
+        _host.Session.Run("hurt 10");
+        Assert.Equal(8.5f, before - player.GetHealth(), 2);
+    }
+
+    [Fact]
+    public void ASilencedPlayerCastsNothing()
+    {
+        NewPlayer("Tanker", "tanker_hook");
+        _host.Session.Run("spawn SilenceTarget 0 8");
+        ActiveSkillSilence.SetSilencedUntil(Time.time + 5f, "Silenced!");
+        _host.Session.Run("key CapsLock");
+        Assert.Equal("Silenced!", LastCenterMessage());
+        Assert.Equal(0f, ActiveSkillCooldownRegistry.GetCooldownRemaining("HOOK"));
+        ActiveSkillSilence.Clear();
+    }
+
+    [Fact]
+    public void UndyingSavesThePaladinOnceThenDeathStopsThePluginCoroutines()
+    {
+        Player player = NewPlayer("Paladin");
+        int ticks = 0;
+        IEnumerator Count()
+        {
+            while (true)
+            {
+                ticks++;
+                yield return null;
+            }
+        }
+        Plugin.Instance.StartCoroutine(Count());
+
+        _host.Session.Run("hurt 100");
+        Assert.False(player.IsDead());
+        Assert.True(player.GetHealth() >= 1f);
+        Assert.True(player.m_customData.ContainsKey("CST_PaladinUndyingUntil"));
+
+        _host.Session.Run("wait 4");
+        _host.Session.Run("hurt 100");
+        Assert.True(player.IsDead());
+        int atDeath = ticks;
+        _host.Session.Run("wait 1");
+        Assert.Equal(atDeath, ticks);
+    }
+
+    [Fact]
+    public void PvPDodgeZeroesTheHitAndStartsThePassCooldown()
+    {
+        Player player = NewPlayer("defense_Step6_attack", "knife_step2_evasion", "defense_Step3_agile", "defense_Step5_stamina");
+        _host.Session.Run("join Duelist");
+        for (int i = 0; i < 60 && ActiveSkillCooldownRegistry.GetCooldownRemaining("PASS") <= 0f; i++)
+        {
+            player.SetHealth(player.GetMaxHealth());
+            _host.Session.Run("hurt 1 Duelist");
+        }
+        Assert.InRange(ActiveSkillCooldownRegistry.GetCooldownRemaining("PASS"), 25f, 30f);
+        Assert.Equal(0.2f, NerveEnhancementSystem.GetCustomDodgeChance(player), 3);
+        _host.Session.Run("wait 31");
+        Assert.Equal(0.3f, NerveEnhancementSystem.GetCustomDodgeChance(player), 3);
+    }
+
+    [Fact]
+    public void MonsterAndJobRules()
+    {
+        Assert.True(JobSkillsUtility.IsMonsterFaction(Character.Faction.ForestMonsters));
+        Assert.True(JobSkillsUtility.IsMonsterFaction(Character.Faction.Boss));
+        Assert.False(JobSkillsUtility.IsMonsterFaction(Character.Faction.PlayerSpawned));
+        _host.Session.Run("spawn RuleTarget 20 20");
+        Character monster = GameHost.FindCharacter("RuleTarget");
+        Assert.True(JobSkillsUtility.IsMonsterFaction(monster, 0f));
+        monster.m_faction = Character.Faction.Boss;
+        Assert.False(JobSkillsUtility.IsMonsterFaction(monster, 0f));
+
+        Player player = NewPlayer();
+        Assert.Null(JobTreeRules.GetCurrentJob(player));
+        player.m_customData[SkillTreeManager.LevelKeyPrefix + "Rogue"] = "1";
+        Assert.Equal("Rogue", JobTreeRules.GetCurrentJob(player));
+    }
+
+    [Fact]
+    public void PaladinHitsLeaveTheMonsterTakingMoreDamage()
+    {
+        NewPlayer("Paladin");
+        _host.Session.Run("spawn ResistTarget 0 3");
+        Character target = GameHost.FindCharacter("ResistTarget");
+        _host.Session.Run("hit ResistTarget 10");
+        Assert.Equal(target.GetMaxHealth() - 11.5f, target.GetHealth(), 2);
+        Assert.Equal(270f, Paladin_Config.GetUndyingCooldown(4));
+        Assert.Equal(30f, Paladin_Config.GetUndyingHealPercent(4));
+    }
+}
