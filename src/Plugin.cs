@@ -41,6 +41,8 @@ public class Plugin : BaseUnityPlugin
         Paladin_Config.Initialize(Config);
         RogueStormStrike_Config.Initialize(Config);
         Tanker_Config.Initialize(Config);
+        Quest_Config.Initialize(Config);
+        ReturnPortal.RegisterPortalPrefabSubscription();
         _serverSyncTimeout = Config.Bind("Server Sync", "ServerSync_TimeoutSeconds", 30f,
             "Seconds other mods' ServerSync waits for the server's config before giving up (the library's own wait is 30).");
 

@@ -124,6 +124,7 @@ public static class SkillTreeConfig
         const string ret = "Return Skill";
         ReturnEnabled = BindServerSync(config, ret, "Return_Enabled", true, "Whether the return skill can be used.", 4);
         ReturnCooldownSeconds = BindServerSync(config, ret, "Return_CooldownSeconds", 600f, "Cooldown of the return skill in seconds.", 3);
+        ReturnCooldownSeconds.SettingChanged += (s, a) => ReturnPortal.ApplyCooldownConfigChange();
         ReturnSurtlingCoreCost = BindServerSync(config, ret, "Return_SurtlingCoreCost", 1, "Surtling cores used per return (0 = free).", 2);
         ReturnBuffSeconds = BindServerSync(config, ret, "Return_BuffSeconds", 300f, "Seconds the trip back to the departure point stays available.", 1);
 

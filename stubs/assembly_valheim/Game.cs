@@ -16,6 +16,13 @@ public class Game : MonoBehaviour
 
     private bool m_shuttingDown;
 
+    private readonly PlayerProfile m_playerProfile = new PlayerProfile();
+
+    public PlayerProfile GetPlayerProfile()
+    {
+        return m_playerProfile;
+    }
+
     private void Awake()
     {
         instance = this;

@@ -15,6 +15,14 @@ public static class GameHost
     public static string ProfilePath;
     public static readonly List<(long target, string method, object[] args)> SentRpcs = new List<(long target, string method, object[] args)>();
 
+    // Raised at the end of ZNetScene.Awake, once the prefab table is filled (what Jotunn hooks there).
+    public static event Action<ZNetScene> ZNetSceneAwake;
+
+    internal static void RaiseZNetSceneAwake(ZNetScene scene)
+    {
+        ZNetSceneAwake?.Invoke(scene);
+    }
+
     public static Player SpawnLocalPlayer(string name, Vector3 position)
     {
         Dictionary<string, string> customData = null;

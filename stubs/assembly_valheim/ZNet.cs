@@ -37,6 +37,12 @@ public class ZNet : MonoBehaviour
         return s_uid;
     }
 
+    // The network time in seconds; here the engine's game time, which moves as the host steps it.
+    public double GetTimeSeconds()
+    {
+        return Time.time;
+    }
+
     public bool IsServer()
     {
         return GameHost.ServerPeerId == 0 || GameHost.ServerPeerId == s_uid;

@@ -37,6 +37,7 @@ public class ZNetScene : MonoBehaviour
         {
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         }
+        GameHost.RaiseZNetSceneAwake(this);
     }
 
     private void OnDestroy()
