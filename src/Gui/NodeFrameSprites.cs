@@ -96,7 +96,7 @@ namespace JaldaRel.Gui
             return null;
         }
 
-        private static bool LoadPng(Texture2D tex, byte[] data)
+        internal static bool LoadPng(Texture2D tex, byte[] data)
         {
             if (_loadImage == null)
             {
