@@ -80,7 +80,7 @@ namespace JaldaRel.SkillTree
                     return;
                 }
                 TeleportWorld teleportWorld = portal.GetComponent<TeleportWorld>();
-                TeleportWorldTrigger trigger = portal.GetComponentInChildren<TeleportWorldTrigger>();
+                TeleportWorldTrigger trigger = portal.GetComponentInChildren<TeleportWorldTrigger>(true);
                 GameObject triggerObject = (((Object)(object)trigger != (Object)null) ? ((Component)trigger).gameObject : null);
                 // The vanilla teleport logic is stripped. m_model is switched off first because
                 // destroying TeleportWorld does not remove the renderer it refers to.

@@ -38,6 +38,10 @@ public static class GameHost
                 customData = data.customData;
             }
         }
+        if (Player.m_localPlayer != null)
+        {
+            UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+        }
         Player player = CreatePlayer(name, ZNet.GetUID(), position);
         if (customData != null)
         {

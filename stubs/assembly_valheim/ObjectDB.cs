@@ -14,6 +14,7 @@ public class ObjectDB : MonoBehaviour
     {
         instance = this;
         AddItem("SurtlingCore", "$item_surtlingcore", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, 0f);
+        AddItem("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, 0f).m_itemData.m_shared.m_teleportable = false;
         AddAtgeir("AtgeirBronze", "$item_atgeirbronze", 35f);
         AddAtgeir("AtgeirBlackmetal", "$item_atgeirblackmetal", 55f);
         AddAtgeir("AtgeirHimminAfl", "$item_atgeir_himminafl", 70f);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's TextMesh: 3D text whose string, font and colour are kept so a host can print them.
+// Stand-in for UnityEngine's TextMesh: 3D text (with the MeshRenderer it requires) whose string, font and colour are kept so a host can print them.
 namespace UnityEngine
 {
     public sealed class TextMesh : Component
@@ -18,5 +18,10 @@ namespace UnityEngine
         public TextAlignment alignment { get; set; } = TextAlignment.Left;
 
         public Color color { get; set; } = Color.white;
+
+        internal override void OnAttachedInternal()
+        {
+            if (gameObject.GetComponent<MeshRenderer>() == null) gameObject.AddComponent<MeshRenderer>();
+        }
     }
 }
