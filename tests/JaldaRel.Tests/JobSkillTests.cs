@@ -87,6 +87,19 @@ public class JobSkillTests
     }
 
     [Fact]
+    public void AHookCastInADungeonBringsTheCasterBackWhenItFallsOut()
+    {
+        Player player = NewPlayer("Tanker", "tanker_hook");
+        Vector3 origin = new Vector3(300f, 5000f, 0f);
+        player.transform.position = origin;
+        _host.Session.Run("key CapsLock");
+        Assert.Equal("No target", LastCenterMessage());
+        // With nothing under it the caster falls; 10 m below the cast it is put back.
+        _host.Session.Run("wait 1.3");
+        Assert.True(player.transform.position.y > origin.y - 2f);
+    }
+
+    [Fact]
     public void ASilencedPlayerCastsNothing()
     {
         NewPlayer("Tanker", "tanker_hook");
