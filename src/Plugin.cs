@@ -41,6 +41,11 @@ public class Plugin : BaseUnityPlugin
         Paladin_Config.Initialize(Config);
         RogueStormStrike_Config.Initialize(Config);
         Tanker_Config.Initialize(Config);
+        Producer_Config.Initialize(Config);
+        Defense_Config.Initialize(Config);
+        Attack_Config.Initialize(Config);
+        Staff_Config.Initialize(Config);
+        Mage_Config.Initialize(Config);
         Quest_Config.Initialize(Config);
         ReturnPortal.RegisterPortalPrefabSubscription();
         _serverSyncTimeout = Config.Bind("Server Sync", "ServerSync_TimeoutSeconds", 30f,

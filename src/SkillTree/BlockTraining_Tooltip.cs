@@ -1,4 +1,3 @@
-using JaldaRel.Core;
 using JaldaRel.Localization;
 
 namespace JaldaRel.SkillTree

@@ -10,6 +10,7 @@ namespace JaldaRel.SkillTree
             PaladinGuardZone.Cleanup(p);
             PaladinUndying.Cleanup(p);
             RogueStormStrike.Cleanup(p);
+            KnifeStackExplosion.Cleanup(p);
             JaldaRel.VFX.FuryHammerVFX.CleanupLocal(p);
         }
     }

@@ -27,5 +27,23 @@ namespace JaldaRel.SkillTree
             Character.Faction f = c.GetFaction();
             return f != Character.Faction.Boss && IsMonsterFaction(f);
         }
+
+        /// <summary>Elemental damage that the target is immune to or ignores is dealt as pierce damage instead.</summary>
+        public static void RedirectNullifiedElements(Character target, HitData hit)
+        {
+            if (target == null || hit == null) return;
+            HitData.DamageModifiers mods = target.GetDamageModifiers();
+            hit.m_damage.m_pierce += Take(ref hit.m_damage.m_fire, mods.m_fire) + Take(ref hit.m_damage.m_frost, mods.m_frost)
+                + Take(ref hit.m_damage.m_lightning, mods.m_lightning) + Take(ref hit.m_damage.m_poison, mods.m_poison)
+                + Take(ref hit.m_damage.m_spirit, mods.m_spirit);
+        }
+
+        private static float Take(ref float damage, HitData.DamageModifier mod)
+        {
+            if (mod != HitData.DamageModifier.Immune && mod != HitData.DamageModifier.Ignore) return 0f;
+            float taken = damage;
+            damage = 0f;
+            return taken;
+        }
     }
 }

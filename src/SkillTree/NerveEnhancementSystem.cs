@@ -15,10 +15,15 @@ namespace JaldaRel.SkillTree
         private const float MaxChance = 0.5f;
         internal const float CounterLockSeconds = 30f;
 
-        /// <summary>The player's dodge chance (0..1), as last refreshed.</summary>
+        /// <summary>The player's dodge chance (0..1), as last refreshed; a knife evasion window dodges the next hit for sure.</summary>
         public static float GetCustomDodgeChance(Player p)
         {
             if (p == null) return 0f;
+            if (SkillEffect.knifeEvasionUntil.TryGetValue(p, out float until))
+            {
+                SkillEffect.knifeEvasionUntil.Remove(p);
+                if (Time.time < until) return 1f;
+            }
             if (!SkillEffect.defenseDodgeRate.TryGetValue(p, out float chance))
             {
                 SkillEffect.UpdateDefenseDodgeRate(p);

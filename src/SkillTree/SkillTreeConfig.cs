@@ -237,6 +237,7 @@ public static class SkillTreeConfig
         Paladin_Config.AppendSyncData(data);
         RogueStormStrike_Config.AppendSyncData(data);
         Tanker_Config.AppendSyncData(data);
+        Producer_Config.AppendSyncData(data);
         data["RiftCard_MaxHP_Bonus"] = RiftCard_Config.MaxHpBonus?.Value ?? 10f;
         data["RiftCard_MaxSP_Bonus"] = RiftCard_Config.MaxStaminaBonus?.Value ?? 8f;
         data["RiftCard_MaxEitr_Bonus"] = RiftCard_Config.MaxEitrBonus?.Value ?? 8f;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JaldaRel.Patching;
 using HarmonyLib;
 using UnityEngine;
 

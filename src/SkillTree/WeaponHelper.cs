@@ -11,6 +11,13 @@ namespace JaldaRel.SkillTree
 
         public static bool IsUsingDagger(Player p) => Skill(p) == Skills.SkillType.Knives;
 
+        /// <summary>A club held in both hands: a sledge.</summary>
+        public static bool IsUsingTwoHandedMace(Player p)
+        {
+            ItemDrop.ItemData weapon = p?.GetCurrentWeapon();
+            return IsUsingMace(p) && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+        }
+
         private static Skills.SkillType Skill(Player p)
         {
             ItemDrop.ItemData weapon = p?.GetCurrentWeapon();

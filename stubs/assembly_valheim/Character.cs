@@ -9,6 +9,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public string m_name = "";
     public Faction m_faction = Faction.Players;
+    public HitData.DamageModifiers m_damageModifiers;
     internal bool m_boss;
     public bool m_flying;
     internal bool m_tamed;
@@ -383,6 +384,11 @@ public class Character : MonoBehaviour, IDestructible
         {
             MessageHud.instance.ShowMessage(type, msg, amount, icon, insertFirst);
         }
+    }
+
+    public HitData.DamageModifiers GetDamageModifiers()
+    {
+        return m_damageModifiers;
     }
 
     public static List<Character> GetAllCharacters()

@@ -85,6 +85,23 @@ public static class GameHost
         return monster;
     }
 
+    // A built cooking station (m_name as the piece token, e.g. "$piece_cookingstation") with the item prefabs put on it to cook.
+    public static CookingStation SpawnCookingStation(string name, Vector3 position, params string[] items)
+    {
+        GameObject go = new GameObject(name.TrimStart('$'));
+        go.SetActive(false);
+        go.transform.position = position;
+        go.AddComponent<ZNetView>();
+        CookingStation station = go.AddComponent<CookingStation>();
+        station.m_name = name;
+        go.SetActive(true);
+        foreach (string item in items)
+        {
+            station.AddItem(item);
+        }
+        return station;
+    }
+
     public static Character FindCharacter(string name)
     {
         Player local = Player.m_localPlayer;

@@ -82,6 +82,18 @@ public class HitData
         None
     }
 
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt;
+        public DamageModifier m_slash;
+        public DamageModifier m_pierce;
+        public DamageModifier m_fire;
+        public DamageModifier m_frost;
+        public DamageModifier m_lightning;
+        public DamageModifier m_poison;
+        public DamageModifier m_spirit;
+    }
+
     public struct DamageTypes
     {
         public float m_damage;

@@ -83,11 +83,14 @@ public class Humanoid : Character
             return false;
         }
         Attack attack = template.Clone();
+        // The attack state begins with the attack, so the stamina it draws is drawn in attack.
+        Attack previous = m_currentAttack;
+        m_currentAttack = attack;
         if (!attack.Start(this, weapon))
         {
+            m_currentAttack = previous;
             return false;
         }
-        m_currentAttack = attack;
         return true;
     }
 

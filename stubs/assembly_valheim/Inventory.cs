@@ -20,6 +20,19 @@ public class Inventory
         return m_inventory;
     }
 
+    public List<ItemDrop.ItemData> GetEquippedItems()
+    {
+        List<ItemDrop.ItemData> equipped = new List<ItemDrop.ItemData>();
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            if (item.m_equipped)
+            {
+                equipped.Add(item);
+            }
+        }
+        return equipped;
+    }
+
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;

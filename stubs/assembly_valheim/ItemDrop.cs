@@ -11,6 +11,8 @@ public class ItemDrop : MonoBehaviour
 
     private void Awake()
     {
+        // The engine copies no dictionary into a clone, so each item in the world gets its own custom data.
+        m_itemData.m_customData = new Dictionary<string, string>(m_itemData.m_customData);
         s_instances.Add(this);
     }
 
@@ -19,9 +21,12 @@ public class ItemDrop : MonoBehaviour
         s_instances.Remove(this);
     }
 
+    // Serializable as in the game: Object.Instantiate gives a spawned item its prefab's data.
+    [System.Serializable]
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         internal int m_stack = 1;
         internal int m_quality = 1;
         internal float m_durability = 100f;
@@ -67,6 +72,7 @@ public class ItemDrop : MonoBehaviour
         internal ItemData Clone()
         {
             ItemData copy = (ItemData)MemberwiseClone();
+            copy.m_customData = new Dictionary<string, string>(m_customData);
             copy.m_equipped = false;
             return copy;
         }

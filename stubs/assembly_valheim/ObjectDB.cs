@@ -15,6 +15,8 @@ public class ObjectDB : MonoBehaviour
         instance = this;
         AddItem("SurtlingCore", "$item_surtlingcore", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, 0f);
         AddItem("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, 0f).m_itemData.m_shared.m_teleportable = false;
+        AddItem("HelmetIron", "$item_helmetiron", ItemDrop.ItemData.ItemType.Helmet, Skills.SkillType.None, 0f).m_itemData.m_shared.m_armor = 20f;
+        AddItem("SledgeIron", "$item_sledgeiron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, 40f).m_itemData.m_shared.m_attack.m_attackAnimation = "swing_sledge";
         AddAtgeir("AtgeirBronze", "$item_atgeirbronze", 35f);
         AddAtgeir("AtgeirBlackmetal", "$item_atgeirblackmetal", 55f);
         AddAtgeir("AtgeirHimminAfl", "$item_atgeir_himminafl", 70f);

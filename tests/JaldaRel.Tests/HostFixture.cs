@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using JaldaRel.Host;
+using JaldaRel.SkillTree;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,6 +21,19 @@ public class HostFixture
     }
 
     public HostSession Session { get; }
+
+    // A fresh local player with the given job and learned nodes, its skills off cooldown.
+    public Player NewPlayer(params string[] nodes)
+    {
+        Session.Run("wait 310");
+        Player player = GameHost.SpawnLocalPlayer("Player", Vector3.zero);
+        foreach (string key in player.m_customData.Keys.Where(k => k.StartsWith(SkillTreeManager.LevelKeyPrefix)).ToList())
+            player.m_customData.Remove(key);
+        player.m_customData.Remove("CST_PaladinUndyingUntil");
+        foreach (string node in nodes)
+            player.m_customData[SkillTreeManager.LevelKeyPrefix + node] = node == "Paladin" ? "3" : "1";
+        return player;
+    }
 }
 
 [CollectionDefinition("host")]

@@ -17,25 +17,12 @@ public class JobSkillTests
         _host = host;
     }
 
-    // A fresh local player with the given job and learned nodes, its skills off cooldown.
-    private Player NewPlayer(params string[] nodes)
-    {
-        _host.Session.Run("wait 310");
-        Player player = GameHost.SpawnLocalPlayer("Player", Vector3.zero);
-        foreach (string key in player.m_customData.Keys.Where(k => k.StartsWith(SkillTreeManager.LevelKeyPrefix)).ToList())
-            player.m_customData.Remove(key);
-        player.m_customData.Remove("CST_PaladinUndyingUntil");
-        foreach (string node in nodes)
-            player.m_customData[SkillTreeManager.LevelKeyPrefix + node] = node == "Paladin" ? "3" : "1";
-        return player;
-    }
-
     private static string LastCenterMessage() => MessageHud.instance.m_shownMessages.Last(m => m.type == MessageHud.MessageType.Center).text;
 
     [Fact]
     public void JudgmentNeedsAWeaponThenDamagesMonstersAndStartsItsCooldown()
     {
-        NewPlayer("Paladin", "paladin_judgment");
+        _host.NewPlayer("Paladin", "paladin_judgment");
         _host.Session.Run("spawn JudgeTarget 0 4");
         Character target = GameHost.FindCharacter("JudgeTarget");
 
@@ -58,7 +45,7 @@ public class JobSkillTests
     [Fact]
     public void TheSharedKeyCastsStormStrikeForARogue()
     {
-        NewPlayer("Rogue", "rogue_storm_strike");
+        _host.NewPlayer("Rogue", "rogue_storm_strike");
         _host.Session.Run("equip KnifeFlint Knives 20");
         _host.Session.Run("spawn StormTarget 3 3");
         Character target = GameHost.FindCharacter("StormTarget");
@@ -72,7 +59,7 @@ public class JobSkillTests
     [Fact]
     public void HookPullsItsTargetAndTheTankerPassiveCutsDamage()
     {
-        Player player = NewPlayer("Tanker", "tanker_hook");
+        Player player = _host.NewPlayer("Tanker", "tanker_hook");
         _host.Session.Run("move 100 0");
         _host.Session.Run("spawn HookTarget 0 10");
         Character target = GameHost.FindCharacter("HookTarget");
@@ -89,7 +76,7 @@ public class JobSkillTests
     [Fact]
     public void AHookCastInADungeonBringsTheCasterBackWhenItFallsOut()
     {
-        Player player = NewPlayer("Tanker", "tanker_hook");
+        Player player = _host.NewPlayer("Tanker", "tanker_hook");
         Vector3 origin = new Vector3(300f, 5000f, 0f);
         player.transform.position = origin;
         _host.Session.Run("key CapsLock");
@@ -102,7 +89,7 @@ public class JobSkillTests
     [Fact]
     public void ASilencedPlayerCastsNothing()
     {
-        NewPlayer("Tanker", "tanker_hook");
+        _host.NewPlayer("Tanker", "tanker_hook");
         _host.Session.Run("spawn SilenceTarget 0 8");
         ActiveSkillSilence.SetSilencedUntil(Time.time + 5f, "Silenced!");
         _host.Session.Run("key CapsLock");
@@ -114,7 +101,7 @@ public class JobSkillTests
     [Fact]
     public void UndyingSavesThePaladinOnceThenDeathStopsThePluginCoroutines()
     {
-        Player player = NewPlayer("Paladin");
+        Player player = _host.NewPlayer("Paladin");
         int ticks = 0;
         IEnumerator Count()
         {
@@ -142,7 +129,7 @@ public class JobSkillTests
     [Fact]
     public void PvPDodgeZeroesTheHitAndStartsThePassCooldown()
     {
-        Player player = NewPlayer("defense_Step6_attack", "knife_step2_evasion", "defense_Step3_agile", "defense_Step5_stamina");
+        Player player = _host.NewPlayer("defense_Step6_attack", "knife_step2_evasion", "defense_Step3_agile", "defense_Step5_stamina");
         _host.Session.Run("join Duelist");
         for (int i = 0; i < 60 && ActiveSkillCooldownRegistry.GetCooldownRemaining("PASS") <= 0f; i++)
         {
@@ -167,7 +154,7 @@ public class JobSkillTests
         monster.m_faction = Character.Faction.Boss;
         Assert.False(JobSkillsUtility.IsMonsterFaction(monster, 0f));
 
-        Player player = NewPlayer();
+        Player player = _host.NewPlayer();
         Assert.Null(JobTreeRules.GetCurrentJob(player));
         player.m_customData[SkillTreeManager.LevelKeyPrefix + "Rogue"] = "1";
         Assert.Equal("Rogue", JobTreeRules.GetCurrentJob(player));
@@ -176,7 +163,7 @@ public class JobSkillTests
     [Fact]
     public void PaladinHitsLeaveTheMonsterTakingMoreDamage()
     {
-        NewPlayer("Paladin");
+        _host.NewPlayer("Paladin");
         _host.Session.Run("spawn ResistTarget 0 3");
         Character target = GameHost.FindCharacter("ResistTarget");
         _host.Session.Run("hit ResistTarget 10");

@@ -16,6 +16,7 @@ public static class JobTreeRules
         { "Tanker", new[] { "tanker_hook" } },
         { "Paladin", new[] { "paladin_judgment" } },
         { "Rogue", new[] { "rogue_storm_strike" } },
+        { "Producer", new string[0] },
     };
 
     /// <summary>The player's job id in the spelling of Rules; null when the player has none.</summary>
