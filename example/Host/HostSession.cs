@@ -42,6 +42,10 @@ public class HostSession
                 GameHost.SpawnMonster(parts[1], Beside(parts.Length > 3 ? F(parts[2]) : 3f, parts.Length > 3 ? F(parts[3]) : 0f));
                 Step();
                 break;
+            case "build":
+                GameHost.SpawnCookingStation(parts[1], Beside(F(parts[2]), F(parts[3])), parts.Skip(4).ToArray());
+                Step();
+                break;
             case "join":
                 GameHost.JoinPeer(parts[1], _nextPeerId++, Beside(2f, 2f));
                 Step();
