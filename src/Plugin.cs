@@ -23,8 +23,14 @@ public class Plugin : BaseUnityPlugin
     // True while the skill-tree window is shown; the window that sets it is not part of this source.
     public static bool IsSkillTreeOpen { get; internal set; }
 
+    // Seconds between the party upkeep ticks: ping expiry, and the sweep of members who left.
+    private const float PingExpiryInterval = 1f;
+    private const float PartySweepInterval = 5f;
+
     private Harmony _harmony;
     private ConfigEntry<float> _serverSyncTimeout;
+    private float _nextPingExpiry;
+    private float _nextPartySweep;
 
     private void Awake()
     {
@@ -60,11 +66,28 @@ public class Plugin : BaseUnityPlugin
         new SkillTreeManager();
         gameObject.AddComponent<SkillTreeInputListener>();
         new UnityEngine.GameObject("ActiveSkillHUD").AddComponent<Gui.ActiveSkillHUD>();
+        new UnityEngine.GameObject("PartyHUD").AddComponent<Gui.PartyHUD>();
     }
 
     // After every plug-in's Awake, so the ServerSync copies of other mods are loaded.
     private void Start()
     {
         ServerSyncTimeoutPatch.Apply(_serverSyncTimeout);
+    }
+
+    private void Update()
+    {
+        Gui.HotkeyWindowMouse.Tick();
+        float now = UnityEngine.Time.time;
+        if (now >= _nextPingExpiry)
+        {
+            _nextPingExpiry = now + PingExpiryInterval;
+            MMO_System.PartyMapPing.ExpireOldPings();
+        }
+        if (now >= _nextPartySweep)
+        {
+            _nextPartySweep = now + PartySweepInterval;
+            MMO_System.PartyRegistry.SweepParties();
+        }
     }
 }

@@ -444,7 +444,7 @@ namespace JaldaRel.Gui
                 var p = new Vector2(Mathf.Abs(x + 0.5f - w * 0.5f), Mathf.Abs(y + 0.5f - h * 0.5f)) - ext;
                 // This is the distance outside the rounded rectangle. Every pixel inside gives d
                 // <= 0 and so full alpha.
-                var d = Mathf.Max(p, Vector2.zero).magnitude - r;
+                var d = Vector2.Max(p, Vector2.zero).magnitude - r;
                 // 내부(d<=0)=불투명 → 피처 밖(d>=feather)=0 으로 부드럽게, 제곱 감쇠
                 var a = 1f - Mathf.Clamp01(d / feather);
                 colors[y * w + x] = new Color(1f, 0.08f, 0.04f, a * a);

@@ -11,6 +11,10 @@ namespace JaldaRel.SkillTree
 
         public static ConfigEntry<float> EnchantChanceBase;
         public static ConfigEntry<float> EnchantChancePerLevel;
+        public static ConfigEntry<float> SkillPortalSummonTimeout;
+
+        /// <summary>Seconds a party member has to answer the skill portal's summon.</summary>
+        public static float ProducerSkillPortal_SummonTimeoutValue => SkillTreeConfig.GetEffectiveValue("ProducerSkillPortal_SummonTimeout", SkillPortalSummonTimeout?.Value ?? 30f);
 
         /// <summary>
         /// Percent chance (0..100) that an item a Producer takes from the Frost Foundry is enchanted:
@@ -31,6 +35,7 @@ namespace JaldaRel.SkillTree
             {
                 EnchantChanceBase = SkillTreeConfig.BindServerSync(config, Section, "Producer_EnchantChance_Base", 10f, SkillTreeConfig.GetConfigDescription("Producer_EnchantChance_Base"), -51);
                 EnchantChancePerLevel = SkillTreeConfig.BindServerSync(config, Section, "Producer_EnchantChance_PerLevel", 5f, SkillTreeConfig.GetConfigDescription("Producer_EnchantChance_PerLevel"), -52);
+                SkillPortalSummonTimeout = SkillTreeConfig.BindServerSync(config, Section, "ProducerSkillPortal_SummonTimeout", 30f, SkillTreeConfig.GetConfigDescription("ProducerSkillPortal_SummonTimeout"), -53);
             }
             catch (Exception e) { Plugin.Log.LogError($"[Producer_Config] init failed: {e.Message}"); }
         }

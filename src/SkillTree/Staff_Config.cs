@@ -30,6 +30,9 @@ namespace JaldaRel.SkillTree
                 StaffHealEitrCost = SkillTreeConfig.BindServerSync(config, Section, "Staff_Heal_EitrCost", 30f, SkillTreeConfig.GetConfigDescription("Staff_Heal_EitrCost"), -80);
                 StaffHealRange = SkillTreeConfig.BindServerSync(config, Section, "Staff_Heal_Range", 20f, SkillTreeConfig.GetConfigDescription("Staff_Heal_Range"), -81);
                 StaffHealRequiredPoints = SkillTreeConfig.BindServerSync(config, Section, "Staff_Heal_RequiredPoints", 3, SkillTreeConfig.GetConfigDescription("Staff_Heal_RequiredPoints"), -82);
+                StaffHealEitrCost.SettingChanged += (s, a) => HealerMode_Tooltip.UpdateHealerModeTooltip();
+                StaffHealRange.SettingChanged += (s, a) => HealerMode_Tooltip.UpdateHealerModeTooltip();
+                StaffHealRequiredPoints.SettingChanged += (s, a) => HealerMode_Tooltip.UpdateHealerModeTooltip();
             }
             catch (Exception e) { Plugin.Log.LogError($"[Staff_Config] init failed: {e.Message}"); }
         }
