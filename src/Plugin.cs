@@ -73,6 +73,7 @@ public class Plugin : BaseUnityPlugin
     private void Start()
     {
         ServerSyncTimeoutPatch.Apply(_serverSyncTimeout);
+        MMO_System.EpicMMOGroupsBridge.TryApplyPatch();
     }
 
     private void Update()

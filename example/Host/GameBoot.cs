@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +15,8 @@ public class HostOptions
     public string ConfigDir;
     public string PlayerName = "Player";
     public long ServerPeerId;
+    // Other mods' replacements to load before the plug-in, by assembly name (mods/<Name>.dll beside the host).
+    public List<string> Mods = new List<string>();
 }
 
 // Does what BepInEx and the game do at start: loads the plug-in, makes the world, spawns the local player.
@@ -26,6 +29,9 @@ public static class GameBoot
         GameHost.LocalIsAdmin = options.Admin;
         GameHost.ServerPeerId = options.ServerPeerId;
 
+        // As the loader does, the plug-in's soft dependencies come first.
+        foreach (string mod in options.Mods)
+            LoadPlugins(Path.Combine(AppContext.BaseDirectory, "mods", mod + ".dll"));
         LoadPlugins(Path.Combine(AppContext.BaseDirectory, "JaldaRel.dll"));
 
         new GameObject("FejdStartup").AddComponent<FejdStartup>();
@@ -53,11 +59,12 @@ public static class GameBoot
         return new HostSession();
     }
 
-    // As the loader does: every BaseUnityPlugin with [BepInPlugin] in the assembly is added to one manager object.
+    // As the loader does: every BaseUnityPlugin with [BepInPlugin] in the assembly is added to one manager object
+    // (its constructor lists it with the Chainloader); a library without one is only loaded.
     private static void LoadPlugins(string assemblyPath)
     {
         var assembly = Assembly.LoadFrom(assemblyPath);
-        var manager = new GameObject("BepInEx_Manager");
+        var manager = GameObject.Find("BepInEx_Manager") ?? new GameObject("BepInEx_Manager");
         foreach (var type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
         {
             var meta = type.GetCustomAttribute<BepInPlugin>();

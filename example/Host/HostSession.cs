@@ -88,13 +88,14 @@ public class HostSession
         return peer != null ? peer.m_uid : throw new ArgumentException("no peer named " + sender);
     }
 
+    // Enter opens the chat box, the line is typed (a frame passes with it in the box) and Enter sends it.
     private static void SendChat(string text)
     {
         var chat = Chat.instance;
+        if (!chat.HasFocus()) PressKey("Return");
         chat.m_input.text = text;
-        typeof(Chat).GetMethod("InputText", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
-            .Invoke(chat, null);
         Step();
+        PressKey("Return");
     }
 
     // "Ctrl+Shift+V": the modifiers are held while the key goes down for one frame and up on the next.

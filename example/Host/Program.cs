@@ -15,8 +15,9 @@ public static class Program
                 case "--profile": options.ProfilePath = args[++i]; break;
                 case "--config": options.ConfigDir = args[++i]; break;
                 case "--server": options.ServerPeerId = long.Parse(args[++i]); break;
+                case "--mod": options.Mods.Add(args[++i]); break;
                 default:
-                    System.Console.Error.WriteLine("usage: Host [--admin] [--profile <character.json>] [--config <dir>] [--server <peer id>]");
+                    System.Console.Error.WriteLine("usage: Host [--admin] [--profile <character.json>] [--config <dir>] [--server <peer id>] [--mod <Marketplace|BlacksmithingExpanded|EpicMMOSystem|ServerSync>]...");
                     return 2;
             }
         }

@@ -63,17 +63,19 @@ namespace JaldaRel.MMO_System
         {
             foreach (var instr in instructions)
             {
-                var result = instr;
-                // Only Groups.API calls named IsLoaded or GroupPlayers are swapped. Every other
-                // instruction is passed through unchanged.
+                MethodInfo fix = null;
+                // Only Groups.API calls named IsLoaded or GroupPlayers are followed by a fix. Every
+                // instruction, with its labels, is passed through unchanged.
                 if ((instr.opcode == OpCodes.Call || instr.opcode == OpCodes.Callvirt) && instr.operand is MethodInfo calledMethod && calledMethod.DeclaringType == _apiType)
                 {
                     if (calledMethod.Name == "IsLoaded")
-                        result = new CodeInstruction(OpCodes.Call, typeof(EpicMMOGroupsBridge).GetMethod(nameof(FixIsLoaded), BindingFlags.NonPublic | BindingFlags.Static));
+                        fix = typeof(EpicMMOGroupsBridge).GetMethod(nameof(FixIsLoaded), BindingFlags.NonPublic | BindingFlags.Static);
                     else if (calledMethod.Name == "GroupPlayers")
-                        result = new CodeInstruction(OpCodes.Call, _fixGroupPlayersClosed);
+                        fix = _fixGroupPlayersClosed;
                 }
-                yield return result;
+                yield return instr;
+                // The fix takes the original call's result from the stack and leaves its own.
+                if (fix != null) yield return new CodeInstruction(OpCodes.Call, fix);
             }
         }
 

@@ -226,6 +226,65 @@ namespace JaldaRel.SkillTree
             JaldaRel.VFX.VFXManager.PlayVFXMultiplayer("vfx_arrowhit", "sfx_arrow_hit", point, Quaternion.identity, 2f, 1f);
         }
 
+        // The fan cast seen on another client: an arc of FanOrbCount orbs before the caster.
+        internal const int FanOrbCount = 4;
+        internal const float FanRadius = 3f;
+        internal const float FanLifetime = 6f;
+        private static readonly Vector3 FanCenter = new Vector3(0f, 1.6f, 1.5f);
+        private static readonly Dictionary<long, List<GameObject>> fanOrbs = new Dictionary<long, List<GameObject>>();
+
+        /// <summary>Another player begins a fan cast: its arc forms before them.</summary>
+        public static void OnReceiveFanCastSummon(long sender, long casterId)
+        {
+            Player caster = FanCaster(sender, casterId);
+            if (caster == null) return;
+            ClearFanOrbs(casterId);
+            JaldaRel.VFX.StaffFanCastVFX.SpawnArc(caster, FanCenter, FanRadius, FanLifetime, 0);
+            JaldaRel.VFX.StaffFanCastVFX.PlaySummon(caster.transform.TransformPoint(FanCenter), 0);
+        }
+
+        /// <summary>One orb of another player's fan appears, index 0 at the left end of the arc.</summary>
+        public static void OnReceiveFanCastSummon2(long sender, long casterId, int index)
+        {
+            Player caster = FanCaster(sender, casterId);
+            if (caster == null || index < 0 || index >= FanOrbCount) return;
+            float angle = Mathf.Lerp(-60f, 60f, index / (float)(FanOrbCount - 1));
+            Vector3 local = FanCenter + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * FanRadius;
+            GameObject orb = JaldaRel.VFX.StaffFanCastVFX.SpawnOrb(caster.transform.TransformPoint(local), 0);
+            if (orb != null)
+            {
+                if (!fanOrbs.TryGetValue(casterId, out List<GameObject> orbs)) fanOrbs[casterId] = orbs = new List<GameObject>();
+                orbs.Add(orb);
+                Object.Destroy(orb, FanLifetime);
+            }
+            JaldaRel.VFX.StaffFanCastVFX.PulseArc(caster);
+        }
+
+        /// <summary>Another player's fan cast stops: its arc and orbs go.</summary>
+        public static void OnReceiveFanCastCancel(long sender, long casterId)
+        {
+            Player caster = FanCaster(sender, casterId);
+            ClearFanOrbs(casterId);
+            if (caster != null) JaldaRel.VFX.StaffFanCastVFX.StopArc(caster);
+        }
+
+        // The caster of a fan cast that another peer sent; the local player's own echo is skipped.
+        private static Player FanCaster(long sender, long casterId)
+        {
+            if (sender == ZNet.GetUID()) return null;
+            foreach (Player p in Player.GetAllPlayers())
+                if (p != null && p.GetOwner() == casterId) return p;
+            return null;
+        }
+
+        private static void ClearFanOrbs(long casterId)
+        {
+            if (!fanOrbs.TryGetValue(casterId, out List<GameObject> orbs)) return;
+            foreach (GameObject orb in orbs)
+                if (orb != null) Object.Destroy(orb);
+            fanOrbs.Remove(casterId);
+        }
+
         /// <summary>Staff heal (staff_Step6_heal) levels 1..7: the percent of max health healed.</summary>
         public static float GetStaffHealPercentForLevel(int lv) => 10f + 5f * (Mathf.Clamp(lv, 1, 7) - 1);
 

@@ -215,6 +215,16 @@ public class Character : MonoBehaviour, IDestructible
             }
         }
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        if (hit.m_statusEffectHash != 0 && !IsDead() && ObjectDB.instance != null)
+        {
+            StatusEffect statusEffect = ObjectDB.instance.GetStatusEffect(hit.m_statusEffectHash);
+            if (statusEffect != null)
+            {
+                StatusEffect copy = UnityEngine.Object.Instantiate(statusEffect);
+                copy.name = statusEffect.name;
+                m_seman.AddStatusEffect(copy, true);
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

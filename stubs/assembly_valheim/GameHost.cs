@@ -119,6 +119,12 @@ public static class GameHost
         return null;
     }
 
+    // True when a handler is registered under that routed RPC name.
+    public static bool IsRpcRegistered(string method)
+    {
+        return ZRoutedRpc.instance != null && ZRoutedRpc.instance.GetParameterTypes(method) != null;
+    }
+
     public static void DeliverRpc(long sender, string method, params object[] args)
     {
         if (ZRoutedRpc.instance == null)

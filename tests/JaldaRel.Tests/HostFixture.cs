@@ -22,6 +22,27 @@ public class HostFixture
 
     public HostSession Session { get; }
 
+    // What a host line prints.
+    public string Printed(string line)
+    {
+        var output = new StringWriter();
+        var old = System.Console.Out;
+        System.Console.SetOut(output);
+        try
+        {
+            Session.Run(line);
+        }
+        finally
+        {
+            System.Console.SetOut(old);
+        }
+        return output.ToString();
+    }
+
+    public static long PeerOf(string name) => ZNet.instance.GetPlayerList().First(p => p.m_name == name).m_characterID.UserID;
+
+    public static string LastCenterMessage() => MessageHud.instance.m_shownMessages.Last(m => m.type == MessageHud.MessageType.Center).text;
+
     // A fresh local player with the given job and learned nodes, its skills off cooldown.
     public Player NewPlayer(params string[] nodes)
     {

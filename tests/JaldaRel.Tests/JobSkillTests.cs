@@ -17,8 +17,6 @@ public class JobSkillTests
         _host = host;
     }
 
-    private static string LastCenterMessage() => MessageHud.instance.m_shownMessages.Last(m => m.type == MessageHud.MessageType.Center).text;
-
     [Fact]
     public void JudgmentNeedsAWeaponThenDamagesMonstersAndStartsItsCooldown()
     {
@@ -27,7 +25,7 @@ public class JobSkillTests
         Character target = GameHost.FindCharacter("JudgeTarget");
 
         _host.Session.Run("key V");
-        Assert.Equal("Requires a mace, sword or spear!", LastCenterMessage());
+        Assert.Equal("Requires a mace, sword or spear!", HostFixture.LastCenterMessage());
         Assert.Equal(0f, ActiveSkillCooldownRegistry.GetCooldownRemaining("JUDGE"));
 
         _host.Session.Run("equip MaceIron Clubs 40");
@@ -35,11 +33,12 @@ public class JobSkillTests
         _host.Session.Run("key V");
         _host.Session.Run("wait 3");
         Assert.True(target.GetHealth() < target.GetMaxHealth());
-        Assert.Contains(GameHost.SentRpcs, r => r.method == "JaldaRel_VFXManager_Play" && ((string)r.args[0]).StartsWith("|sfx_sledge_hit"));
+        Assert.Contains(GameHost.SentRpcs, r => r.method == "CST_PaladinJudgmentFx");
+        Assert.Contains(GameHost.SentRpcs, r => r.method == "CST_PaladinJudgmentAudio");
         Assert.InRange(ActiveSkillCooldownRegistry.GetCooldownRemaining("JUDGE"), 40f, 45f);
 
         _host.Session.Run("key V");
-        Assert.StartsWith("Cooldown:", LastCenterMessage());
+        Assert.StartsWith("Cooldown:", HostFixture.LastCenterMessage());
     }
 
     [Fact]
@@ -80,10 +79,29 @@ public class JobSkillTests
         Vector3 origin = new Vector3(300f, 5000f, 0f);
         player.transform.position = origin;
         _host.Session.Run("key CapsLock");
-        Assert.Equal("No target", LastCenterMessage());
+        Assert.Equal("No target", HostFixture.LastCenterMessage());
         // With nothing under it the caster falls; 10 m below the cast it is put back.
         _host.Session.Run("wait 1.3");
         Assert.True(player.transform.position.y > origin.y - 2f);
+    }
+
+    [Fact]
+    public void AnotherPaladinsGuardZoneHealsThePlayerInsideIt()
+    {
+        Player player = _host.NewPlayer();
+        player.transform.position = new Vector3(-200f, 0f, 200f);
+        _host.Session.Run("join Kari");
+        long kari = ZNet.instance.GetPlayerList().First(p => p.m_name == "Kari").m_characterID.UserID;
+        _host.Session.Run("hurt 10");
+        float hurt = player.GetHealth();
+
+        _host.Session.Run($"rpc Kari CST_PaladinGuardZone 0 -200,0,260 {kari},0,0");
+        _host.Session.Run("wait 3");
+        Assert.Equal(hurt, player.GetHealth());
+
+        _host.Session.Run($"rpc Kari CST_PaladinGuardZone 0 -200,0,201 {kari},0,0");
+        _host.Session.Run("wait 3");
+        Assert.True(player.GetHealth() > hurt);
     }
 
     [Fact]
@@ -93,7 +111,7 @@ public class JobSkillTests
         _host.Session.Run("spawn SilenceTarget 0 8");
         ActiveSkillSilence.SetSilencedUntil(Time.time + 5f, "Silenced!");
         _host.Session.Run("key CapsLock");
-        Assert.Equal("Silenced!", LastCenterMessage());
+        Assert.Equal("Silenced!", HostFixture.LastCenterMessage());
         Assert.Equal(0f, ActiveSkillCooldownRegistry.GetCooldownRemaining("HOOK"));
         ActiveSkillSilence.Clear();
     }

@@ -31,8 +31,6 @@ public class ProducerTests
     private static ItemDrop.ItemData Equipped(Player player, ItemType type) =>
         player.GetInventory().GetEquippedItems().Single(i => i.m_shared.m_itemType == type);
 
-    private static string LastCenterMessage() => MessageHud.instance.m_shownMessages.Last(m => m.type == MessageHud.MessageType.Center).text;
-
     [Fact]
     public void EnchantedGearChangesWhatTheGameComputes()
     {
@@ -73,7 +71,7 @@ public class ProducerTests
             Assert.Equal(ItemType.Helmet, helmet.m_itemData.m_shared.m_itemType);
             Assert.Equal(EnchantType.CooldownReduce, ProducerCrafting.GetEnchantType(helmet.m_itemData));
             Assert.Equal(18f, ProducerCrafting.GetEnchantValue(helmet.m_itemData));
-            Assert.Equal("Enchanted! Skill cooldowns -18%", LastCenterMessage());
+            Assert.Equal("Enchanted! Skill cooldowns -18%", HostFixture.LastCenterMessage());
             Object.Destroy(helmet.gameObject);
         }
         finally

@@ -16,8 +16,6 @@ public class ReturnTests
         _host = host;
     }
 
-    private static string LastCenterMessage() => MessageHud.instance.m_shownMessages.Last(m => m.type == MessageHud.MessageType.Center).text;
-
     [Fact]
     public void InstantReturnChecksCoresAndOreIsCancelledByMovementOrDamageThenTakesThePlayerHome()
     {
@@ -27,23 +25,23 @@ public class ReturnTests
         Game.instance.GetPlayerProfile().SetCustomSpawnPoint(new Vector3(50f, 0f, 50f));
 
         ReturnPortal.TryCastInstantReturn(player);
-        Assert.Equal("Not enough Surtling cores.", LastCenterMessage());
+        Assert.Equal("Not enough Surtling cores.", HostFixture.LastCenterMessage());
 
         _host.Session.Run("equip CopperOre Material 1");
         ReturnPortal.TryCastInstantReturn(player);
-        Assert.Equal("You can't return while carrying ore or other items that can't be teleported.", LastCenterMessage());
+        Assert.Equal("You can't return while carrying ore or other items that can't be teleported.", HostFixture.LastCenterMessage());
         player.GetInventory().RemoveItem("$item_copperore", 1);
 
         _host.Session.Run("equip SurtlingCore Material 2");
         ReturnPortal.TryCastInstantReturn(player);
         _host.Session.Run("move 1 0");
         _host.Session.Run("wait 1");
-        Assert.Equal("Return cancelled.", LastCenterMessage());
+        Assert.Equal("Return cancelled.", HostFixture.LastCenterMessage());
 
         ReturnPortal.TryCastInstantReturn(player);
         _host.Session.Run("hurt 1");
         _host.Session.Run("wait 1");
-        Assert.Equal("Return cancelled.", LastCenterMessage());
+        Assert.Equal("Return cancelled.", HostFixture.LastCenterMessage());
         Assert.True(ReturnPortal.CanUse());
 
         Vector3 castAt = player.transform.position;

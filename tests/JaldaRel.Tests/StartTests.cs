@@ -15,21 +15,6 @@ public class StartTests
     }
 
     // What a console line prints.
-    private string Printed(string line)
-    {
-        var output = new StringWriter();
-        var old = System.Console.Out;
-        System.Console.SetOut(output);
-        try
-        {
-            _host.Session.Run(line);
-        }
-        finally
-        {
-            System.Console.SetOut(old);
-        }
-        return output.ToString();
-    }
 
     [Fact]
     public void PluginStartsAndItsPatchesApply()
@@ -44,14 +29,14 @@ public class StartTests
     [Fact]
     public void HelpListsTheRegisteredCommands()
     {
-        string output = Printed("help");
+        string output = _host.Printed("help");
         Assert.Contains("help - ", output);
     }
 
     [Fact]
     public void SkillconfigPrintsTheValuesInForce()
     {
-        string output = Printed("skillconfig");
+        string output = _host.Printed("skillconfig");
         Assert.Contains("[skillconfig]", output);
         Assert.Contains("Paladin_Judgment_Cooldown = 45", output);
     }

@@ -1,0 +1,18 @@
+using JaldaRel.MMO_System;
+using Jotunn.Entities;
+
+namespace JaldaRel.SkillTree
+{
+    // Create a guild and lead it: gcreate <name>
+    public class GuildCreateCommand : ConsoleCommand
+    {
+        public override string Name => "gcreate";
+        public override string Help => "Create a guild (name: 3-24 letters, digits, _ or -): gcreate <name>";
+        public override bool IsCheat => false;
+        public override void Run(string[] args)
+        {
+            if (args == null || args.Length != 1) { Console.instance.Print(Help); return; }
+            GuildManager.Create(args[0]);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using JaldaRel.MMO_System;
+using Jotunn.Entities;
+
+namespace JaldaRel.SkillTree
+{
+    // Disband any guild; the server allows it to an admin only: gforcedisband <guild>
+    public class GuildForceDisbandCommand : ConsoleCommand
+    {
+        public override string Name => "gforcedisband";
+        public override string Help => "Disband any guild (admin): gforcedisband <guild>";
+        public override bool IsCheat => false;
+        public override void Run(string[] args)
+        {
+            if (args == null || args.Length != 1) { Console.instance.Print(Help); return; }
+            GuildManager.ForceDisband(args[0]);
+        }
+    }
+}
