@@ -25,6 +25,11 @@ public class HostSession
             case "key":
                 PressKey(rest);
                 break;
+            case "hold":
+            case "release":
+                EngineHost.HoldKey((KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true), parts[0] == "hold");
+                Step();
+                break;
             case "move":
                 Move(F(parts[1]), F(parts[2]));
                 break;

@@ -4,6 +4,7 @@ using BepInEx.Logging;
 using JaldaRel.Localization;
 using JaldaRel.SkillTree;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace JaldaRel.Tests;
@@ -117,5 +118,25 @@ public class CoreTests
         Assert.InRange(ActiveSkillCooldownRegistry.GetCooldownRemaining("JUDGE"), 0.8f, 1.1f);
         _host.Session.Run("wait 2");
         Assert.True(ActiveSkillCooldownRegistry.GetCooldownRemaining("JUDGE") <= 0f);
+    }
+
+    [Fact]
+    public void TheThemeEntrySwitchesTheSkillTreeBackgroundAndMarksTheQuestWindowStale()
+    {
+        Image background = new GameObject("SkillTreeBg").AddComponent<Image>();
+        Sprite light = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+        SkillTreeConfig.UITheme.Value = "Light";
+        JaldaRel.Gui.UITheme.RegisterSkillTreeBg(background, light);
+        Assert.Same(light, background.sprite);
+        JaldaRel.Gui.QuestPanelUI.ThemeStale = false;
+
+        SkillTreeConfig.UITheme.Value = "Dark";
+        Assert.NotSame(light, background.sprite);
+        Assert.True(JaldaRel.Gui.QuestPanelUI.ThemeStale);
+        Assert.NotEqual(JaldaRel.Gui.UITheme.Label, new Color(0.18f, 0.10f, 0.04f));
+
+        SkillTreeConfig.UITheme.Value = "Light";
+        Assert.Same(light, background.sprite);
+        SkillTreeConfig.UITheme.Value = "Dark";
     }
 }
