@@ -4,7 +4,8 @@ using UnityEngine;
 
 namespace JaldaRel.SkillTree
 {
-    [HarmonyPatch(typeof(Character), "Damage")]
+    // Not applied: PvPVictimDefense's RPC_Damage prefix cuts the same damage on the victim's own
+    // client, so this attacker-side cut made a hit that one client owns on both sides cut twice.
     public static class TankerAllResistPatch
     {
         private static void Prefix(Character __instance, ref HitData hit)

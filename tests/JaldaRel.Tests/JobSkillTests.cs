@@ -68,7 +68,7 @@ public class JobSkillTests
         Assert.True(ActiveSkillCooldownRegistry.GetCooldownRemaining("HOOK") > 0f);
 
         float before = player.GetHealth();
-        _host.Session.Run("hurt 10");
+        _host.Session.Run("hurt 10 HookTarget");
         Assert.Equal(8.5f, before - player.GetHealth(), 2);
     }
 
