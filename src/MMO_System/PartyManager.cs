@@ -60,6 +60,12 @@ namespace JaldaRel.MMO_System
 
         private static bool IsMember(long peerId) => s_members.Exists(m => m.Key == peerId);
 
+        private static void DropNonMemberVitals()
+        {
+            foreach (long id in new List<long>(s_vitals.Keys))
+                if (!IsMember(id)) s_vitals.Remove(id);
+        }
+
         /// <summary>The members other than self, peer id -> display name: a new list on each call.</summary>
         public static List<KeyValuePair<long, string>> GetOtherMembers()
         {
@@ -74,8 +80,7 @@ namespace JaldaRel.MMO_System
             long self = SelfId;
             int removed = s_members.RemoveAll(m => m.Key != self && ZNet.instance.GetPeer(m.Key) == null);
             if (removed == 0) return;
-            foreach (long id in new List<long>(s_vitals.Keys))
-                if (!IsMember(id)) s_vitals.Remove(id);
+            DropNonMemberVitals();
             if (s_members.Count < 2)
             {
                 s_members.Clear();
@@ -179,8 +184,7 @@ namespace JaldaRel.MMO_System
             bool inParty = parsed.Exists(m => m.Key == SelfId);
             s_members.Clear();
             if (inParty) s_members.AddRange(parsed);
-            foreach (long id in new List<long>(s_vitals.Keys))
-                if (!IsMember(id)) s_vitals.Remove(id);
+            DropNonMemberVitals();
             IsInParty = inParty;
             LeaderId = inParty ? leaderId : 0L;
             RaiseChanged();

@@ -1,5 +1,3 @@
-using System;
-
 namespace JaldaRel.SkillTree;
 
 /// <summary>
@@ -13,11 +11,5 @@ public static class ProducerSkills
     public static bool IsProducer(Player p) => GetProducerLevel(p) > 0;
 
     /// <summary>The player's Producer level from m_customData; 0 when the job is not learned.</summary>
-    public static int GetProducerLevel(Player p)
-    {
-        if (p == null || p.m_customData == null) return 0;
-        if (p.m_customData.TryGetValue(SkillTreeManager.LevelKeyPrefix + JobId, out string stored) && int.TryParse(stored, out int level))
-            return Math.Max(0, level);
-        return 0;
-    }
+    public static int GetProducerLevel(Player p) => SkillTreeManager.GetStoredLevel(p, JobId);
 }

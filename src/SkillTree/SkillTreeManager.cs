@@ -36,9 +36,11 @@ public class SkillTreeManager
     }
 
     /// <summary>The local player's level of a node or job; 0 when absent or with no local player.</summary>
-    public int GetSkillLevel(string nodeId)
+    public int GetSkillLevel(string nodeId) => GetStoredLevel(Player.m_localPlayer, nodeId);
+
+    /// <summary>A player's level of a node or job as their custom data keeps it; 0 when absent.</summary>
+    public static int GetStoredLevel(Player player, string nodeId)
     {
-        Player player = Player.m_localPlayer;
         if (string.IsNullOrEmpty(nodeId) || player == null || player.m_customData == null) return 0;
         if (player.m_customData.TryGetValue(LevelKeyPrefix + nodeId, out string stored) && int.TryParse(stored, out int level))
             return Math.Max(0, level);

@@ -22,12 +22,9 @@ public static class JobTreeRules
     /// <summary>The player's job id in the spelling of Rules; null when the player has none.</summary>
     public static string GetCurrentJob(Player p)
     {
-        if (p == null || p.m_customData == null) return null;
         foreach (string job in Rules.Keys)
         {
-            if (p.m_customData.TryGetValue(SkillTreeManager.LevelKeyPrefix + job, out string stored) &&
-                int.TryParse(stored, out int level) && level > 0)
-                return job;
+            if (SkillTreeManager.GetStoredLevel(p, job) > 0) return job;
         }
         return null;
     }
