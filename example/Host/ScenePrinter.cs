@@ -59,6 +59,8 @@ public static class ScenePrinter
             case TMP_Text tm:
                 if (tm.isActiveAndEnabled && !string.IsNullOrEmpty(tm.text)) texts.Add(tm.text);
                 return $"{name} \"{tm.text}\"";
+            case InventoryGui inv:
+                return name + (InventoryGui.IsVisible() ? " visible" : " hidden");
             case Image im:
                 return $"{name} color={im.color} fill={N(im.fillAmount)}";
             case Behaviour b when !b.enabled:

@@ -1,8 +1,9 @@
 namespace JaldaRel.Gui
 {
     /// <summary>
-    /// Quest window. For now only its theme hook: when ThemeStale is set, the window's next show
-    /// re-reads UITheme.GetQuestBgSprite() and the palette, then clears the flag.
+    /// The quest window's theme hook, all of the window that this version holds: when ThemeStale
+    /// is set, the window's next show re-reads UITheme.GetQuestBgSprite() and the palette, then
+    /// clears the flag.
     /// </summary>
     internal static class QuestPanelUI
     {

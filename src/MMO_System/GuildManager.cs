@@ -15,8 +15,9 @@ namespace JaldaRel.MMO_System
     /// <c>JaldaRel_GuildNotice(string key, string args)</c>, sends each online member the guild as
     /// it now is through <c>JaldaRel_GuildState(string)</c>, an invited player the invite through
     /// <c>JaldaRel_GuildInvite(string guild, string inviter)</c> and guild chat through
-    /// <c>JaldaRel_GuildChat(string name, string text)</c>. The client side keeps the local
-    /// player's guild as the last state told it.
+    /// <c>JaldaRel_GuildChat(string name, string text)</c>, and the public guilds through
+    /// <c>JaldaRel_GuildList(string)</c>. The client side keeps the local player's guild as the
+    /// last state told it.
     /// </summary>
     public static class GuildManager
     {
@@ -25,6 +26,7 @@ namespace JaldaRel.MMO_System
         internal const string NoticeRpc = "JaldaRel_GuildNotice";
         internal const string InviteRpc = "JaldaRel_GuildInvite";
         internal const string ChatRpc = "JaldaRel_GuildChat";
+        internal const string ListRpc = "JaldaRel_GuildList";
 
         private const int MinNameLength = 3;
         private const int MaxNameLength = 24;
@@ -38,6 +40,14 @@ namespace JaldaRel.MMO_System
             public bool IsOnline;
         }
 
+        /// <summary>A public guild as the server lists it to <see cref="OnPublicGuildsReceived"/>.</summary>
+        public sealed class PublicGuildEntry
+        {
+            public string Name;
+            public int MemberCount;
+            public bool OpenJoin;
+        }
+
         // ── Client side: the local player's guild ──
 
         private static string s_lastState = "";
@@ -46,6 +56,9 @@ namespace JaldaRel.MMO_System
 
         /// <summary>Raised when the guild, or membership of one, changes.</summary>
         public static event Action OnGuildChanged;
+
+        /// <summary>Raised with the server's answer to <see cref="RequestPublicGuilds"/>.</summary>
+        public static event Action<List<PublicGuildEntry>> OnPublicGuildsReceived;
 
         /// <summary>The guild's name; null outside a guild.</summary>
         public static string MyGuildName { get; private set; }
@@ -58,6 +71,8 @@ namespace JaldaRel.MMO_System
 
         /// <summary>Whether anyone may join the public guild without an invite.</summary>
         public static bool MyGuildOpenJoin { get; private set; }
+
+        public static string MyGuildDescription { get; private set; } = "";
 
         /// <summary>The members, leader first, each with whether they are in the world now: a new list on each call.</summary>
         public static ICollection<RosterEntry> GetRosterSnapshot()
@@ -83,6 +98,9 @@ namespace JaldaRel.MMO_System
         public static void SetPublic(bool on) => Request("public", on ? "on" : "off");
         public static void SetOpenJoin(bool on) => Request("openjoin", on ? "on" : "off");
         public static void SetDescription(string text) => Request("desc", text);
+
+        /// <summary>Asks the server for the public guilds; the answer comes through <see cref="OnPublicGuildsReceived"/>.</summary>
+        public static void RequestPublicGuilds() => Request("list", "");
 
         /// <summary>Disbands any guild by name; the server does it for an admin only.</summary>
         public static void ForceDisband(string guildName) => Request("forcedisband", guildName);
@@ -126,6 +144,7 @@ namespace JaldaRel.MMO_System
                 MyGuildLevel = 0;
                 MyGuildIsPublic = false;
                 MyGuildOpenJoin = false;
+                MyGuildDescription = "";
             }
             else
             {
@@ -133,6 +152,7 @@ namespace JaldaRel.MMO_System
                 MyGuildLevel = int.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int level) ? level : 1;
                 MyGuildIsPublic = f[2] == "1";
                 MyGuildOpenJoin = f[3] == "1";
+                MyGuildDescription = f[4];
                 foreach (string entry in f[5].Split(';', StringSplitOptions.RemoveEmptyEntries))
                 {
                     int colon = entry.LastIndexOf(':');
@@ -164,6 +184,21 @@ namespace JaldaRel.MMO_System
             GuildInvitePromptUI.Show(L.Get("guild_invite_prompt", inviterName, guildName),
                 () => Request("accept", guildName),
                 () => Request("decline", guildName));
+        }
+
+        /// <summary>"name:memberCount:openJoin;..." of the public guilds.</summary>
+        private static void RPC_List(long sender, string list)
+        {
+            if (!FromServer(sender)) return;
+            var guilds = new List<PublicGuildEntry>();
+            foreach (string entry in (list ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] f = entry.Split(':');
+                if (f.Length < 3) continue;
+                int.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int count);
+                guilds.Add(new PublicGuildEntry { Name = f[0], MemberCount = count, OpenJoin = f[2] == "1" });
+            }
+            OnPublicGuildsReceived?.Invoke(guilds);
         }
 
         private static void RPC_Chat(long sender, string playerName, string text)
@@ -232,6 +267,12 @@ namespace JaldaRel.MMO_System
                     return;
                 case "sync":
                     SendStateTo(name, own);
+                    return;
+                case "list":
+                    var listed = new List<string>();
+                    foreach (Guild g in s_guilds.Values)
+                        if (g.IsPublic) listed.Add(string.Join(":", g.Name, g.Members.Count.ToString(CultureInfo.InvariantCulture), g.OpenJoin ? "1" : "0"));
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, ListRpc, string.Join(";", listed));
                     return;
             }
 
@@ -489,6 +530,7 @@ namespace JaldaRel.MMO_System
                     rpc.Register<string, string>(NoticeRpc, RPC_Notice);
                     rpc.Register<string, string>(InviteRpc, RPC_Invite);
                     rpc.Register<string, string>(ChatRpc, RPC_Chat);
+                    rpc.Register<string>(ListRpc, RPC_List);
                     s_registeredOn = rpc;
                 }
                 catch (Exception e)

@@ -65,28 +65,40 @@ namespace JaldaRel.SkillTree
             // The same snapshot feeds both the console header and the center message, so their
             // counts always agree.
             var roster = GuildManager.GetRosterSnapshot();
-            string pub = GuildManager.MyGuildIsPublic ? L.Get("guild_public_label") : L.Get("guild_private_label");
-            string open = GuildManager.MyGuildOpenJoin ? L.Get("guild_open_join_on") : L.Get("guild_open_join_off");
-            // The header shows the member count against the configured cap, e.g. "(3/10)".
-            Console.instance.Print($"[Guild] {GuildManager.MyGuildName}  {L.Get("guild_level_format", GuildManager.MyGuildLevel)}  ({roster.Count}/{SkillTreeConfig.GuildMaxMembersValue})  {pub}  {open}");
+            Console.instance.Print($"[Guild] {Header(roster.Count)}");
             var names = new List<string>();
             foreach (var m in roster)
             {
-                string rank = m.Rank == GuildRank.Leader ? L.Get("guild_rank_leader") : m.Rank == GuildRank.Officer ? L.Get("guild_rank_officer") : L.Get("guild_rank_member");
-                // The job is read from a loaded Player object, so only online members are looked
-                // up. Offline members get no job suffix.
-                string jobId = m.IsOnline ? FindOnlineJobId(m.Name) : "";
-                string job = string.IsNullOrEmpty(jobId) ? "" : $" ({jobId})";
-                string status = m.IsOnline ? $" - {L.Get("guild_online_status")}" : "";
-                Console.instance.Print($"  [{rank}] {m.Name}{job}{status}");
+                Console.instance.Print($"  {MemberLine(m, true)}");
                 // Center-screen entries leave out the online status that the console line carries.
-                names.Add($"[{rank}] {m.Name}{job}");
+                names.Add(MemberLine(m, false));
             }
             var localPlayer = Player.m_localPlayer;
             // Without a local player, the roster goes to the console only.
             if (localPlayer != null)
                 localPlayer.Message(MessageHud.MessageType.Center, $"{GuildManager.MyGuildName} ({roster.Count}/{SkillTreeConfig.GuildMaxMembersValue})\n{string.Join(", ", names)}", 0, null, false);
         }
+        /// <summary>The guild's name, level, members, and public and open-join state (also the guild window's header).</summary>
+        internal static string Header(int memberCount)
+        {
+            string pub = GuildManager.MyGuildIsPublic ? L.Get("guild_public_label") : L.Get("guild_private_label");
+            string open = GuildManager.MyGuildOpenJoin ? L.Get("guild_open_join_on") : L.Get("guild_open_join_off");
+            // The header shows the member count against the configured cap, e.g. "(3/10)".
+            return $"{GuildManager.MyGuildName}  {L.Get("guild_level_format", GuildManager.MyGuildLevel)}  ({memberCount}/{SkillTreeConfig.GuildMaxMembersValue})  {pub}  {open}";
+        }
+
+        /// <summary>"[rank] name (job)", with " - Online" when withStatus (also the guild window's rows).</summary>
+        internal static string MemberLine(GuildManager.RosterEntry m, bool withStatus)
+        {
+            string rank = m.Rank == GuildRank.Leader ? L.Get("guild_rank_leader") : m.Rank == GuildRank.Officer ? L.Get("guild_rank_officer") : L.Get("guild_rank_member");
+            // The job is read from a loaded Player object, so only online members are looked
+            // up. Offline members get no job suffix.
+            string jobId = m.IsOnline ? FindOnlineJobId(m.Name) : "";
+            string job = string.IsNullOrEmpty(jobId) ? "" : $" ({jobId})";
+            string status = withStatus && m.IsOnline ? $" - {L.Get("guild_online_status")}" : "";
+            return $"[{rank}] {m.Name}{job}{status}";
+        }
+
         private static string FindOnlineJobId(string playerName)
         {
             foreach (var p in Player.GetAllPlayers())

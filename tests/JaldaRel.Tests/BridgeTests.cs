@@ -101,14 +101,27 @@ public class BridgeTests
     {
         string output = RunHost("--mod Marketplace", new[]
         {
-            "mpcommand OpenSkillTree", "mpcommand OpenGuild", "scene", "gcreate Wolves", "mpcommand OpenGuild", "scene"
+            "join Bob", "join Kari", "rpc Bob JaldaRel_GuildRequest create Wolves",
+            "rpc Bob JaldaRel_GuildRequest public on", "rpc Bob JaldaRel_GuildRequest openjoin on", "rpc Kari JaldaRel_GuildRequest create Ravens",
+            "mpcommand OpenGuild", "scene", "click Btn_Join_Wolves", "scene", "mpcommand OpenGuild", "scene", "key Escape", "scene", "mpcommand OpenSkillTree"
         });
         // The inventory opens; the tree's button lives in a window this version lacks.
         Assert.Contains("ButtonSkillTree", After(output, "mpcommand OpenSkillTree"));
         string[] scenes = output.Split("> scene\n").Skip(1).ToArray();
+        // The browser lists the public guild only, and its Join asks as gjoin does.
         Assert.Contains("\nGuildBrowserUI (", scenes[0]);
-        Assert.DoesNotContain("\nGuildInfoUI (", scenes[0]);
-        Assert.Contains("\nGuildInfoUI (", scenes[1]);
+        Assert.Contains("[Text \"Wolves  (1/20)  Open join: On\"]", scenes[0]);
+        Assert.DoesNotContain("Ravens", scenes[0]);
+        Assert.Contains("[InventoryGui visible]", scenes[0]);
+        Assert.Contains("You joined the guild Wolves.", After(output, "click Btn_Join_Wolves"));
+        Assert.DoesNotContain("\nGuildBrowserUI (", scenes[1]);
+        Assert.Contains("[InventoryGui hidden]", scenes[1]);
+        // Once in the guild, the guild window shows it with both members; Escape closes it and the inventory it opened.
+        Assert.Contains("[Text \"Wolves  Lv 1  (2/20)  Public  Open join: On\"]", scenes[2]);
+        Assert.Contains("[Text \"[Leader] Bob - Online\"]", scenes[2]);
+        Assert.Contains("[Text \"[Member] Player - Online\"]", scenes[2]);
+        Assert.DoesNotContain("\nGuildInfoUI (", scenes[3]);
+        Assert.Contains("[InventoryGui hidden]", scenes[3]);
     }
 
     [Fact]
