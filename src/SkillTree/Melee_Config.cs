@@ -11,7 +11,7 @@ namespace JaldaRel.SkillTree
         /// GetEffectiveValue instead.
         /// </summary>
         public static int MeleeRootRequiredPointsValue =>
-            (int)SkillTreeConfig.GetEffectiveValue("Tier0_MeleeExpert_RequiredPoints", MeleeRootRequiredPoints?.Value ?? 2);
+            (int)SkillTreeConfig.GetEffectiveValue("melee_root_required_points", MeleeRootRequiredPoints?.Value ?? 2);
 
         public static void Initialize(ConfigFile config)
         {

@@ -57,14 +57,6 @@ namespace JaldaRel.SkillTree
             }
             catch (Exception e) { Plugin.Log.LogError($"[Paladin_Config] init failed: {e.Message}"); }
         }
-
-        public static void AppendSyncData(Dictionary<string, float> d)
-        {
-            d["Paladin_ResistanceReduction_PerLevel"] = ResistanceReductionPerLevel?.Value ?? 5f;
-            d["Paladin_Undying_InvulnSeconds"] = UndyingInvulnSeconds?.Value ?? 3f;
-            d["Paladin_Undying_Cooldown"] = UndyingCooldown?.Value ?? 300f;
-            d["Paladin_Undying_HealPercent"] = UndyingHealPercent?.Value ?? 25f;
-        }
     }
 
     // ================================================================

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -38,12 +37,6 @@ namespace JaldaRel.SkillTree
                 SkillPortalSummonTimeout = SkillTreeConfig.BindServerSync(config, Section, "ProducerSkillPortal_SummonTimeout", 30f, SkillTreeConfig.GetConfigDescription("ProducerSkillPortal_SummonTimeout"), -53);
             }
             catch (Exception e) { Plugin.Log.LogError($"[Producer_Config] init failed: {e.Message}"); }
-        }
-
-        public static void AppendSyncData(Dictionary<string, float> d)
-        {
-            d["Producer_EnchantChance_Base"] = EnchantChanceBase?.Value ?? 10f;
-            d["Producer_EnchantChance_PerLevel"] = EnchantChancePerLevel?.Value ?? 5f;
         }
     }
 }

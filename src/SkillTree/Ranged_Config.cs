@@ -12,7 +12,7 @@ namespace JaldaRel.SkillTree
         /// Falls back to the default of 2 while Initialize has not yet bound the entry, and the
         /// result still goes through the effective-value lookup.
         /// </summary>
-        public static int RangedRootRequiredPointsValue => (int)SkillTreeConfig.GetEffectiveValue("Tier0_RangedExpert_RequiredPoints", RangedRootRequiredPoints?.Value ?? 2);
+        public static int RangedRootRequiredPointsValue => (int)SkillTreeConfig.GetEffectiveValue("ranged_root_required_points", RangedRootRequiredPoints?.Value ?? 2);
 
         public static void Initialize(ConfigFile config)
         {

@@ -15,8 +15,8 @@ namespace JaldaRel.SkillTree
     internal static class ReturnBuff
     {
         internal const string DataKey = "CST_ReturnPortal";
-        internal static readonly int GateZdoHash = "CST_ReturnGateUntil".GetStableHashCode();
-        private static readonly int SeHash = "CaptainReturnPortal".GetStableHashCode();
+        internal static readonly int GateZdoHash = StringExtension.GetStableHashCode("CST_ReturnGateUntil");
+        private static readonly int SeHash = StringExtension.GetStableHashCode("CaptainReturnPortal");
         private const string SeName = "CaptainReturnPortal";
 
         // CustomData 유실(스폰 등) 대비 메모리 미러 — 실제 만료시각은 항상 CustomData

@@ -41,11 +41,6 @@ public static class SkillTreeConfig
     public static ConfigEntry<bool> GuildSystemEnabled;
     public static ConfigEntry<int> GuildMaxMembers;
 
-    // ── Staff heal (synced; Staff_Config reads these keys) ──
-    public static ConfigEntry<float> StaffHealEitrCost;
-    public static ConfigEntry<float> StaffHealRange;
-    public static ConfigEntry<int> StaffHealRequiredPoints;
-
     // ── UI (local). The member UITheme hides the type Gui.UITheme inside this class. ──
     public static ConfigEntry<string> UITheme;
     public static ConfigEntry<bool> PartyHudEnabled;
@@ -132,11 +127,6 @@ public static class SkillTreeConfig
 
         GuildSystemEnabled = BindServerSync(config, "Guild", "Guild_SystemEnabled", true, "Whether the guild system is on.", 2);
         GuildMaxMembers = BindServerSync(config, "Guild", "Guild_MaxMembers", 20, "Most members a guild can have.", 1);
-
-        const string staff = "Staff Tree";
-        StaffHealEitrCost = BindServerSync(config, staff, "Staff_Heal_EitrCost", 20f, "Eitr cost of the Healer Mode staff heal.", 3);
-        StaffHealRange = BindServerSync(config, staff, "Staff_Heal_Range", 20f, "Range in metres of the Healer Mode staff heal.", 2);
-        StaffHealRequiredPoints = BindServerSync(config, staff, "Staff_Heal_RequiredPoints", 3, "Skill points needed to learn Healer Mode.", 1);
 
         UITheme = config.Bind("UI", "UITheme", "Dark", new ConfigDescription("Look of the quest and skill-tree windows.",
             new AcceptableValueList<string>("Dark", "Light"), LocalTag("UITheme", 7)));
@@ -228,21 +218,18 @@ public static class SkillTreeConfig
         return key != null && server != null && server.TryGetValue(key, out value);
     }
 
-    /// <summary>The local values the server sends: the configs' AppendSyncData, the keys without one, and every BindServerSync entry.</summary>
+    /// <summary>The local values the server sends: the configs' AppendSyncData, the keys read under other names, and every BindServerSync entry.</summary>
     internal static Dictionary<string, float> BuildSyncData()
     {
         var data = new Dictionary<string, float>(StringComparer.Ordinal);
         Hook_Config.AppendSyncData(data);
         PaladinJudgment_Config.AppendSyncData(data);
-        Paladin_Config.AppendSyncData(data);
         RogueStormStrike_Config.AppendSyncData(data);
-        Tanker_Config.AppendSyncData(data);
-        Producer_Config.AppendSyncData(data);
         data["RiftCard_MaxHP_Bonus"] = RiftCard_Config.MaxHpBonus?.Value ?? 10f;
         data["RiftCard_MaxSP_Bonus"] = RiftCard_Config.MaxStaminaBonus?.Value ?? 8f;
         data["RiftCard_MaxEitr_Bonus"] = RiftCard_Config.MaxEitrBonus?.Value ?? 8f;
-        data["Tier0_MeleeExpert_RequiredPoints"] = Melee_Config.MeleeRootRequiredPoints?.Value ?? 2;
-        data["Tier0_RangedExpert_RequiredPoints"] = Ranged_Config.RangedRootRequiredPoints?.Value ?? 2;
+        data["melee_root_required_points"] = Melee_Config.MeleeRootRequiredPoints?.Value ?? 2;
+        data["ranged_root_required_points"] = Ranged_Config.RangedRootRequiredPoints?.Value ?? 2;
         foreach (KeyValuePair<string, ConfigEntryBase> kv in SyncedEntries)
         {
             if (!data.ContainsKey(kv.Key))
@@ -330,6 +317,13 @@ public static class SkillTreeConfig
             }
             s_serverValues = Parse(SyncPayloadCodec.Decompress(payload));
             Plugin.Log.LogInfo($"[SkillTreeConfig] {s_serverValues.Count} config values received from the server");
+            // What the entries' SettingChanged handlers refresh when a value changes here.
+            Hook_Tooltip.UpdateHookTooltip();
+            PaladinJudgment_Tooltip.UpdateTooltip();
+            RogueStormStrike_Tooltip.UpdateTooltip();
+            HealerMode_Tooltip.UpdateHealerModeTooltip();
+            Gui.ActiveSkillHUD.Instance?.RefreshSlots();
+            ReturnPortal.ApplyCooldownConfigChange();
         }
         catch (Exception ex)
         {

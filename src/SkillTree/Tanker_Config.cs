@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using BepInEx.Configuration;
 
 namespace JaldaRel.SkillTree
@@ -40,11 +39,6 @@ namespace JaldaRel.SkillTree
                 TankerTauntDamageReduction = SkillTreeConfig.BindServerSync(config, Section, "Tanker_Taunt_DamageReduction", 30f, SkillTreeConfig.GetConfigDescription("Tanker_Taunt_DamageReduction"), -54);
             }
             catch (Exception e) { Plugin.Log.LogError($"[Tanker_Config] init failed: {e.Message}"); }
-        }
-
-        public static void AppendSyncData(Dictionary<string, float> d)
-        {
-            d["Tanker_Passive_DamageReduction"] = TankerPassiveDamageReduction?.Value ?? 15f;
         }
     }
 }

@@ -10,7 +10,7 @@ namespace JaldaRel.VFX
 {
     /// <summary>
     /// 로그 독안개: 임베디드 AssetBundle(roguefog)에서 프리팹을 스폰. 발밑 안개/분출/몸 붙은 안개/발밑 스파크는 프리팹으로,
-    /// 치명타 폭발은 VFXManager.PlayVFXMultiplayer로 재생. RPC로 모두에게 보임.
+    /// 치명타 폭발은 VFXManager.PlayVFXAtPosition으로 각자 로컬 재생. RPC로 모두에게 보임.
     /// </summary>
     internal static class RogueFogVFX
     {
@@ -79,12 +79,12 @@ namespace JaldaRel.VFX
             return SpawnKind(KindSpark, feetPos, scale);
         }
 
-        /// <summary>치명타 독폭발 1회: VFXManager.PlayVFXMultiplayer로 재생.</summary>
+        /// <summary>치명타 독폭발 1회: KindCrit 브로드캐스트 + VFXManager.PlayVFXAtPosition으로 로컬 재생.</summary>
         internal static void PlayCritBurst(Vector3 hitPoint)
         {
             Broadcast(KindCrit, hitPoint, 0f);
             // This returns nothing because the burst never comes from the bundle.
-            VFXManager.PlayVFXMultiplayer("fx_crit", "", hitPoint, default(Quaternion), 5f, 1f);
+            VFXManager.PlayVFXAtPosition("fx_crit", hitPoint, 5f, 1f);
         }
 
         // ========== 멀티 RPC ==========
@@ -104,7 +104,7 @@ namespace JaldaRel.VFX
             Player lp = Player.m_localPlayer;
             if (lp == null || (lp.transform.position - pos).sqrMagnitude > ReceiveMaxDistance * ReceiveMaxDistance) return;
             if (kind == KindCrit)
-                VFXManager.PlayVFXMultiplayer("fx_crit", "", pos, default(Quaternion), 5f, 1f);
+                VFXManager.PlayVFXAtPosition("fx_crit", pos, 5f, 1f);
             else
                 SpawnKind(kind, pos, (kind == KindBody || kind == KindSpark) ? range : Mathf.Clamp(range, 3f, 40f)); // 범위 계열만 3~40m로 제한
         }

@@ -98,6 +98,7 @@ public class ZNet : MonoBehaviour
     internal void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        ZRoutedRpc.instance?.AddPeer(peer);
     }
 
     public class PlayerInfo

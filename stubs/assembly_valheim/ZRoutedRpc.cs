@@ -22,6 +22,11 @@ public class ZRoutedRpc
         m_id = uid;
     }
 
+    // The game calls this as a peer joins, to route to it; here every peer is reached in process, so there is nothing to keep.
+    public void AddPeer(ZNetPeer peer)
+    {
+    }
+
     public long GetServerPeerID()
     {
         return GameHost.ServerPeerId != 0 ? GameHost.ServerPeerId : m_id;

@@ -78,17 +78,25 @@ public class CoreTests
             Assert.Equal(25, SkillTreeConfig.GuildMaxMembersValue);
             Assert.Equal(25f, SkillTreeConfig.GetEffectiveValue("Guild_MaxMembers", 20f));
 
-            GameHost.DeliverRpc(9000, SkillTreeConfig.SyncRpcName, "Guild_MaxMembers=7;");
+            // A received value is in force at once, in what shows it too.
+            GameHost.DeliverRpc(9000, SkillTreeConfig.SyncRpcName, "Guild_MaxMembers=7;Tanker_Hook_Cooldown=77;");
             Assert.Equal(7, SkillTreeConfig.GuildMaxMembersValue);
+            Assert.Contains(">77s<", SkillTreeManager.Instance.SkillNodes["tanker_hook"].Description);
 
             GameHost.DeliverRpc(1234, SkillTreeConfig.SyncRpcName, "Guild_MaxMembers=3;");
             Assert.Equal(7, SkillTreeConfig.GuildMaxMembersValue);
         }
         finally
         {
+            GameHost.DeliverRpc(9000, SkillTreeConfig.SyncRpcName, "");
             GameHost.ServerPeerId = 0;
         }
         Assert.Equal(1f, SkillTreeConfig.GetEffectiveValue("no_such_key", 1f));
+
+        // Hosting, the server sends a joining peer its values once.
+        GameHost.SentRpcs.Clear();
+        _host.Session.Run("join SyncPeer");
+        Assert.Single(GameHost.SentRpcs, r => r.target == HostFixture.PeerOf("SyncPeer") && r.method == SkillTreeConfig.SyncRpcName);
     }
 
     [Fact]

@@ -48,11 +48,22 @@ public class JobSkillTests
         _host.Session.Run("equip KnifeFlint Knives 20");
         _host.Session.Run("spawn StormTarget 3 3");
         Character target = GameHost.FindCharacter("StormTarget");
+        GameHost.SentRpcs.Clear();
         _host.Session.Run("key V");
         _host.Session.Run("wait 4");
         Assert.True(target.GetHealth() < target.GetMaxHealth());
         Assert.True(ActiveSkillCooldownRegistry.GetSkillCooldownRemaining("rogue_storm_strike") > 0f);
         Assert.Equal(0f, ActiveSkillCooldownRegistry.GetSkillCooldownRemaining("paladin_judgment"));
+
+        // A crit burst goes out once, as the fog's kind 3; a receiver shows one burst and sends nothing on.
+        var burst = GameHost.SentRpcs.First(r => r.method == "CaptainVFX_RogueFog" && (int)r.args[0] == 3);
+        Assert.DoesNotContain(GameHost.SentRpcs, r => r.method == "JaldaRel_VFXManager_Play" && ((string)r.args[0]).StartsWith("fx_crit"));
+        int Bursts() => EngineHost.RootObjects.Count(o => o.name == "fx_crit(Clone)");
+        int shown = Bursts();
+        GameHost.SentRpcs.Clear();
+        GameHost.DeliverRpc(5, "CaptainVFX_RogueFog", burst.args);
+        Assert.Equal(shown + 1, Bursts());
+        Assert.Empty(GameHost.SentRpcs);
     }
 
     [Fact]

@@ -50,6 +50,10 @@ public class ReturnTests
         Assert.Equal(new Vector3(50f, 0f, 50f), player.transform.position);
         Assert.Equal(1, player.GetInventory().CountItems("$item_surtlingcore"));
         Assert.False(ReturnPortal.CanUse());
+        // The HUD's return slot stays up through the cooldown, with the minutes left.
+        Transform slot = JaldaRel.Gui.ActiveSkillHUD.Instance.transform.Find("Slot_RETURN_PORTAL");
+        Assert.True(slot.gameObject.activeSelf);
+        Assert.Equal("10m", slot.Find("Cooldown").GetComponent<UnityEngine.UI.Text>().text);
 
         // The trip back is free and ignores the cooldown.
         ReturnPortal.TryCastInstantReturn(player);
