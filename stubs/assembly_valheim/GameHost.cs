@@ -140,9 +140,13 @@ public static class GameHost
         ZRoutedRpc.instance.Deliver(sender, ZDOID.None, method, RpcArgs.Pack(args));
     }
 
+    // Wears the inventory's item of that name when it holds one (a picked-up item, say), else a new one of that type and damage.
     public static void Equip(Player player, string itemName, string type, float damage)
     {
-        ItemDrop.ItemData item = BuildItem(itemName, type, damage);
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemName) : null;
+        string token = prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : itemName;
+        ItemDrop.ItemData item = player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == token && !i.m_equipped && IsEquippable(i.m_shared.m_itemType))
+            ?? BuildItem(itemName, type, damage);
         if (IsEquippable(item.m_shared.m_itemType))
         {
             player.EquipItem(item);

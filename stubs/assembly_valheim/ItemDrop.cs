@@ -21,6 +21,12 @@ public class ItemDrop : MonoBehaviour
         s_instances.Remove(this);
     }
 
+    // The items lying in the world now, a copy.
+    internal static List<ItemDrop> GetInstances()
+    {
+        return new List<ItemDrop>(s_instances);
+    }
+
     // Serializable as in the game: Object.Instantiate gives a spawned item its prefab's data.
     [System.Serializable]
     public class ItemData

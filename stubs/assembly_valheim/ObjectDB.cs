@@ -16,6 +16,10 @@ public class ObjectDB : MonoBehaviour
         AddItem("SurtlingCore", "$item_surtlingcore", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, 0f);
         AddItem("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, 0f).m_itemData.m_shared.m_teleportable = false;
         AddItem("HelmetIron", "$item_helmetiron", ItemDrop.ItemData.ItemType.Helmet, Skills.SkillType.None, 0f).m_itemData.m_shared.m_armor = 20f;
+        AddItem("ArmorIronLegs", "$item_legs_iron", ItemDrop.ItemData.ItemType.Legs, Skills.SkillType.None, 0f).m_itemData.m_shared.m_armor = 20f;
+        AddItem("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 0f).m_itemData.m_shared.m_blockPower = 10f;
+        AddItem("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, Skills.SkillType.None, 0f).m_itemData.m_shared.m_armor = 1f;
+        AddItem("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, Skills.SkillType.None, 0f);
         AddItem("SledgeIron", "$item_sledgeiron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, 40f).m_itemData.m_shared.m_attack.m_attackAnimation = "swing_sledge";
         AddAtgeir("AtgeirBronze", "$item_atgeirbronze", 35f);
         AddAtgeir("AtgeirBlackmetal", "$item_atgeirblackmetal", 55f);

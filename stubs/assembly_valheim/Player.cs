@@ -18,6 +18,7 @@ public class Player : Humanoid
     internal float m_jumpStaminaUsage = 10f;
     internal float m_dodgeStaminaUsage = 10f;
     internal float m_maxCarryWeight = 300f;
+    internal float m_autoPickupRange = 2f;
 
     private string m_playerName = "";
     private long m_playerID;
@@ -72,6 +73,21 @@ public class Player : Humanoid
         if (this == m_localPlayer)
         {
             UpdateInput();
+            AutoPickup();
+        }
+    }
+
+    // As the game does: items lying within reach of the local player go into its inventory, the very item with its data.
+    private void AutoPickup()
+    {
+        Vector3 center = transform.position + Vector3.up;
+        foreach (ItemDrop drop in ItemDrop.GetInstances())
+        {
+            if (drop != null && drop.gameObject.activeInHierarchy && Vector3.Distance(drop.transform.position, center) <= m_autoPickupRange)
+            {
+                m_inventory.AddItem(drop.m_itemData);
+                Destroy(drop.gameObject);
+            }
         }
     }
 

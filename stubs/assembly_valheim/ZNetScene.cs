@@ -15,7 +15,7 @@ public class ZNetScene : MonoBehaviour
         "sfx_sledge_hit", "sfx_sword_swing", "sfx_unstablerock_explosion",
         "vfx_blocked", "vfx_GoblinShield", "vfx_Potion_health_medium", "vfx_sledge_hit", "vfx_spawn_small",
         "fx_batteringram_fire", "fx_chainlightning_hit", "fx_crit", "fx_Fader_Spin", "fx_Lightning",
-        "fx_shield_start", "fx_shieldgenerator_domehit",
+        "fx_shield_start", "fx_shieldgenerator_domehit", "hit_02",
         "fallenvalkyrie_spit_projectile", "portal_wood"
     };
 
@@ -124,8 +124,10 @@ public class ZNetScene : MonoBehaviour
                 s_sfxMixer.name = "SFX";
             }
             source.outputAudioMixerGroup = s_sfxMixer;
+            source.clip = AudioClip.Create(name, 44100, 1, 44100, false);
+            go.AddComponent<ZSFX>();
         }
-        else if (name.StartsWith("vfx_") || name.StartsWith("fx_"))
+        else if (name.StartsWith("vfx_") || name.StartsWith("fx_") || name == "hit_02")
         {
             go.AddComponent<ParticleSystem>();
         }
@@ -159,5 +161,26 @@ public class ZNetScene : MonoBehaviour
         frame.size = new Vector3(3f, 4f, 1f);
         go.AddComponent<DropOnDestroyed>();
         go.AddComponent<WearNTear>();
+    }
+}
+
+// Stand-in for the game's ZSFX, the player of a sound prefab: it plays the clip as the sound appears and removes the
+// sound once the clip has ended.
+public class ZSFX : MonoBehaviour
+{
+    private AudioSource m_audioSource;
+
+    private void Awake()
+    {
+        m_audioSource = GetComponent<AudioSource>();
+        m_audioSource.Play();
+    }
+
+    private void Update()
+    {
+        if (!m_audioSource.isPlaying)
+        {
+            Destroy(gameObject);
+        }
     }
 }

@@ -55,7 +55,7 @@ public class ProducerTests
     }
 
     [Fact]
-    public void AProducerTakingADoneItemFromTheFrostFoundryGetsItEnchanted()
+    public void AProducerWearsTheEnchantedItemItTakesFromTheFrostFoundry()
     {
         Player player = NewPlayer(3);
         float chance = Producer_Config.EnchantChanceBase.Value;
@@ -65,14 +65,17 @@ public class ProducerTests
         {
             _host.Session.Run("wait 26");
             _host.Session.Run("key E");
-
-            ItemDrop helmet = Object.FindObjectsOfType<ItemDrop>()
-                .Single(d => d.name.StartsWith("HelmetIron") && Vector3.Distance(d.transform.position, foundry.transform.position) < 2f);
-            Assert.Equal(ItemType.Helmet, helmet.m_itemData.m_shared.m_itemType);
-            Assert.Equal(EnchantType.CooldownReduce, ProducerCrafting.GetEnchantType(helmet.m_itemData));
-            Assert.Equal(18f, ProducerCrafting.GetEnchantValue(helmet.m_itemData));
             Assert.Equal("Enchanted! Skill cooldowns -18%", HostFixture.LastCenterMessage());
-            Object.Destroy(helmet.gameObject);
+
+            // The player picks the helmet up and wears that very item.
+            Assert.DoesNotContain(Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("HelmetIron"));
+            _host.Session.Run("equip HelmetIron Helmet 20");
+            ItemDrop.ItemData helmet = Equipped(player, ItemType.Helmet);
+            Assert.Equal(EnchantType.CooldownReduce, ProducerCrafting.GetEnchantType(helmet));
+            Assert.Equal(18f, ProducerCrafting.GetEnchantValue(helmet));
+            ActiveSkillCooldownRegistry.SetCooldown("PRODUCER_TEST", 100f);
+            Assert.Equal(82f, ActiveSkillCooldownRegistry.GetCooldownRemaining("PRODUCER_TEST"), 1);
+            ActiveSkillCooldownRegistry.SetCooldown("PRODUCER_TEST", 0f);
         }
         finally
         {
