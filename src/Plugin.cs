@@ -61,7 +61,7 @@ public class Plugin : BaseUnityPlugin
         _harmony.PatchAll();
         int patched = 0;
         foreach (var _ in _harmony.GetPatchedMethods()) patched++;
-        Log.LogInfo($"{PluginName} {PluginVersion} loaded: {patched} methods patched");
+        Log.LogInfo($"[{PluginName}] {PluginVersion} 로드 완료: 메서드 {patched}개 패치");
 
         new SkillTreeManager();
         gameObject.AddComponent<SkillTreeInputListener>();

@@ -52,7 +52,7 @@ namespace JaldaRel
             }
             catch (Exception ex)
             {
-                Plugin.Log?.LogWarning($"[SimpleVFX] Initialize failed: {ex.Message}");
+                Plugin.Log?.LogWarning($"[SimpleVFX] 초기화 실패: {ex.Message}");
             }
         }
 
@@ -72,7 +72,7 @@ namespace JaldaRel
             }
             if (ZNetScene.instance != null && GetPrefab(prefabName) == null && MissingWarned.Add(prefabName))
             {
-                Plugin.Log?.LogWarning($"[SimpleVFX] Game prefab not found: {prefabName}");
+                Plugin.Log?.LogWarning($"[SimpleVFX] 게임 프리팹을 찾지 못함: {prefabName}");
             }
         }
 
@@ -133,7 +133,7 @@ namespace JaldaRel
             }
             catch (Exception ex)
             {
-                Plugin.Log?.LogWarning($"[SimpleVFX] Broadcast of {prefab} failed: {ex.Message}");
+                Plugin.Log?.LogWarning($"[SimpleVFX] {prefab} 브로드캐스트 실패: {ex.Message}");
             }
         }
 
@@ -195,7 +195,7 @@ namespace JaldaRel
             }
             catch (Exception ex)
             {
-                Plugin.Log?.LogWarning($"[SimpleVFX] Play of {prefabName} failed: {ex.Message}");
+                Plugin.Log?.LogWarning($"[SimpleVFX] {prefabName} 재생 실패: {ex.Message}");
                 return null;
             }
         }

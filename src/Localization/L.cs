@@ -36,7 +36,7 @@ public static class L
         using Stream stream = typeof(L).Assembly.GetManifestResourceStream(ResourceName);
         if (stream == null)
         {
-            Plugin.Log?.LogWarning("[L] Embedded resource " + ResourceName + " is missing; keys are shown as they are.");
+            Plugin.Log?.LogWarning("[L] 임베디드 리소스 " + ResourceName + " 없음 - 키를 그대로 표시");
             return texts;
         }
         using var reader = new StreamReader(stream, Encoding.UTF8);

@@ -61,7 +61,7 @@ namespace JaldaRel.MMO_System
             }
             catch (Exception e)
             {
-                Plugin.Log.LogDebug($"[CaptainJobNameHud] {e.Message}");
+                Plugin.Log.LogDebug($"[CaptainJobNameHud] 오류: {e.Message}");
             }
         }
 

@@ -28,7 +28,7 @@ namespace JaldaRel.MMO_System
             }
             catch (Exception e)
             {
-                Plugin.Log.LogDebug($"[CaptainMMOBridge] level lookup failed: {e.Message}");
+                Plugin.Log.LogDebug($"[CaptainMMOBridge] 레벨 조회 실패: {e.Message}");
                 return 0;
             }
         }

@@ -117,7 +117,7 @@ namespace JaldaRel.MMO_System
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             if (rpc == null)
             {
-                Plugin.Log.LogWarning($"[Guild] no session: '{op}' not sent");
+                Plugin.Log.LogWarning($"[Guild] 세션 없음: '{op}' 요청을 보내지 않음");
                 return;
             }
             rpc.InvokeRoutedRPC(rpc.GetServerPeerID(), RequestRpc, op, arg ?? "");
@@ -166,7 +166,7 @@ namespace JaldaRel.MMO_System
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning($"[Guild] OnGuildChanged handler failed: {e.Message}");
+                Plugin.Log.LogWarning($"[Guild] OnGuildChanged 처리 실패: {e.Message}");
             }
         }
 
@@ -350,7 +350,7 @@ namespace JaldaRel.MMO_System
                     return;
                 }
             }
-            Plugin.Log.LogWarning($"[Guild] unknown request '{op}' from {name}");
+            Plugin.Log.LogWarning($"[Guild] {name}의 알 수 없는 요청 '{op}'");
         }
 
         /// <summary>Joining takes an invite, or a public guild with open join; and a free place.</summary>
@@ -535,7 +535,7 @@ namespace JaldaRel.MMO_System
                 }
                 catch (Exception e)
                 {
-                    Plugin.Log.LogWarning($"[Guild] RPC registration failed: {e.Message}");
+                    Plugin.Log.LogWarning($"[Guild] RPC 등록 실패: {e.Message}");
                 }
             }
         }

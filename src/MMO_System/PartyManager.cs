@@ -198,7 +198,7 @@ namespace JaldaRel.MMO_System
                 int colon = entry.IndexOf(':');
                 if (colon <= 0 || !long.TryParse(entry.Substring(0, colon), out long id))
                 {
-                    Plugin.Log.LogWarning($"[Party] bad member entry '{entry}' skipped");
+                    Plugin.Log.LogWarning($"[Party] 잘못된 파티원 항목 '{entry}' 건너뜀");
                     continue;
                 }
                 if (list.Exists(m => m.Key == id)) continue;
@@ -215,7 +215,7 @@ namespace JaldaRel.MMO_System
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning($"[Party] OnPartyChanged handler failed: {e.Message}");
+                Plugin.Log.LogWarning($"[Party] OnPartyChanged 처리 실패: {e.Message}");
             }
         }
 
@@ -243,7 +243,7 @@ namespace JaldaRel.MMO_System
                 }
                 catch (Exception e)
                 {
-                    Plugin.Log.LogWarning($"[Party] RPC registration failed: {e.Message}");
+                    Plugin.Log.LogWarning($"[Party] RPC 등록 실패: {e.Message}");
                 }
             }
         }

@@ -29,12 +29,12 @@ namespace JaldaRel.Mods
             catch (Exception e)
             {
                 s_loaded = false;
-                Plugin.Log.LogWarning($"[BSE] plug-in lookup failed, vanilla values are kept: {e.Message}");
+                Plugin.Log.LogWarning($"[BSE] 플러그인 조회 실패 - 바닐라 값을 유지: {e.Message}");
                 return;
             }
             Plugin.Log.LogInfo(s_loaded
-                ? "[BSE] Blacksmithing Expanded found: its item and smelter values are kept"
-                : "[BSE] Blacksmithing Expanded not loaded: vanilla item and smelter values");
+                ? "[BSE] Blacksmithing Expanded 감지: 아이템/제련소 값을 그대로 사용"
+                : "[BSE] Blacksmithing Expanded 없음: 바닐라 아이템/제련소 값 사용");
         }
 
         /// <summary>True only when BSE is loaded. A call before Initialize looks it up first.</summary>

@@ -64,7 +64,7 @@ namespace JaldaRel.Mods
                 .FirstOrDefault(m => m.Name == method && Fits(m.GetParameters(), args));
             if (target == null)
             {
-                Plugin.Log.LogWarning($"[Marketplace] {ApiTypeName}.{method} with {args.Length} matching parameters not found");
+                Plugin.Log.LogWarning($"[Marketplace] 인자 {args.Length}개가 맞는 {ApiTypeName}.{method}을(를) 찾지 못함");
                 return;
             }
             try

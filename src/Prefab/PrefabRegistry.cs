@@ -27,7 +27,7 @@ namespace JaldaRel.Prefab
                 }
                 if (!(NamedPrefabsField?.GetValue(scene) is Dictionary<int, GameObject> named))
                 {
-                    Plugin.Log.LogWarning("[PrefabRegistry] ZNetScene.m_namedPrefabs not found - nothing registered");
+                    Plugin.Log.LogWarning("[PrefabRegistry] ZNetScene.m_namedPrefabs를 찾지 못함 - 등록하지 않음");
                     return;
                 }
                 foreach (string name in SimpleVFX.CustomPrefabNames)
@@ -46,7 +46,7 @@ namespace JaldaRel.Prefab
             }
             catch (Exception ex)
             {
-                Plugin.Log?.LogWarning($"[PrefabRegistry] RegisterToZNetScene failed: {ex.Message}");
+                Plugin.Log?.LogWarning($"[PrefabRegistry] RegisterToZNetScene 실패: {ex.Message}");
             }
         }
 

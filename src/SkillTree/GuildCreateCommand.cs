@@ -7,7 +7,7 @@ namespace JaldaRel.SkillTree
     public class GuildCreateCommand : ConsoleCommand
     {
         public override string Name => "gcreate";
-        public override string Help => "Create a guild (name: 3-24 letters, digits, _ or -): gcreate <name>";
+        public override string Help => "길드 생성(이름: 글자/숫자/_/- 3~24자): gcreate <name>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

@@ -8,7 +8,7 @@ namespace JaldaRel.SkillTree
     public class GuildDemoteCommand : ConsoleCommand
     {
         public override string Name => "gdemote";
-        public override string Help => "Make an officer a member (leader): gdemote <player>";
+        public override string Help => "임원을 길드원으로 강등(리더): gdemote <player>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

@@ -8,7 +8,7 @@ namespace JaldaRel.SkillTree
     public class GuildDisbandCommand : ConsoleCommand
     {
         public override string Name => "gdisband";
-        public override string Help => "Disband your guild (leader): gdisband";
+        public override string Help => "길드 해산(리더): gdisband";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

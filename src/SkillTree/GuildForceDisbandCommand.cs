@@ -7,7 +7,7 @@ namespace JaldaRel.SkillTree
     public class GuildForceDisbandCommand : ConsoleCommand
     {
         public override string Name => "gforcedisband";
-        public override string Help => "Disband any guild (admin): gforcedisband <guild>";
+        public override string Help => "길드 강제 해산(관리자): gforcedisband <guild>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

@@ -8,7 +8,7 @@ namespace JaldaRel.SkillTree
     public class GuildInviteCommand : ConsoleCommand
     {
         public override string Name => "ginvite";
-        public override string Help => "Invite an online player (leader/officer): ginvite <player>";
+        public override string Help => "접속 중인 플레이어 초대(리더/임원): ginvite <player>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

@@ -7,7 +7,7 @@ namespace JaldaRel.SkillTree
     public class GuildJoinCommand : ConsoleCommand
     {
         public override string Name => "gjoin";
-        public override string Help => "Join a guild (invited, or public with open join): gjoin <guild>";
+        public override string Help => "길드 가입(초대받은 길드, 또는 자동 승인인 공개 길드): gjoin <guild>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

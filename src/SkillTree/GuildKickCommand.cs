@@ -8,7 +8,7 @@ namespace JaldaRel.SkillTree
     public class GuildKickCommand : ConsoleCommand
     {
         public override string Name => "gkick";
-        public override string Help => "Remove a member of lower rank (leader/officer): gkick <player>";
+        public override string Help => "하위 계급 길드원 추방(리더/임원): gkick <player>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

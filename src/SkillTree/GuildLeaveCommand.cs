@@ -8,7 +8,7 @@ namespace JaldaRel.SkillTree
     public class GuildLeaveCommand : ConsoleCommand
     {
         public override string Name => "gleave";
-        public override string Help => "Leave your guild: gleave";
+        public override string Help => "길드 탈퇴: gleave";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

@@ -8,7 +8,7 @@ namespace JaldaRel.SkillTree
     public class GuildPromoteCommand : ConsoleCommand
     {
         public override string Name => "gpromote";
-        public override string Help => "Make a member an officer (leader): gpromote <player>";
+        public override string Help => "길드원을 임원으로 승격(리더): gpromote <player>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

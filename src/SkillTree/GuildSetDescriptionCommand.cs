@@ -8,7 +8,7 @@ namespace JaldaRel.SkillTree
     public class GuildSetDescriptionCommand : ConsoleCommand
     {
         public override string Name => "gsetdesc";
-        public override string Help => "Set the guild description (leader/officer): gsetdesc <text>";
+        public override string Help => "길드 소개 설정(리더/임원): gsetdesc <text>";
         public override bool IsCheat => false;
         public override void Run(string[] args)
         {

@@ -9,7 +9,7 @@ namespace JaldaRel.SkillTree
     public class GuildSetPublicCommand : ConsoleCommand
     {
         public override string Name => "gsetpublic";
-        public override string Help => "List the guild publicly or not (leader/officer): gsetpublic <on|off>";
+        public override string Help => "길드 공개 여부 설정(리더/임원): gsetpublic <on|off>";
         public override bool IsCheat => false;
         public override List<string> CommandOptionList() => new List<string> { "on", "off" };
         public override void Run(string[] args)

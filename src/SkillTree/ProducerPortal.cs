@@ -26,7 +26,7 @@ namespace JaldaRel.SkillTree
         {
             if (nview == null || !nview.IsValid())
             {
-                Plugin.Log.LogWarning("[ProducerPortal] no valid ZNetView, expiry not stamped");
+                Plugin.Log.LogWarning("[스킬포탈] 유효한 ZNetView 없음 - 만료 시각을 기록하지 못함");
                 return;
             }
             nview.GetZDO().Set(ExpiryHash, NowMs + (long)(Mathf.Max(0f, lifetimeSeconds) * 1000f));

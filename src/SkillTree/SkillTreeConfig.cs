@@ -300,7 +300,7 @@ public static class SkillTreeConfig
         }
         catch (Exception ex)
         {
-            Plugin.Log.LogWarning($"[SkillTreeConfig] config sync send failed: {ex.Message}");
+            Plugin.Log.LogWarning($"[SkillTreeConfig] 설정 동기화 전송 실패: {ex.Message}");
         }
     }
 
@@ -312,11 +312,11 @@ public static class SkillTreeConfig
             if (ZNet.instance == null || ZNet.instance.IsServer()) return;
             if (ZRoutedRpc.instance != null && sender != ZRoutedRpc.instance.GetServerPeerID())
             {
-                Plugin.Log.LogWarning($"[SkillTreeConfig] config sync from non-server peer {sender} ignored");
+                Plugin.Log.LogWarning($"[SkillTreeConfig] 서버가 아닌 피어 {sender}의 설정 동기화 무시");
                 return;
             }
             s_serverValues = Parse(SyncPayloadCodec.Decompress(payload));
-            Plugin.Log.LogInfo($"[SkillTreeConfig] {s_serverValues.Count} config values received from the server");
+            Plugin.Log.LogInfo($"[SkillTreeConfig] 서버에서 설정값 {s_serverValues.Count}개 수신");
             // What the entries' SettingChanged handlers refresh when a value changes here.
             Hook_Tooltip.UpdateHookTooltip();
             PaladinJudgment_Tooltip.UpdateTooltip();
@@ -327,7 +327,7 @@ public static class SkillTreeConfig
         }
         catch (Exception ex)
         {
-            Plugin.Log.LogWarning($"[SkillTreeConfig] config sync receive failed: {ex.Message}");
+            Plugin.Log.LogWarning($"[SkillTreeConfig] 설정 동기화 수신 실패: {ex.Message}");
             return;
         }
     }
@@ -346,7 +346,7 @@ public static class SkillTreeConfig
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning($"[SkillTreeConfig] {SyncRpcName} registration failed: {ex.Message}");
+                Plugin.Log.LogWarning($"[SkillTreeConfig] {SyncRpcName} 등록 실패: {ex.Message}");
             }
         }
     }

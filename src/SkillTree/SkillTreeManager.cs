@@ -29,7 +29,7 @@ public class SkillTreeManager
     {
         if (node == null || string.IsNullOrEmpty(node.Id))
         {
-            Plugin.Log.LogWarning("[SkillTreeManager] node without id ignored");
+            Plugin.Log.LogWarning("[SkillTreeManager] id 없는 노드 무시");
             return;
         }
         SkillNodes[node.Id] = node;

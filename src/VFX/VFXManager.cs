@@ -69,7 +69,7 @@ namespace JaldaRel.VFX
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning($"[VFXManager] Broadcast failed ({vfxPrefab}/{sfxPrefab}): {ex.Message}");
+                Plugin.Log.LogWarning($"[VFXManager] 브로드캐스트 실패 ({vfxPrefab}/{sfxPrefab}): {ex.Message}");
             }
         }
 
@@ -169,7 +169,7 @@ namespace JaldaRel.VFX
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning($"[VFXManager] Play of {prefabName} failed: {ex.Message}");
+                Plugin.Log.LogWarning($"[VFXManager] {prefabName} 재생 실패: {ex.Message}");
                 return null;
             }
         }

@@ -30,17 +30,9 @@ namespace BepInEx.Logging
             System.Console.WriteLine($"[{level,-7}:{SourceName,10}] {text}");
             LogWritten?.Invoke(level, SourceName, text);
         }
-
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-    }
-
-    public static class Logger
-    {
-        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
     }
 }

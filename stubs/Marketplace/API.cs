@@ -12,7 +12,6 @@ namespace Marketplace
         {
             public string DisplayName;
             public Action<string[]> Give;
-            public Sprite Icon;
             public Func<string[], string> Describe;
         }
 
@@ -45,6 +44,6 @@ namespace Marketplace
         public static void RegisterDialogueCommand(string name, Action<string[]> run) => Commands[name] = run;
 
         public static void RegisterQuestReward(string id, string displayName, Action<string[]> give, Sprite icon, Func<string[], string> describe) =>
-            Rewards[id] = new QuestReward { DisplayName = displayName, Give = give, Icon = icon, Describe = describe };
+            Rewards[id] = new QuestReward { DisplayName = displayName, Give = give, Describe = describe };
     }
 }

@@ -23,18 +23,8 @@ public class PlayerProfile
         m_customSpawnPoint = point;
     }
 
-    public void ClearCustomSpawnPoint()
-    {
-        m_haveCustomSpawnPoint = false;
-    }
-
     public Vector3 GetHomePoint()
     {
         return m_homePoint;
-    }
-
-    public void SetHomePoint(Vector3 point)
-    {
-        m_homePoint = point;
     }
 }

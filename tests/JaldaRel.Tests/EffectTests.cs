@@ -36,4 +36,27 @@ public class EffectTests
         _host.Session.Run("wait 2");
         Assert.Equal(before, Count("vfx_sledge_hit(Clone)"));
     }
+
+    [Fact]
+    public void SkillSoundsGoToTheGamesSfxMixerScaledBySfxMaster()
+    {
+        Vector3 at = Player.m_localPlayer.transform.position + new Vector3(2f, 0f, 0f);
+        AudioSource Play()
+        {
+            GameHost.DeliverRpc(5, "CST_PaladinJudgmentAudio", 0, at, Vector3.zero);
+            return EngineHost.RootObjects.Last(o => o.name == "PaladinJudgmentSfx_paladin_judgment_summon").GetComponent<AudioSource>();
+        }
+        AudioSource full = Play();
+        JaldaRel.SkillTree.SkillTreeConfig.SfxMaster.Value = 0.5f;
+        try
+        {
+            AudioSource half = Play();
+            Assert.Equal(full.volume * 0.5f, half.volume, 3);
+            Assert.Equal("SFX", half.outputAudioMixerGroup.name);
+        }
+        finally
+        {
+            JaldaRel.SkillTree.SkillTreeConfig.SfxMaster.Value = 1f;
+        }
+    }
 }

@@ -48,7 +48,7 @@ public class GuildTests
         Fresh("Gunnar");
         long gunnar = HostFixture.PeerOf("Gunnar");
         _host.Session.Run("gcreate");
-        Assert.Equal("Create a guild (name: 3-24 letters, digits, _ or -): gcreate <name>", LastConsoleLine());
+        Assert.Equal("길드 생성(이름: 글자/숫자/_/- 3~24자): gcreate <name>", LastConsoleLine());
 
         _host.Session.Run("gcreate Ravens");
         _host.Session.Run("ginvite Gunnar");
@@ -64,7 +64,7 @@ public class GuildTests
         _host.Session.Run("gdemote Gunnar");
         Assert.Equal(GuildRank.Member, RankOf("Gunnar"));
         _host.Session.Run("gsetpublic yes");
-        Assert.Equal("List the guild publicly or not (leader/officer): gsetpublic <on|off>", LastConsoleLine());
+        Assert.Equal("길드 공개 여부 설정(리더/임원): gsetpublic <on|off>", LastConsoleLine());
         _host.Session.Run("gsetpublic on");
         _host.Session.Run("gsetdesc Raiders of the north");
         Assert.True(GuildManager.MyGuildIsPublic);

@@ -42,6 +42,23 @@ public class JobSkillTests
     }
 
     [Fact]
+    public void AJudgmentWhoseCasterDiesBeforeTheStrikeStrikesNothing()
+    {
+        Player player = _host.NewPlayer("Paladin", "paladin_judgment");
+        player.m_customData[SkillTreeManager.LevelKeyPrefix + "Paladin"] = "1"; // below Undying, so the player dies
+        _host.Session.Run("equip MaceIron Clubs 40");
+        _host.Session.Run("spawn DoomedJudgeTarget 0 4");
+        Character target = GameHost.FindCharacter("DoomedJudgeTarget");
+        GameHost.SentRpcs.Clear();
+        _host.Session.Run("key V");
+        _host.Session.Run("hurt 500");
+        _host.Session.Run("wait 3");
+        Assert.True(player.IsDead());
+        Assert.Equal(target.GetMaxHealth(), target.GetHealth());
+        Assert.DoesNotContain(GameHost.SentRpcs, r => r.method == "CST_PaladinGuardZone");
+    }
+
+    [Fact]
     public void TheSharedKeyCastsStormStrikeForARogue()
     {
         _host.NewPlayer("Rogue", "rogue_storm_strike");

@@ -205,8 +205,9 @@ public class PartyCombatTests
         _host.Session.Run("spawn FfWolf -3 0");
         float full = player.GetHealth();
 
-        // A monster's hit always lands.
+        // A monster's hit always lands; a member's is blocked.
         _host.Session.Run("hurt 4 FfWolf");
+        _host.Session.Run("hurt 4 Kari");
         Assert.Equal(full - 4f, player.GetHealth(), 3);
 
         // With the protection off, a member's hit lands too.

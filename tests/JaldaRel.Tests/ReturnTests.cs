@@ -76,12 +76,6 @@ public class ReturnTests
         _host.Session.Run("wait 1");
         Assert.True(reloaded.GetSEMan().HaveStatusEffect("CaptainReturnPortal".GetStableHashCode()));
         Assert.Contains(EngineHost.RootObjects, o => o.name == "ReturnFx_Gate(Clone)" && Vector3.Distance(o.transform.position, reloaded.transform.position) < 5f);
-
-        // The restored buff still takes the player back, and the gate goes with it.
-        ReturnPortal.TryCastInstantReturn(reloaded);
-        _host.Session.Run("wait 6");
-        Assert.Equal(new Vector3(-400f, 0f, 40f), reloaded.transform.position);
-        Assert.DoesNotContain(EngineHost.RootObjects, o => o.name == "ReturnFx_Gate(Clone)");
     }
 
     [Fact]

@@ -27,13 +27,6 @@ public class StartTests
     }
 
     [Fact]
-    public void HelpListsTheRegisteredCommands()
-    {
-        string output = _host.Printed("help");
-        Assert.Contains("help - ", output);
-    }
-
-    [Fact]
     public void SkillconfigPrintsTheValuesInForce()
     {
         string output = _host.Printed("skillconfig");

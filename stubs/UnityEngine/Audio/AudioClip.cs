@@ -49,21 +49,5 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0)
-            {
-                return false;
-            }
-            int start = offsetSamples * channels;
-            int n = Math.Min(data.Length, this.data.Length - start);
-            if (n <= 0)
-            {
-                return false;
-            }
-            Array.Copy(this.data, start, data, 0, n);
-            return true;
-        }
     }
 }

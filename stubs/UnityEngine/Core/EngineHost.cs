@@ -77,11 +77,6 @@ namespace UnityEngine
             Input.Hold(key, down);
         }
 
-        public static void ClickMouse(int button)
-        {
-            Input.Press(KeyCode.Mouse0 + button);
-        }
-
         public static void Advance(float seconds)
         {
             double elapsed = 0;
@@ -464,32 +459,6 @@ namespace UnityEngine
             }
             c.OnRemovedInternal();
             c.OnEngineDestroy();
-        }
-
-        public static void Reset()
-        {
-            foreach (GameObject go in RootObjects)
-            {
-                DestroyNow(go);
-            }
-            foreach (Object o in Object.LiveObjects())
-            {
-                o.m_Destroyed = true;
-                o.OnEngineDestroy();
-            }
-            s_GameObjects.Clear();
-            s_Coroutines.Clear();
-            s_Invokes.Clear();
-            s_PendingDestroy.Clear();
-            s_FixedAccumulator = 0;
-            Time.s_Time = 0;
-            Time.s_DeltaTime = 0f;
-            Time.s_FrameCount = 0;
-            Input.Reset();
-            Physics.Reset();
-            Random.Reset();
-            Resources.Reset();
-            Object.ClearRegistry();
         }
     }
 }

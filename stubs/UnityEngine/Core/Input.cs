@@ -100,15 +100,5 @@ namespace UnityEngine
             s_Held.Clear();
             s_Held.UnionWith(now);
         }
-
-        internal static void Reset()
-        {
-            s_Held.Clear();
-            s_Down.Clear();
-            s_Up.Clear();
-            s_HostHeld.Clear();
-            s_Pending.Clear();
-            s_MousePosition = Vector3.zero;
-        }
     }
 }

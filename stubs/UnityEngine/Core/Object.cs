@@ -80,11 +80,6 @@ namespace UnityEngine
             return list;
         }
 
-        internal static void ClearRegistry()
-        {
-            s_Registry.Clear();
-        }
-
         public static bool operator ==(Object x, Object y)
         {
             bool xNull = (object)x == null || x.m_Destroyed;

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -281,11 +280,6 @@ namespace UnityEngine
                     Messages.Send(mb, "OnTriggerEnter", typeof(Collider), other);
                 }
             }
-        }
-
-        internal static void Reset()
-        {
-            s_TriggerPairs.Clear();
         }
     }
 }

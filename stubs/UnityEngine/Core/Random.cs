@@ -19,10 +19,5 @@ namespace UnityEngine
             }
             return s_Random.Next(minInclusive, maxExclusive);
         }
-
-        internal static void Reset()
-        {
-            s_Random = new System.Random(Seed);
-        }
     }
 }

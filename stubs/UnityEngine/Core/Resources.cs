@@ -34,10 +34,5 @@ namespace UnityEngine
             }
             return (T)obj;
         }
-
-        internal static void Reset()
-        {
-            s_Builtin.Clear();
-        }
     }
 }

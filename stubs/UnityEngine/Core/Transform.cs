@@ -38,11 +38,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount
-        {
-            get { return m_Children.Count; }
-        }
-
         public Vector3 localPosition
         {
             get { return LocalPos; }
@@ -77,12 +72,6 @@ namespace UnityEngine
         {
             get { return rotation.eulerAngles; }
             set { rotation = Quaternion.Euler(value.x, value.y, value.z); }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return m_LocalRotation.eulerAngles; }
-            set { m_LocalRotation = Quaternion.Euler(value.x, value.y, value.z); }
         }
 
         public Vector3 lossyScale
@@ -171,16 +160,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 direction)
-        {
-            return Quaternion.Inverse(rotation) * direction;
-        }
-
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(xAngle, yAngle, zAngle);
@@ -209,15 +188,6 @@ namespace UnityEngine
             {
                 rotation = Quaternion.LookRotation(d, Vector3.up);
             }
-        }
-
-        public Transform GetChild(int index)
-        {
-            if (index < 0 || index >= m_Children.Count)
-            {
-                throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
-            }
-            return m_Children[index];
         }
 
         public Transform Find(string n)
@@ -251,32 +221,6 @@ namespace UnityEngine
             return current;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray())
-            {
-                c.SetParent(null, true);
-            }
-        }
-
-        public int GetSiblingIndex()
-        {
-            if ((object)m_Parent == null)
-            {
-                int i = 0;
-                foreach (GameObject go in EngineHost.RootObjects)
-                {
-                    if ((object)go == m_GameObject)
-                    {
-                        return i;
-                    }
-                    i++;
-                }
-                return 0;
-            }
-            return m_Parent.m_Children.IndexOf(this);
-        }
-
         public void SetSiblingIndex(int index)
         {
             if ((object)m_Parent == null)
@@ -286,11 +230,6 @@ namespace UnityEngine
             List<Transform> list = m_Parent.m_Children;
             list.Remove(this);
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
         }
 
         public void SetAsLastSibling()

@@ -1,14 +1,10 @@
-// Stand-in for UnityEngine's immediate-mode GUI: colour, matrix and skin kept; labels and textures drawn are recorded per frame for a host to print.
-using System.Collections.Generic;
+// Stand-in for UnityEngine's immediate-mode GUI: colour, matrix and skin kept; labels and textures are drawn nowhere.
 
 namespace UnityEngine
 {
     public class GUI
     {
-        private static readonly List<string> labels = new List<string>();
-        private static readonly List<Texture> textures = new List<Texture>();
         private static GUISkin currentSkin;
-        private static int drawFrame = -1;
 
         public static Color color { get; set; } = Color.white;
 
@@ -27,30 +23,12 @@ namespace UnityEngine
             }
         }
 
-        public static string[] drawnLabels => labels.ToArray();
-
-        public static Texture[] drawnTextures => textures.ToArray();
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            NewFrameCheck();
-            labels.Add(text);
         }
 
         public static void DrawTexture(Rect position, Texture image)
         {
-            NewFrameCheck();
-            textures.Add(image);
-        }
-
-        private static void NewFrameCheck()
-        {
-            if (drawFrame != Time.frameCount)
-            {
-                drawFrame = Time.frameCount;
-                labels.Clear();
-                textures.Clear();
-            }
         }
     }
 

@@ -27,27 +27,6 @@ namespace UnityEngine
             texHeight = Math.Max(0, h);
             pixels = new Color[texWidth * texHeight];
         }
-
-        internal Color Sample(int x, int y)
-        {
-            if (texWidth == 0 || texHeight == 0)
-            {
-                return new Color(0f, 0f, 0f, 0f);
-            }
-            x = Wrap(x, texWidth);
-            y = Wrap(y, texHeight);
-            return pixels[y * texWidth + x];
-        }
-
-        private int Wrap(int v, int size)
-        {
-            if (wrapMode == TextureWrapMode.Clamp)
-            {
-                return Math.Min(Math.Max(v, 0), size - 1);
-            }
-            int m = v % size;
-            return m < 0 ? m + size : m;
-        }
     }
 
     public sealed class Texture2D : Texture
@@ -74,12 +53,6 @@ namespace UnityEngine
             Resize(w, h);
             isReadable = !markNonReadable;
             imageLoaded = true;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return Sample(x, y);
         }
 
         public Color[] GetPixels()
