@@ -280,6 +280,7 @@ namespace BepInEx.Configuration
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
         public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
+
         private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         public override string ToString()

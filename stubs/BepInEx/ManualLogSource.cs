@@ -30,6 +30,7 @@ namespace BepInEx.Logging
             System.Console.WriteLine($"[{level,-7}:{SourceName,10}] {text}");
             LogWritten?.Invoke(level, SourceName, text);
         }
+
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
