@@ -196,7 +196,7 @@ namespace JaldaRel.SkillTree
         /// Returns true if any carried item is flagged non-teleportable. A null inventory counts as
         /// carrying none.
         /// </summary>
-        private static bool HasNonTeleportableItems(Player player)
+        internal static bool HasNonTeleportableItems(Player player)
         {
             Inventory inventory = ((Humanoid)player).GetInventory();
             if (inventory == null)
@@ -601,6 +601,11 @@ namespace JaldaRel.SkillTree
                 }
                 else
                 {
+                    if (ReturnPortal.HasNonTeleportableItems(player))
+                    {
+                        SkillEffect.ShowSkillEffectText(player, L.Get("return_blocked_ore"), Color.yellow, SkillEffect.SkillEffectTextType.Standard);
+                        return;
+                    }
                     Vector3 savedSpawnPoint = ProducerPortalTriggerComponent.GetSavedSpawnPoint();
                     // This is stamped before teleporting, so re-entering the trigger within 2 s
                     // does nothing.

@@ -92,6 +92,13 @@ public class ReturnTests
         Assert.Equal(0, player.GetInventory().CountItems("$item_surtlingcore"));
         Assert.False(ReturnPortal.CanUse());
 
+        // Ore picked up after the cast keeps its creator out.
+        _host.Session.Run("equip CopperOre Material 1");
+        _host.Session.Run("move 0 2");
+        Assert.Equal("You can't return while carrying ore or other items that can't be teleported.", HostFixture.LastCenterMessage());
+        player.GetInventory().RemoveItem("$item_copperore", 1);
+        _host.Session.Run("move 0 -2");
+
         _host.Session.Run("move 0 2");
         _host.Session.Run("wait 3");
         Assert.Equal(new Vector3(50f, 0f, 50f), player.transform.position);
