@@ -79,6 +79,12 @@ namespace JaldaRel.SkillTree
                     "rcoin: player '" + name + "' not found (must be online)");
                 return;
             }
+            if (target.m_characterID.UserID == 0)
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, ReplyRpc,
+                    "rcoin: player '" + name + "' has no character right now (dead or loading)");
+                return;
+            }
             // The requester's peer id is appended so the target can reply straight to the
             // requester's console.
             ZRoutedRpc.instance.InvokeRoutedRPC(target.m_characterID.UserID,

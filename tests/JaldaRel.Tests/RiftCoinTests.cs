@@ -93,6 +93,12 @@ public class RiftCoinTests
 
         _host.Session.Run("rpc Carol CST_RiftCoinAdminRelay list|");
         Assert.Contains(GameHost.SentRpcs, r => r.target == carol && r.method == "CST_RiftCoinAdminReply" && (string)r.args[0] == "rcoin: denied (admin only)");
+
+        // A listed player with no character (dead or loading) has id 0, which would reach everybody.
+        ZNet.instance.GetPeers().First(p => p.m_playerName == "Carol").m_characterID = ZDOID.None;
+        GameHost.SentRpcs.Clear();
+        _host.Session.Run("rcoin reset Carol");
+        Assert.DoesNotContain(GameHost.SentRpcs, r => r.method == "CST_RiftCoinAdmin");
     }
 
     [Fact]
