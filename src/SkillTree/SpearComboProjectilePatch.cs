@@ -258,7 +258,7 @@ namespace JaldaRel.SkillTree
                     var hd = new HitData();
                     var dmg = projectile.m_damage;
                     if (SkillEffect.spearComboDamageBonus.TryGetValue(thrower, out float bonus) && bonus > 0f)
-                        dmg.Modify(bonus / 100f);
+                        dmg.Modify(1f + bonus / 100f);
                     hd.m_damage = dmg;
                     hd.m_point = hitPoint;
                     hd.m_dir = transform.forward;
