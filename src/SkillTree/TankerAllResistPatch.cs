@@ -13,7 +13,7 @@ namespace JaldaRel.SkillTree
             try
             {
                 Player p = __instance as Player;
-                if (p == null) return;
+                if (p == null || p != Player.m_localPlayer) return;
                 // Only hits with an attacker are reduced.
                 if (hit.m_attacker.IsNone()) return;
 
