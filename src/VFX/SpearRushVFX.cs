@@ -70,9 +70,10 @@ namespace JaldaRel.VFX
             float dist = toEnd.magnitude;
             if (dist < 0.5f) return; // 너무 짧으면 이펙트 생략
             Vector3 dir = toEnd / dist;
-            Vector3 f = start - target.transform.position;
+            EstimateTip(player, dir, start, fallbackTipForward, out float tipForward, out _);
+            Vector3 f = start + dir * tipForward - target.transform.position;
             // This is a ray-sphere test with normalized dir. It solves t² + 2(f·d)t + (|f|² − r²)
-            // = 0, and fSq ≤ 0 means the start is already inside the 3 m sphere around the target.
+            // = 0, and fSq ≤ 0 means the tip is already inside the 3 m sphere around the target.
             float fDotD = Vector3.Dot(f, dir), fSq = f.sqrMagnitude - ChargeHitRadius * ChargeHitRadius;
             float hit = dist;
             if (fSq <= 0f) hit = 0f;
@@ -82,7 +83,7 @@ namespace JaldaRel.VFX
                 if (d >= 0f)
                 {
                     // The nearer root is where the tip first touches the sphere. Example: a target
-                    // 10 m ahead on the path gives fDotD = −10, fSq = 91, d = 9, so t = 7.
+                    // 10 m ahead of the tip gives fDotD = −10, fSq = 91, d = 9, so t = 7.
                     float t = -fDotD - Mathf.Sqrt(d);
                     if (t >= 0f && t < dist) hit = t;
                 }
