@@ -5,7 +5,7 @@ using Xunit;
 
 namespace JaldaRel.Tests;
 
-// Effects and sounds that other peers send (issue 9): each arrives as a routed RPC through the host's `rpc` verb.
+// Effects and sounds that other peers send: each arrives as a routed RPC through the host's `rpc` verb.
 [Collection("host")]
 public class EffectNetworkTests
 {

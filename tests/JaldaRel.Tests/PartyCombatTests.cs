@@ -59,8 +59,6 @@ public class PartyCombatTests
 
     private static readonly int ShieldHash = "Staff_shield".GetStableHashCode();
 
-    // ---- J-PTY-7
-
     [Fact]
     public void APartyMembersHitIsBlockedAndAStrangersLands()
     {
@@ -98,8 +96,6 @@ public class PartyCombatTests
         Party("Cora", false, "Cora");
     }
 
-    // ---- J-PTY-8
-
     [Fact]
     public void TheLeadersHitOnAMobHealsTheLowestMember()
     {
@@ -116,8 +112,6 @@ public class PartyCombatTests
         Assert.Contains(GameHost.SentRpcs, r => r.method == "CST_SynergyFx" && (int)r.args[0] == (int)SynergyEffect.Heal);
         Party("Eir", false, "Eir");
     }
-
-    // ---- J-PTY-9
 
     [Fact]
     public void CyclingTargetsMembersAndTheGuideLinePointsAtTheTarget()
@@ -142,8 +136,6 @@ public class PartyCombatTests
         Assert.Null(GameObject.Find("CST_PartyGuideLine"));
         Party("Finn", false, "Finn", "Gro");
     }
-
-    // ---- J-TNK-3
 
     [Fact]
     public void TheTankerGuardsTheMageAndTakesTheRedirectedDamage()
@@ -170,8 +162,6 @@ public class PartyCombatTests
         Assert.Equal("Guard ended.", HostFixture.LastCenterMessage());
         Party("Hakon", false, "Hakon", "Idun");
     }
-
-    // ---- J-GUI-1
 
     [Fact]
     public void TheGuardHudShowsTheTimerAndTheBannerWhileAGuardLasts()

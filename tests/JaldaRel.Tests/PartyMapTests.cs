@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JaldaRel.Tests;
 
-// Issue 7: the party's map pins, pings, death alerts and rings, as the members' peers send them.
+// The party's map pins, pings, death alerts and rings, as the members' peers send them.
 [Collection("host")]
 public class PartyMapTests : IDisposable
 {
