@@ -163,7 +163,7 @@ namespace JaldaRel.Mods
         // 인벤토리 창 안의 "스킬트리 열기" 버튼(이름 ButtonSkillTree)을 비활성 자식까지 순회해 이름으로 찾는다.
         private static Button FindSkillTreeButton(InventoryGui inventoryGui)
         {
-            Button[] buttons = ((Component)inventoryGui).GetComponentsInChildren<Button>(true);
+            Button[] buttons = inventoryGui.GetComponentsInChildren<Button>(true);
             foreach (Button button in buttons)
             {
                 if (((UnityEngine.Object)button).name != "ButtonSkillTree") continue;

@@ -177,7 +177,7 @@ namespace JaldaRel.VFX
             if (dur < 0.05f) dur = DashSeconds; // 플래그 없는 송신은 기본 돌진 시간
             // Received offsets are clamped to 1–3.5 m forward and 0.6–2.2 m up, so bad packets
             // can't place the effect far off.
-            Spawn(start, end, Mathf.Clamp(tip.x, 1f, 3.5f), Mathf.Clamp(tip.y, 0.6f, DefaultTipForward), dur, flags);
+            Spawn(start, end, Mathf.Clamp(tip.x, 1f, 3.5f), Mathf.Clamp(tip.y, 0.6f, 2.2f), dur, flags);
         }
 
         private static bool Spawn(Vector3 start, Vector3 end, float tipForward, float tipHeight, float duration, int flags)
