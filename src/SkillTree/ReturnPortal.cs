@@ -76,46 +76,46 @@ namespace JaldaRel.SkillTree
                 GameObject portal = PrefabManager.Instance.CreateClonedPrefab(PrefabName, BasePrefabName);
                 if (portal == null)
                 {
-                    Plugin.Log.LogError((object)"[귀환포탈] portal_wood 클론 실패 — JaldaRel_ReturnPortal 등록 중단");
+                    Plugin.Log.LogError("[귀환포탈] portal_wood 클론 실패 — JaldaRel_ReturnPortal 등록 중단");
                     return;
                 }
                 TeleportWorld teleportWorld = portal.GetComponent<TeleportWorld>();
                 TeleportWorldTrigger trigger = portal.GetComponentInChildren<TeleportWorldTrigger>(true);
-                GameObject triggerObject = (((Object)(object)trigger != (Object)null) ? ((Component)trigger).gameObject : null);
+                GameObject triggerObject = ((trigger != null) ? trigger.gameObject : null);
                 // The vanilla teleport logic is stripped. m_model is switched off first because
                 // destroying TeleportWorld does not remove the renderer it refers to.
-                if ((Object)(object)teleportWorld != (Object)null)
+                if (teleportWorld != null)
                 {
-                    if ((Object)(object)teleportWorld.m_model != (Object)null)
+                    if (teleportWorld.m_model != null)
                     {
                         teleportWorld.m_model.enabled = false;
                     }
-                    Object.Destroy((Object)(object)teleportWorld);
+                    Object.Destroy(teleportWorld);
                 }
                 // The new trigger goes on the same object as the old one, so the existing trigger
                 // collider keeps delivering OnTriggerEnter.
-                if ((Object)(object)trigger != (Object)null)
+                if (trigger != null)
                 {
-                    Object.Destroy((Object)(object)trigger);
-                    (((Object)(object)triggerObject != (Object)null) ? triggerObject : portal).AddComponent<ReturnPortalTriggerComponent>();
+                    Object.Destroy(trigger);
+                    ((triggerObject != null) ? triggerObject : portal).AddComponent<ReturnPortalTriggerComponent>();
                 }
                 // With no drops and no WearNTear, the portal yields nothing and cannot be damaged
                 // as a build piece.
                 DropOnDestroyed[] drops = portal.GetComponentsInChildren<DropOnDestroyed>(true);
                 foreach (DropOnDestroyed drop in drops)
                 {
-                    Object.Destroy((Object)(object)drop);
+                    Object.Destroy(drop);
                 }
                 WearNTear wearNTear = portal.GetComponent<WearNTear>();
-                if ((Object)(object)wearNTear != (Object)null)
+                if (wearNTear != null)
                 {
-                    Object.Destroy((Object)(object)wearNTear);
+                    Object.Destroy(wearNTear);
                 }
                 portal.AddComponent<ReturnPortalComponent>();
                 ZNetView netView = portal.GetComponent<ZNetView>();
                 // The portal is non-persistent, so its ZDO is not saved with the world and the
                 // portal cannot outlive the session.
-                if ((Object)(object)netView != (Object)null)
+                if (netView != null)
                 {
                     netView.m_persistent = false;
                 }
@@ -130,11 +130,11 @@ namespace JaldaRel.SkillTree
                     }
                 }
                 PrefabManager.Instance.AddPrefab(portal);
-                Plugin.Log.LogDebug((object)"[귀환포탈] JaldaRel_ReturnPortal 프리팹 등록 완료 (portal_wood 클론)");
+                Plugin.Log.LogDebug("[귀환포탈] JaldaRel_ReturnPortal 프리팹 등록 완료 (portal_wood 클론)");
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogError((object)("[귀환포탈] 프리팹 등록 실패: " + ex.Message));
+                Plugin.Log.LogError("[귀환포탈] 프리팹 등록 실패: " + ex.Message);
             }
         }
 
@@ -142,7 +142,7 @@ namespace JaldaRel.SkillTree
         {
             // Every rejection returns before anything is spent, the busy guard is set or the cast
             // starts.
-            if ((Object)(object)player == (Object)null || ((Character)player).IsDead())
+            if (player == null || player.IsDead())
             {
                 return;
             }
@@ -180,15 +180,15 @@ namespace JaldaRel.SkillTree
                     return;
                 }
             }
-            if (!((Object)(object)Plugin.Instance == (Object)null))
+            if (!(Plugin.Instance == null))
             {
                 // The busy window covers cast time, the teleport wait timeout and 5 s of slack,
                 // e.g. a cast at t=100 blocks until t=123. The routine clears it on exit, so this
                 // cap only matters if the routine never finishes.
-                _castBusyUntil = Time.time + 3f + 15f + 5f;
-                ReturnFxVFX.PlayDepart(((Component)player).transform.position, ((Component)player).transform.eulerAngles.y);
+                _castBusyUntil = Time.time + CastTime + TeleportWaitTimeout + 5f;
+                ReturnFxVFX.PlayDepart(player.transform.position, player.transform.eulerAngles.y);
                 SkillEffect.ShowSkillEffectText(player, L.Get("ui_escape"), Color.white, SkillEffect.SkillEffectTextType.Standard);
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(CastRoutine(player, returning));
+                Plugin.Instance.StartCoroutine(CastRoutine(player, returning));
             }
         }
 
@@ -198,7 +198,7 @@ namespace JaldaRel.SkillTree
         /// </summary>
         internal static bool HasNonTeleportableItems(Player player)
         {
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             if (inventory == null)
             {
                 return false;
@@ -215,7 +215,7 @@ namespace JaldaRel.SkillTree
 
         private static bool IsCastInterrupted(Player player, Vector3 startPos, bool startedGrounded)
         {
-            Vector3 offset = ((Component)player).transform.position - startPos;
+            Vector3 offset = player.transform.position - startPos;
             offset.y = 0f;
             // 0.09 is 0.3 squared, so drifting more than 0.3 m horizontally cancels the cast.
             // Vertical movement is ignored here.
@@ -225,11 +225,11 @@ namespace JaldaRel.SkillTree
             }
             // Leaving the ground cancels only when the cast began grounded, so a cast started
             // mid-air is not cancelled by the fall.
-            if (ZInput.GetButtonDown("Jump") || (startedGrounded && !((Character)player).IsOnGround()))
+            if (ZInput.GetButtonDown("Jump") || (startedGrounded && !player.IsOnGround()))
             {
                 return true;
             }
-            if (((Character)player).InAttack())
+            if (player.InAttack())
             {
                 return true;
             }
@@ -249,7 +249,7 @@ namespace JaldaRel.SkillTree
             {
                 return true;
             }
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             if (inventory == null)
             {
                 return false;
@@ -270,9 +270,9 @@ namespace JaldaRel.SkillTree
             try
             {
                 float castStart = Time.time;
-                float end = castStart + 3f;
-                Vector3 startPos = ((Component)player).transform.position;
-                bool startedGrounded = ((Character)player).IsOnGround();
+                float end = castStart + CastTime;
+                Vector3 startPos = player.transform.position;
+                bool startedGrounded = player.IsOnGround();
                 // Skipping the first frame stops a key press from the frame the cast began from
                 // counting as a hotkey interrupt, since GetKeyDown stays true for that whole
                 // frame.
@@ -280,7 +280,7 @@ namespace JaldaRel.SkillTree
                 while (Time.time < end)
                 {
                     // Losing or swapping the local player aborts quietly, with no message.
-                    if ((Object)(object)player == (Object)null || ((Character)player).IsDead() || (Object)(object)player != (Object)(object)Player.m_localPlayer)
+                    if (player == null || player.IsDead() || player != Player.m_localPlayer)
                     {
                         ReturnFxVFX.CancelDepart();
                         yield break;
@@ -302,7 +302,7 @@ namespace JaldaRel.SkillTree
                 }
                 // State is checked again after the channel, because the player can die or pick up
                 // non-teleportable items during it.
-                if ((Object)(object)player == (Object)null || ((Character)player).IsDead() || (Object)(object)player != (Object)(object)Player.m_localPlayer)
+                if (player == null || player.IsDead() || player != Player.m_localPlayer)
                 {
                     ReturnFxVFX.CancelDepart();
                     yield break;
@@ -328,8 +328,8 @@ namespace JaldaRel.SkillTree
                     // The buff is removed before teleporting, so the next cast goes home again and
                     // pays the full cost.
                     ReturnBuff.Remove(player);
-                    ((Character)player).TeleportTo(dest, ((Component)player).transform.rotation, true);
-                    Plugin.Log.LogDebug((object)$"[귀환] {player.GetPlayerName()} 복귀 → {dest}");
+                    player.TeleportTo(dest, player.transform.rotation, true);
+                    Plugin.Log.LogDebug($"[귀환] {player.GetPlayerName()} 복귀 → {dest}");
                 }
                 else
                 {
@@ -345,33 +345,33 @@ namespace JaldaRel.SkillTree
                     int cost = RequiredSurtlingCores;
                     if (cost > 0)
                     {
-                        ((Humanoid)player).GetInventory().RemoveItem(SurtlingCoreItemName, cost, -1, true);
+                        player.GetInventory().RemoveItem(SurtlingCoreItemName, cost, -1, true);
                     }
                     // The cooldown starts on the trip home, never on the trip back.
                     ActiveSkillCooldownRegistry.SetCooldown(CooldownSlot, CooldownSeconds);
                     // The origin is read before TeleportTo, so the return point is where the cast
                     // was made.
-                    Vector3 origin = ((Component)player).transform.position;
+                    Vector3 origin = player.transform.position;
                     dest = ProducerPortalTriggerComponent.GetSavedSpawnPoint();
                     ReturnBuff.Grant(player, origin);
-                    ((Character)player).TeleportTo(dest, ((Component)player).transform.rotation, true);
-                    Plugin.Log.LogDebug((object)$"[귀환] {player.GetPlayerName()} 즉시 귀환 → {dest} (복귀 지점 {origin})");
+                    player.TeleportTo(dest, player.transform.rotation, true);
+                    Plugin.Log.LogDebug($"[귀환] {player.GetPlayerName()} 즉시 귀환 → {dest} (복귀 지점 {origin})");
                 }
                 ReturnFxVFX.PlayArriveSoundLocal();
                 float tpStart = Time.time;
-                Plugin.Log.LogInfo((object)$"[귀환] 텔레포트 시작 returning={returning} → {dest}");
+                Plugin.Log.LogInfo($"[귀환] 텔레포트 시작 returning={returning} → {dest}");
                 yield return null;
                 // The wait is capped at 15 s. Arrival effects then play at the player's position,
                 // even if the area is still loading.
-                float timeout = Time.time + 15f;
-                while ((Object)(object)player != (Object)null && ((Character)player).IsTeleporting() && Time.time < timeout)
+                float timeout = Time.time + TeleportWaitTimeout;
+                while (player != null && player.IsTeleporting() && Time.time < timeout)
                 {
                     yield return null;
                 }
-                if (!((Object)(object)player == (Object)null || ((Character)player).IsDead()))
+                if (!(player == null || player.IsDead()))
                 {
-                    Plugin.Log.LogInfo((object)$"[귀환] 텔레포트 대기 종료 {Time.time - tpStart:F1}초, 아직 로딩 중={((Character)player).IsTeleporting()}");
-                    ReturnFxVFX.PlayArrive(((Component)player).transform.position, ((Component)player).transform.eulerAngles.y);
+                    Plugin.Log.LogInfo($"[귀환] 텔레포트 대기 종료 {Time.time - tpStart:F1}초, 아직 로딩 중={player.IsTeleporting()}");
+                    ReturnFxVFX.PlayArrive(player.transform.position, player.transform.eulerAngles.y);
                     yield break;
                 }
             }
@@ -389,7 +389,7 @@ namespace JaldaRel.SkillTree
         /// </summary>
         public static void TryCastReturnPortal(Player player)
         {
-            if ((Object)(object)player == (Object)null)
+            if (player == null)
             {
                 return;
             }
@@ -408,7 +408,7 @@ namespace JaldaRel.SkillTree
                 SkillEffect.ShowSkillEffectText(player, L.Get("cooldown_remaining", $"{cooldownRemaining:F0}"), Color.yellow, SkillEffect.SkillEffectTextType.Standard);
                 return;
             }
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             // Here a null inventory is treated as lacking cores, and the cost is compared
             // directly.
             if (inventory == null || inventory.CountItems(SurtlingCoreItemName, -1, true) < RequiredSurtlingCores)
@@ -418,23 +418,23 @@ namespace JaldaRel.SkillTree
             }
             // The prefab is looked up before cores are taken, so a failed registration costs
             // nothing.
-            GameObject prefab = (((Object)(object)ZNetScene.instance != (Object)null) ? ZNetScene.instance.GetPrefab(PrefabName) : null);
+            GameObject prefab = ((ZNetScene.instance != null) ? ZNetScene.instance.GetPrefab(PrefabName) : null);
             if (prefab == null)
             {
-                Plugin.Log.LogError((object)"[귀환포탈] 프리팹을 찾을 수 없음 — 등록 실패했을 가능성");
+                Plugin.Log.LogError("[귀환포탈] 프리팹을 찾을 수 없음 — 등록 실패했을 가능성");
                 return;
             }
             inventory.RemoveItem(SurtlingCoreItemName, RequiredSurtlingCores, -1, true);
-            Vector3 spawnPos = ((Component)player).transform.position + ((Component)player).transform.forward * 2f;
-            GameObject portal = Object.Instantiate<GameObject>(prefab, spawnPos, ((Component)player).transform.rotation);
+            Vector3 spawnPos = player.transform.position + player.transform.forward * 2f;
+            GameObject portal = Object.Instantiate(prefab, spawnPos, player.transform.rotation);
             ReturnPortalComponent portalComponent = portal.GetComponent<ReturnPortalComponent>();
             // Initialize follows Instantiate because Awake has already cached the ZNetView it
             // needs. CheckExpiry, first run 1 s after Start, reads the expiry stamped here.
             portalComponent?.Initialize(player.GetPlayerName(), PortalLifetime);
             ActiveSkillCooldownRegistry.SetCooldown(CooldownSlot, CooldownSeconds);
-            VFXManager.PlayVFXAtPosition("fx_Fader_Spin", ((Component)player).transform.position, 5f, 1f);
+            VFXManager.PlayVFXAtPosition("fx_Fader_Spin", player.transform.position, 5f, 1f);
             SkillEffect.ShowSkillEffectText(player, L.Get("return_portal_name"), Color.white, SkillEffect.SkillEffectTextType.Standard);
-            Plugin.Log.LogDebug((object)$"[귀환포탈] {player.GetPlayerName()} 귀환 포탈 생성 → {spawnPos}");
+            Plugin.Log.LogDebug($"[귀환포탈] {player.GetPlayerName()} 귀환 포탈 생성 → {spawnPos}");
         }
     }
     /// <summary>
@@ -466,32 +466,32 @@ namespace JaldaRel.SkillTree
 
         private void Awake()
         {
-            _nview = ((Component)this).GetComponent<ZNetView>();
+            _nview = GetComponent<ZNetView>();
         }
 
         public void Initialize(string ownerName, float lifetime)
         {
             // The trigger sits on a child object, so the search includes inactive children.
-            ReturnPortalTriggerComponent trigger = ((Component)this).GetComponentInChildren<ReturnPortalTriggerComponent>(true);
+            ReturnPortalTriggerComponent trigger = GetComponentInChildren<ReturnPortalTriggerComponent>(true);
             trigger?.SetOwner(ownerName);
             ProducerPortal.StampExpiry(_nview, lifetime);
         }
 
         private void Start()
         {
-            ((MonoBehaviour)this).InvokeRepeating("CheckExpiry", 1f, 1f);
+            InvokeRepeating("CheckExpiry", 1f, 1f);
             // Falls back to a default ZDOID when the view is missing or invalid.
-            ZDOID connectedZdoId = ((((Object)(object)_nview != (Object)null) && _nview.IsValid()) ? _nview.GetZDO().m_uid : default(ZDOID));
-            EffectFade effectFade = ((Component)this).GetComponentInChildren<EffectFade>(true);
+            ZDOID connectedZdoId = (((_nview != null) && _nview.IsValid()) ? _nview.GetZDO().m_uid : default(ZDOID));
+            EffectFade effectFade = GetComponentInChildren<EffectFade>(true);
             ProducerPortal.ActivateEffectFade(effectFade);
-            ProducerPortal.PlayConnectedEffect(((Component)this).transform.position, ((Component)this).transform.rotation, connectedZdoId);
+            ProducerPortal.PlayConnectedEffect(transform.position, transform.rotation, connectedZdoId);
             BuildCountdownDisplay();
         }
 
         private void BuildCountdownDisplay()
         {
             GameObject root = new GameObject("ReturnPortalCountdown");
-            root.transform.SetParent(((Component)this).transform, false);
+            root.transform.SetParent(transform, false);
             // A 200x60 canvas at scale 0.02 is 4 m by 1.2 m, placed 2.5 m above the portal.
             root.transform.localPosition = Vector3.up * 2.5f;
             Canvas canvas = root.AddComponent<Canvas>();
@@ -506,7 +506,7 @@ namespace JaldaRel.SkillTree
             _countdownText.fontSize = 28;
             _countdownText.fontStyle = FontStyle.Bold;
             _countdownText.alignment = TextAnchor.MiddleCenter;
-            ((Graphic)_countdownText).color = new Color(0.6f, 0.9f, 1f);
+            _countdownText.color = new Color(0.6f, 0.9f, 1f);
             RectTransform textRect = textObject.GetComponent<RectTransform>();
             textRect.anchorMin = Vector2.zero;
             textRect.anchorMax = Vector2.one;
@@ -520,9 +520,9 @@ namespace JaldaRel.SkillTree
         /// </summary>
         private void Update()
         {
-            if (!((Object)(object)_countdownText == (Object)null) && !((Object)(object)Camera.main == (Object)null))
+            if (!(_countdownText == null) && !(Camera.main == null))
             {
-                ((Component)_countdownText).transform.parent.forward = ((Component)Camera.main).transform.forward;
+                _countdownText.transform.parent.forward = Camera.main.transform.forward;
             }
         }
 
@@ -538,7 +538,7 @@ namespace JaldaRel.SkillTree
             {
                 return;
             }
-            if ((Object)(object)_countdownText != (Object)null)
+            if (_countdownText != null)
             {
                 _countdownText.text = remainingSeconds.ToString();
             }
@@ -555,7 +555,7 @@ namespace JaldaRel.SkillTree
             if (!_consumed)
             {
                 _consumed = true;
-                ((MonoBehaviour)this).CancelInvoke("CheckExpiry");
+                CancelInvoke("CheckExpiry");
                 _nview.Destroy();
             }
         }
@@ -585,15 +585,15 @@ namespace JaldaRel.SkillTree
 
         private void OnTriggerEnter(Collider other)
         {
-            Player player = ((Component)other).GetComponent<Player>();
+            Player player = other.GetComponent<Player>();
             // The 2 s guard also suppresses the deny message right after a teleport.
-            if (!((Object)(object)player == (Object)null) && !((Object)(object)player != (Object)(object)Player.m_localPlayer) && !(Time.time - _lastTeleportTime < 2f))
+            if (!(player == null) && !(player != Player.m_localPlayer) && !(Time.time - _lastTeleportTime < RetriggerCooldown))
             {
                 // Ownership is matched by player name.
                 if (player.GetPlayerName() != _ownerName)
                 {
                     // The deny message shows at most once every 3 s while the player lingers.
-                    if (Time.time - _lastDenyMessageTime >= 3f)
+                    if (Time.time - _lastDenyMessageTime >= DenyMessageCooldown)
                     {
                         _lastDenyMessageTime = Time.time;
                         SkillEffect.ShowSkillEffectText(player, L.Get("return_portal_access_denied"), Color.yellow, SkillEffect.SkillEffectTextType.Standard);
@@ -610,7 +610,7 @@ namespace JaldaRel.SkillTree
                     // This is stamped before teleporting, so re-entering the trigger within 2 s
                     // does nothing.
                     _lastTeleportTime = Time.time;
-                    ((Character)player).TeleportTo(savedSpawnPoint, ((Component)player).transform.rotation, true);
+                    player.TeleportTo(savedSpawnPoint, player.transform.rotation, true);
                 }
             }
         }
