@@ -98,7 +98,7 @@ namespace JaldaRel.VFX
                 {
                     Load();
                 }
-                return (UnityEngine.Object)(object)_castPrefab != (UnityEngine.Object)null && (UnityEngine.Object)(object)_targetPrefab != (UnityEngine.Object)null;
+                return _castPrefab != null && _targetPrefab != null;
             }
         }
 
@@ -108,18 +108,18 @@ namespace JaldaRel.VFX
         /// </summary>
         internal static bool PlayCast(Player caster, float duration, float healRange)
         {
-            if ((UnityEngine.Object)(object)caster == (UnityEngine.Object)null || !Ready)
+            if (caster == null || !Ready)
             {
                 return false;
             }
-            long num = ZNet.GetUID();
-            if (!Spawn(caster, _castPrefab, CastActive, num, duration, 5.2f, BurstScale(healRange)))
+            long ownerUid = ZNet.GetUID();
+            if (!Spawn(caster, _castPrefab, CastActive, ownerUid, duration, CastLoopDelay, BurstScale(healRange)))
             {
                 return false;
             }
             // Packs duration into x and heal range into z, so receivers can rebuild the same burst
             // scale.
-            Broadcast(0, num, new Vector3(duration, 0f, healRange));
+            Broadcast(KindCastStart, ownerUid, new Vector3(duration, 0f, healRange));
             return true;
         }
 
@@ -129,15 +129,15 @@ namespace JaldaRel.VFX
         /// </summary>
         internal static void StartCasterSound(Player caster, float duration, float interval)
         {
-            if ((UnityEngine.Object)(object)caster == (UnityEngine.Object)null)
+            if (caster == null)
             {
                 return;
             }
             if (_casterSound != null)
             {
-                ((MonoBehaviour)(object)caster).StopCoroutine(_casterSound);
+                caster.StopCoroutine(_casterSound);
             }
-            _casterSound = ((MonoBehaviour)(object)caster).StartCoroutine(CasterSoundLoop(caster, duration, Mathf.Max(0.2f, interval)));
+            _casterSound = caster.StartCoroutine(CasterSoundLoop(caster, duration, Mathf.Max(0.2f, interval)));
         }
 
         /// <summary>
@@ -148,10 +148,10 @@ namespace JaldaRel.VFX
         private static IEnumerator CasterSoundLoop(Player caster, float duration, float interval)
         {
             float elapsed = 0f;
-            while (elapsed < duration && (UnityEngine.Object)(object)caster != (UnityEngine.Object)null && !((Character)caster).IsDead())
+            while (elapsed < duration && caster != null && !caster.IsDead())
             {
                 PlayHealSound(caster);
-                yield return (object)new WaitForSeconds(interval);
+                yield return new WaitForSeconds(interval);
                 elapsed += interval;
             }
             // Clearing the handle lets a later StartCasterSound skip stopping a loop that has
@@ -165,16 +165,16 @@ namespace JaldaRel.VFX
         /// </summary>
         internal static void PlayHealSound(Player p)
         {
-            if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null)
+            if (p == null)
             {
                 return;
             }
             // One unit above the player's position.
-            PlaySfxAt(((Component)p).transform.position + Vector3.up);
-            long num = OwnerOf(p);
-            if (num != 0)
+            PlaySfxAt(p.transform.position + Vector3.up);
+            long ownerUid = OwnerOf(p);
+            if (ownerUid != 0)
             {
-                Broadcast(3, num, Vector3.zero);
+                Broadcast(KindSound, ownerUid, Vector3.zero);
             }
         }
 
@@ -186,20 +186,20 @@ namespace JaldaRel.VFX
         {
             try
             {
-                GameObject val = (((UnityEngine.Object)(object)ZNetScene.instance != (UnityEngine.Object)null) ? ZNetScene.instance.GetPrefab("sfx_dverger_heal_finish") : null);
-                if ((UnityEngine.Object)(object)val == (UnityEngine.Object)null)
+                GameObject prefab = ((ZNetScene.instance != null) ? ZNetScene.instance.GetPrefab(HealSfxName) : null);
+                if (prefab == null)
                 {
                     return;
                 }
-                GameObject val2 = UnityEngine.Object.Instantiate<GameObject>(val, pos, Quaternion.identity);
-                if ((UnityEngine.Object)(object)val2 != (UnityEngine.Object)null)
+                GameObject sfx = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
+                if (sfx != null)
                 {
-                    VFXManager.ApplySfxScale(val2, 1f, 0f);
+                    VFXManager.ApplySfxScale(sfx, 1f, 0f);
                 }
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinHealFx] heal sound failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinHealFx] heal sound failed: " + ex.Message);
             }
         }
 
@@ -210,27 +210,27 @@ namespace JaldaRel.VFX
         /// </summary>
         private static float BurstScale(float healRange)
         {
-            return (healRange > 0f) ? Mathf.Clamp(healRange / 15f, 0.2f, 3f) : 1f;
+            return (healRange > 0f) ? Mathf.Clamp(healRange / BurstMaxRadius, 0.2f, 3f) : 1f;
         }
 
         internal static bool StartTarget(Player target, float duration)
         {
-            if ((UnityEngine.Object)(object)target == (UnityEngine.Object)null || !Ready)
+            if (target == null || !Ready)
             {
                 return false;
             }
             // Targets are keyed by ZDO owner. A player without a valid network view gets no
             // effect.
-            long num = OwnerOf(target);
-            if (num == 0)
+            long ownerUid = OwnerOf(target);
+            if (ownerUid == 0)
             {
                 return false;
             }
-            if (!Spawn(target, _targetPrefab, TargetActive, num, duration, 2.2f))
+            if (!Spawn(target, _targetPrefab, TargetActive, ownerUid, duration, TargetLoopDelay))
             {
                 return false;
             }
-            Broadcast(1, num, new Vector3(duration, 0f, 0f));
+            Broadcast(KindTargetStart, ownerUid, new Vector3(duration, 0f, 0f));
             return true;
         }
 
@@ -239,32 +239,32 @@ namespace JaldaRel.VFX
         /// </summary>
         internal static void Stop(Player p, bool includeCast = false)
         {
-            if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null)
+            if (p == null)
             {
                 return;
             }
-            long num = OwnerOf(p);
-            if (num == 0)
+            long ownerUid = OwnerOf(p);
+            if (ownerUid == 0)
             {
                 return;
             }
-            bool num2 = StopTable(TargetActive, num);
+            bool stopped = StopTable(TargetActive, ownerUid);
             if (includeCast)
             {
-                num2 |= StopTable(CastActive, num);
+                stopped |= StopTable(CastActive, ownerUid);
             }
             // With includeCast the message is always sent, so peers drop a cast even when nothing
             // was active locally.
-            if (num2 || includeCast)
+            if (stopped || includeCast)
             {
                 // data.y is 2 for both tables and 1 for target only.
-                Broadcast(2, num, new Vector3(0f, includeCast ? 2f : 1f, 0f));
+                Broadcast(KindStop, ownerUid, new Vector3(0f, includeCast ? StopBothTables : StopTargetTable, 0f));
             }
         }
 
         internal static void Register()
         {
-            ZRoutedRpc.instance.Register<int, Vector3, Vector3>("CST_PaladinHealFx", (Action<long, int, Vector3, Vector3>)OnReceive);
+            ZRoutedRpc.instance.Register<int, Vector3, Vector3>(RpcName, OnReceive);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace JaldaRel.VFX
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinHealFx] broadcast failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinHealFx] broadcast failed: " + ex.Message);
             }
         }
 
@@ -306,62 +306,62 @@ namespace JaldaRel.VFX
                 long ownerUid = DecodeUid(pos);
                 // Stop is handled before the Ready check, because clearing tables needs no
                 // prefabs. A y of 0 clears only the cast table.
-                if (kind == 2)
+                if (kind == KindStop)
                 {
-                    if (data.y == 1f || data.y == 2f)
+                    if (data.y == StopTargetTable || data.y == StopBothTables)
                     {
                         StopTable(TargetActive, ownerUid);
                     }
-                    if (data.y == 0f || data.y == 2f)
+                    if (data.y == StopCastTable || data.y == StopBothTables)
                     {
                         StopTable(CastActive, ownerUid);
                     }
                     return;
                 }
-                bool flag;
+                bool unknownKind;
                 switch (kind)
                 {
                     default:
                         // Any kind other than 0, 1 or 3 is dropped here.
-                        flag = kind != 3;
+                        unknownKind = kind != KindSound;
                         break;
-                    case 0:
-                    case 1:
-                        flag = false;
+                    case KindCastStart:
+                    case KindTargetStart:
+                        unknownKind = false;
                         break;
                 }
-                if (flag)
+                if (unknownKind)
                 {
                     return;
                 }
                 Player localPlayer = Player.m_localPlayer;
                 // Sound uses a game prefab, so it plays even when the bundle failed to load.
-                if ((UnityEngine.Object)(object)localPlayer == (UnityEngine.Object)null || (kind != 3 && !Ready))
+                if (localPlayer == null || (kind != KindSound && !Ready))
                 {
                     return;
                 }
-                Player val = FindPlayerByOwner(ownerUid);
+                Player player = FindPlayerByOwner(ownerUid);
                 // 8100 is ReceiveMaxDistance squared (90 m). Effects on players farther from us,
                 // or not found, are skipped.
-                if (!((UnityEngine.Object)(object)val == (UnityEngine.Object)null) && !((((Component)val).transform.position - ((Component)localPlayer).transform.position).sqrMagnitude > 8100f))
+                if (player != null && !((player.transform.position - localPlayer.transform.position).sqrMagnitude > ReceiveMaxDistance * ReceiveMaxDistance))
                 {
-                    if (kind == 3)
+                    if (kind == KindSound)
                     {
-                        PlaySfxAt(((Component)val).transform.position + Vector3.up);
+                        PlaySfxAt(player.transform.position + Vector3.up);
                     }
-                    else if (kind == 0)
+                    else if (kind == KindCastStart)
                     {
-                        Spawn(val, _castPrefab, CastActive, ownerUid, data.x, 5.2f, BurstScale(data.z));
+                        Spawn(player, _castPrefab, CastActive, ownerUid, data.x, CastLoopDelay, BurstScale(data.z));
                     }
                     else
                     {
-                        Spawn(val, _targetPrefab, TargetActive, ownerUid, data.x, 2.2f);
+                        Spawn(player, _targetPrefab, TargetActive, ownerUid, data.x, TargetLoopDelay);
                     }
                 }
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinHealFx] receive failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinHealFx] receive failed: " + ex.Message);
             }
         }
 
@@ -372,8 +372,8 @@ namespace JaldaRel.VFX
         /// </summary>
         private static Vector3 EncodeUid(long uid)
         {
-            ulong num = (ulong)uid;
-            return new Vector3((float)(num & 0x3FFFFF), (float)((num >> 22) & 0x3FFFFF), (float)(num >> 44));
+            ulong bits = (ulong)uid;
+            return new Vector3((float)(bits & 0x3FFFFF), (float)((bits >> 22) & 0x3FFFFF), (float)(bits >> 44));
         }
 
         /// <summary>
@@ -381,8 +381,8 @@ namespace JaldaRel.VFX
         /// </summary>
         private static long DecodeUid(Vector3 v)
         {
-            ulong num = (ulong)(long)v.x | ((ulong)(long)v.y << 22) | ((ulong)(long)v.z << 44);
-            return (long)num;
+            ulong bits = (ulong)(long)v.x | ((ulong)(long)v.y << 22) | ((ulong)(long)v.z << 44);
+            return (long)bits;
         }
 
         /// <summary>
@@ -390,9 +390,9 @@ namespace JaldaRel.VFX
         /// </summary>
         private static long OwnerOf(Player p)
         {
-            ZNetView component = ((Component)p).GetComponent<ZNetView>();
-            ZDO val = (((UnityEngine.Object)(object)component != (UnityEngine.Object)null && component.IsValid()) ? component.GetZDO() : null);
-            return (val != null) ? val.GetOwner() : 0;
+            ZNetView nview = p.GetComponent<ZNetView>();
+            ZDO zdo = ((nview != null && nview.IsValid()) ? nview.GetZDO() : null);
+            return (zdo != null) ? zdo.GetOwner() : 0;
         }
 
         /// <summary>
@@ -400,11 +400,11 @@ namespace JaldaRel.VFX
         /// </summary>
         private static Player FindPlayerByOwner(long ownerUid)
         {
-            foreach (Player allPlayer in Player.GetAllPlayers())
+            foreach (Player player in Player.GetAllPlayers())
             {
-                if ((UnityEngine.Object)(object)allPlayer != (UnityEngine.Object)null && OwnerOf(allPlayer) == ownerUid)
+                if (player != null && OwnerOf(player) == ownerUid)
                 {
-                    return allPlayer;
+                    return player;
                 }
             }
             return null;
@@ -418,39 +418,39 @@ namespace JaldaRel.VFX
         {
             try
             {
-                FxInstance value;
-                if (table.TryGetValue(key, out value) && (UnityEngine.Object)(object)value != (UnityEngine.Object)null)
+                FxInstance existing;
+                if (table.TryGetValue(key, out existing) && existing != null)
                 {
-                    UnityEngine.Object.Destroy((UnityEngine.Object)(object)((Component)value).gameObject);
+                    UnityEngine.Object.Destroy(existing.gameObject);
                 }
                 // Also drops entries whose instance was already destroyed.
                 table.Remove(key);
-                GameObject val = UnityEngine.Object.Instantiate<GameObject>(prefab);
+                GameObject instance = UnityEngine.Object.Instantiate(prefab);
                 // Parented with an identity local transform, so the effect follows the player.
-                val.transform.SetParent(((Component)player).transform, false);
-                val.transform.localPosition = Vector3.zero;
-                val.transform.localRotation = Quaternion.identity;
-                val.transform.localScale = Vector3.one;
+                instance.transform.SetParent(player.transform, false);
+                instance.transform.localPosition = Vector3.zero;
+                instance.transform.localRotation = Quaternion.identity;
+                instance.transform.localScale = Vector3.one;
                 // The default of 0 leaves the Burst child at its authored size. Target effects
                 // rely on this.
                 if (burstScale > 0f)
                 {
-                    Transform val2 = val.transform.Find("Burst");
-                    if ((UnityEngine.Object)(object)val2 != (UnityEngine.Object)null)
+                    Transform burst = instance.transform.Find("Burst");
+                    if (burst != null)
                     {
-                        val2.localScale = (Vector3.one * burstScale);
+                        burst.localScale = Vector3.one * burstScale;
                     }
                 }
-                DoubleCrosses(val);
-                FxInstance fxInstance = val.AddComponent<FxInstance>();
+                DoubleCrosses(instance);
+                FxInstance fxInstance = instance.AddComponent<FxInstance>();
                 // Duration is clamped to 0.5..600 s.
-                fxInstance.Begin(Mathf.Clamp(duration, 0.5f, 600f), loopDelay);
+                fxInstance.Begin(Mathf.Clamp(duration, 0.5f, MaxDuration), loopDelay);
                 table[key] = fxInstance;
                 return true;
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinHealFx] spawn failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinHealFx] spawn failed: " + ex.Message);
                 return false;
             }
         }
@@ -461,28 +461,28 @@ namespace JaldaRel.VFX
         /// </summary>
         private static void DoubleCrosses(GameObject go)
         {
-            foreach (ParticleSystem item in from ps in go.GetComponentsInChildren<ParticleSystem>(true)
-                                            where ((UnityEngine.Object)(object)ps).name == "Crosses"
+            foreach (ParticleSystem system in from ps in go.GetComponentsInChildren<ParticleSystem>(true)
+                                            where ps.name == CrossesName
                                             select ps)
             {
-                ParticleSystem.MainModule main = item.main;
-                main.maxParticles = Mathf.RoundToInt((float)main.maxParticles * 2f);
-                ParticleSystem.EmissionModule emission = item.emission;
-                emission.rateOverTimeMultiplier *= 2f;
+                ParticleSystem.MainModule main = system.main;
+                main.maxParticles = Mathf.RoundToInt(main.maxParticles * CrossesMultiplier);
+                ParticleSystem.EmissionModule emission = system.emission;
+                emission.rateOverTimeMultiplier *= CrossesMultiplier;
                 int burstCount = emission.burstCount;
                 if (burstCount <= 0)
                 {
                     continue;
                 }
-                ParticleSystem.Burst[] array = new ParticleSystem.Burst[burstCount];
-                emission.GetBursts(array);
+                ParticleSystem.Burst[] bursts = new ParticleSystem.Burst[burstCount];
+                emission.GetBursts(bursts);
                 for (int i = 0; i < burstCount; i++)
                 {
                     // Rebuilding from constantMin and constantMax turns any curve-based burst
                     // count into a two-constant range.
-                    array[i].count = new ParticleSystem.MinMaxCurve(array[i].count.constantMin * 2f, array[i].count.constantMax * 2f);
+                    bursts[i].count = new ParticleSystem.MinMaxCurve(bursts[i].count.constantMin * CrossesMultiplier, bursts[i].count.constantMax * CrossesMultiplier);
                 }
-                emission.SetBursts(array);
+                emission.SetBursts(bursts);
             }
         }
 
@@ -491,16 +491,16 @@ namespace JaldaRel.VFX
         /// </summary>
         private static bool StopTable(Dictionary<long, FxInstance> table, long key)
         {
-            if (!table.TryGetValue(key, out var value))
+            if (!table.TryGetValue(key, out var instance))
             {
                 return false;
             }
             table.Remove(key);
-            if ((UnityEngine.Object)(object)value == (UnityEngine.Object)null)
+            if (instance == null)
             {
                 return false;
             }
-            value.EndNow();
+            instance.EndNow();
             return true;
         }
 
@@ -510,11 +510,11 @@ namespace JaldaRel.VFX
             _tried = true;
             try
             {
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("JaldaRel.asset.Resources.paladinhealfx"))
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName))
                 {
                     if (stream == null)
                     {
-                        Plugin.Log.LogWarning((object)"[PaladinHealFx] paladinhealfx resource not found - fallback to vanilla VFX");
+                        Plugin.Log.LogWarning("[PaladinHealFx] paladinhealfx resource not found - fallback to vanilla VFX");
                         return;
                     }
                     MemoryStream memoryStream = new MemoryStream();
@@ -522,19 +522,19 @@ namespace JaldaRel.VFX
                     // The embedded stream is copied into a byte array for LoadFromMemory.
                     _bundle = AssetBundle.LoadFromMemory(memoryStream.ToArray());
                 }
-                if ((UnityEngine.Object)(object)_bundle == (UnityEngine.Object)null)
+                if (_bundle == null)
                 {
-                    Plugin.Log.LogWarning((object)"[PaladinHealFx] paladinhealfx bundle load failed - fallback to vanilla VFX");
+                    Plugin.Log.LogWarning("[PaladinHealFx] paladinhealfx bundle load failed - fallback to vanilla VFX");
                     return;
                 }
-                _castPrefab = LoadPrefab("fx_paladin_heal_cast");
-                _targetPrefab = LoadPrefab("fx_paladin_heal_target");
-                int num = (((UnityEngine.Object)(object)_castPrefab != (UnityEngine.Object)null) ? 1 : 0) + (((UnityEngine.Object)(object)_targetPrefab != (UnityEngine.Object)null) ? 1 : 0);
-                Plugin.Log.LogInfo((object)$"[PaladinHealFx] bundle loaded: prefabs {num}");
+                _castPrefab = LoadPrefab(CastPrefabName);
+                _targetPrefab = LoadPrefab(TargetPrefabName);
+                int prefabCount = ((_castPrefab != null) ? 1 : 0) + ((_targetPrefab != null) ? 1 : 0);
+                Plugin.Log.LogInfo($"[PaladinHealFx] bundle loaded: prefabs {prefabCount}");
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinHealFx] bundle load exception: " + ex.Message + " - fallback to vanilla VFX"));
+                Plugin.Log.LogWarning("[PaladinHealFx] bundle load exception: " + ex.Message + " - fallback to vanilla VFX");
                 // Null prefabs make Ready false, so no bundle effects are spawned.
                 _castPrefab = null;
                 _targetPrefab = null;
@@ -547,26 +547,26 @@ namespace JaldaRel.VFX
         /// </summary>
         private static GameObject LoadPrefab(string prefabName)
         {
-            GameObject val = _bundle.LoadAsset<GameObject>(prefabName);
-            if ((UnityEngine.Object)(object)val == (UnityEngine.Object)null)
+            GameObject prefab = _bundle.LoadAsset<GameObject>(prefabName);
+            if (prefab == null)
             {
-                Plugin.Log.LogWarning((object)("[PaladinHealFx] prefab missing in bundle: " + prefabName));
+                Plugin.Log.LogWarning("[PaladinHealFx] prefab missing in bundle: " + prefabName);
                 return null;
             }
-            Renderer[] componentsInChildren = val.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer val2 in componentsInChildren)
+            Renderer[] renderers = prefab.GetComponentsInChildren<Renderer>(true);
+            foreach (Renderer renderer in renderers)
             {
-                Material[] sharedMaterials = val2.sharedMaterials;
-                foreach (Material val3 in sharedMaterials)
+                Material[] sharedMaterials = renderer.sharedMaterials;
+                foreach (Material material in sharedMaterials)
                 {
-                    if (!((UnityEngine.Object)(object)val3 == (UnityEngine.Object)null) && ((UnityEngine.Object)(object)val3.shader == (UnityEngine.Object)null || !val3.shader.isSupported))
+                    if (material != null && (material.shader == null || !material.shader.isSupported))
                     {
-                        Plugin.Log.LogWarning((object)$"[PaladinHealFx] shader {(((UnityEngine.Object)(object)val3.shader != (UnityEngine.Object)null) ? ((UnityEngine.Object)val3.shader).name : "(null)")} of {prefabName} unsupported on {SystemInfo.graphicsDeviceType}");
+                        Plugin.Log.LogWarning($"[PaladinHealFx] shader {((material.shader != null) ? material.shader.name : "(null)")} of {prefabName} unsupported on {SystemInfo.graphicsDeviceType}");
                         return null;
                     }
                 }
             }
-            return val;
+            return prefab;
         }
 
         /// <summary>
@@ -586,7 +586,7 @@ namespace JaldaRel.VFX
                 _systems = GetComponentsInChildren<ParticleSystem>(true);
                 foreach (ParticleSystem system in _systems)
                 {
-                    if ((UnityEngine.Object)(object)system != (UnityEngine.Object)null)
+                    if (system != null)
                     {
                         // Children are not included because every system is already in the list.
                         system.Play(false);
@@ -597,7 +597,7 @@ namespace JaldaRel.VFX
 
             private IEnumerator Lifetime(float duration, float loopDelay)
             {
-                yield return (object)new WaitForSeconds(duration);
+                yield return new WaitForSeconds(duration);
                 // If the duration is no longer than the loop delay, the object is destroyed
                 // without a fade. For example, a 2 s target effect with a 2.2 s delay is simply
                 // removed.
@@ -605,7 +605,7 @@ namespace JaldaRel.VFX
                 {
                     if (!_ending)
                     {
-                        UnityEngine.Object.Destroy((UnityEngine.Object)(object)gameObject);
+                        UnityEngine.Object.Destroy(gameObject);
                     }
                     yield break;
                 }
@@ -628,7 +628,7 @@ namespace JaldaRel.VFX
                 // directly.
                 if (!isActiveAndEnabled)
                 {
-                    UnityEngine.Object.Destroy((UnityEngine.Object)(object)gameObject);
+                    UnityEngine.Object.Destroy(gameObject);
                 }
                 else
                 {
@@ -642,7 +642,7 @@ namespace JaldaRel.VFX
             private IEnumerator FadeAndDestroy()
             {
                 Transform loop = transform.Find("Loop");
-                if ((UnityEngine.Object)(object)loop != (UnityEngine.Object)null && loop.gameObject.activeInHierarchy)
+                if (loop != null && loop.gameObject.activeInHierarchy)
                 {
                     _loopRenderers = loop.GetComponentsInChildren<Renderer>(true);
                     MaterialPropertyBlock block = new MaterialPropertyBlock();
@@ -651,11 +651,11 @@ namespace JaldaRel.VFX
                     int steps = Mathf.Max(1, Mathf.RoundToInt(FadeTime / FadeStep));
                     for (int i = 1; i <= steps; i++)
                     {
-                        yield return (object)new WaitForSeconds(FadeStep);
-                        float alpha = 1f - (float)i / (float)steps;
+                        yield return new WaitForSeconds(FadeStep);
+                        float alpha = 1f - (float)i / steps;
                         foreach (Renderer renderer in _loopRenderers)
                         {
-                            if ((UnityEngine.Object)(object)renderer == (UnityEngine.Object)null)
+                            if (renderer == null)
                             {
                                 continue;
                             }
@@ -669,13 +669,13 @@ namespace JaldaRel.VFX
                     // Clears any remaining loop particles so none linger after the mesh has faded.
                     foreach (ParticleSystem ps in loop.GetComponentsInChildren<ParticleSystem>(true))
                     {
-                        if ((UnityEngine.Object)(object)ps != (UnityEngine.Object)null)
+                        if (ps != null)
                         {
                             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                         }
                     }
                 }
-                UnityEngine.Object.Destroy((UnityEngine.Object)(object)gameObject);
+                UnityEngine.Object.Destroy(gameObject);
             }
         }
     }
