@@ -54,7 +54,7 @@ namespace JaldaRel.VFX
         /// </summary>
         internal static bool PlaySummon(Player caster, int variant)
         {
-            if ((UnityEngine.Object)(object)caster == (UnityEngine.Object)null || !SpawnSummon(caster, variant * 2))
+            if (caster == null || !SpawnSummon(caster, variant * 2))
             {
                 return false;
             }
@@ -78,7 +78,7 @@ namespace JaldaRel.VFX
 
         internal static void Register()
         {
-            ZRoutedRpc.instance.Register<int, Vector3, Vector3>("CST_PaladinJudgmentFx", (Action<long, int, Vector3, Vector3>)OnReceive);
+            ZRoutedRpc.instance.Register<int, Vector3, Vector3>(RpcName, OnReceive);
         }
 
         private static void Broadcast(int kind, Vector3 pos, Vector3 data)
@@ -93,7 +93,7 @@ namespace JaldaRel.VFX
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinJudgmentFx] broadcast failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinJudgmentFx] broadcast failed: " + ex.Message);
             }
         }
 
@@ -107,19 +107,19 @@ namespace JaldaRel.VFX
                 }
                 Player localPlayer = Player.m_localPlayer;
                 // Kinds outside 0..3 are dropped, which also keeps the Prefabs index in bounds.
-                if (!((UnityEngine.Object)(object)localPlayer == (UnityEngine.Object)null) && kind >= 0 && kind <= 3)
+                if (localPlayer != null && kind >= 0 && kind <= 3)
                 {
                     if ((kind & 1) == 0)
                     {
                         // Summon distance is measured to the caster. Strike distance is measured
                         // to the strike point.
-                        Player val = FindPlayerByOwner(DecodeUid(pos));
-                        if (!((UnityEngine.Object)(object)val == (UnityEngine.Object)null) && !((((Component)localPlayer).transform.position - ((Component)val).transform.position).sqrMagnitude > 8100f))
+                        Player caster = FindPlayerByOwner(DecodeUid(pos));
+                        if (caster != null && !((localPlayer.transform.position - caster.transform.position).sqrMagnitude > ReceiveMaxDistance * ReceiveMaxDistance))
                         {
-                            SpawnSummon(val, kind);
+                            SpawnSummon(caster, kind);
                         }
                     }
-                    else if (!((((Component)localPlayer).transform.position - pos).sqrMagnitude > 8100f))
+                    else if (!((localPlayer.transform.position - pos).sqrMagnitude > ReceiveMaxDistance * ReceiveMaxDistance))
                     {
                         SpawnStrike(kind, pos, data.x, data.y, data.z);
                     }
@@ -127,7 +127,7 @@ namespace JaldaRel.VFX
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinJudgmentFx] receive failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinJudgmentFx] receive failed: " + ex.Message);
             }
         }
 
@@ -137,38 +137,37 @@ namespace JaldaRel.VFX
         private static bool SpawnSummon(Player caster, int kind)
         {
             GameObject prefab = GetPrefab(kind);
-            if ((UnityEngine.Object)(object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 return false;
             }
             try
             {
-                GameObject val = UnityEngine.Object.Instantiate<GameObject>(prefab, ((Component)caster).transform);
-                val.transform.localPosition = Vector3.zero;
-                val.transform.localRotation = Quaternion.identity;
-                UnityEngine.Object.Destroy((UnityEngine.Object)(object)val, 1.2f);
-                Vector3 position = ((Component)caster).transform.position;
-                Vector3 groundNormal = GetGroundNormal(position, position.y + 2f);
+                GameObject fx = UnityEngine.Object.Instantiate(prefab, caster.transform);
+                fx.transform.localPosition = Vector3.zero;
+                fx.transform.localRotation = Quaternion.identity;
+                UnityEngine.Object.Destroy(fx, SummonLifetime);
+                Vector3 position = caster.transform.position;
+                Vector3 groundNormal = GetGroundNormal(position, position.y + GroundRayUp);
                 // On flat ground, Ground children keep their authored rotation.
                 if (groundNormal != Vector3.up)
                 {
-                    Transform[] componentsInChildren = val.GetComponentsInChildren<Transform>(true);
-                    foreach (Transform val2 in componentsInChildren)
+                    foreach (Transform child in fx.GetComponentsInChildren<Transform>(true))
                     {
                         // The root is excluded. Only descendants named Ground get a world-space
                         // tilt matching the slope.
-                        if ((UnityEngine.Object)(object)val2 != (UnityEngine.Object)(object)val.transform && ((UnityEngine.Object)(object)val2).name == "Ground")
+                        if (child != fx.transform && child.name == GroundChild)
                         {
-                            val2.rotation = Quaternion.FromToRotation(Vector3.up, groundNormal);
+                            child.rotation = Quaternion.FromToRotation(Vector3.up, groundNormal);
                         }
                     }
                 }
-                PlayAll(val);
+                PlayAll(fx);
                 return true;
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinJudgmentFx] summon spawn failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinJudgmentFx] summon spawn failed: " + ex.Message);
                 return false;
             }
         }
@@ -176,7 +175,7 @@ namespace JaldaRel.VFX
         private static bool SpawnStrike(int kind, Vector3 pos, float fwdX, float fwdZ, float range)
         {
             GameObject prefab = GetPrefab(kind);
-            if ((UnityEngine.Object)(object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 return false;
             }
@@ -184,43 +183,41 @@ namespace JaldaRel.VFX
             {
                 // Uses the horizontal forward only. A near-zero vector falls back to world
                 // forward.
-                Vector3 val = new Vector3(fwdX, 0f, fwdZ);
-                if (val.sqrMagnitude < 0.0001f)
+                Vector3 flatForward = new Vector3(fwdX, 0f, fwdZ);
+                if (flatForward.sqrMagnitude < 0.0001f)
                 {
-                    val = Vector3.forward;
+                    flatForward = Vector3.forward;
                 }
-                Vector3 vector = GetGroundNormal(pos, pos.y + 2f);
+                Vector3 groundNormal = GetGroundNormal(pos, pos.y + GroundRayUp);
                 // The yaw is applied first, then the tilt onto the ground normal.
-                Quaternion quaternion = Quaternion.FromToRotation(Vector3.up, vector) * Quaternion.LookRotation(val.normalized, Vector3.up);
-                GameObject val2 = UnityEngine.Object.Instantiate<GameObject>(prefab, pos, quaternion);
-                UnityEngine.Object.Destroy((UnityEngine.Object)(object)val2, 6f);
+                Quaternion rotation = Quaternion.FromToRotation(Vector3.up, groundNormal) * Quaternion.LookRotation(flatForward.normalized, Vector3.up);
+                GameObject fx = UnityEngine.Object.Instantiate(prefab, pos, rotation);
+                UnityEngine.Object.Destroy(fx, StrikeLifetime);
                 // Scale is range / BaseRange, clamped to 0.5..2.5, relative to the prefab's scale.
                 // For example, range 12 gives 1.5, and range 2 gives 0.25 raised to 0.5.
-                val2.transform.localScale = prefab.transform.localScale * Mathf.Clamp(range / 8f, 0.5f, 2.5f);
-                PlayAll(val2);
+                fx.transform.localScale = prefab.transform.localScale * Mathf.Clamp(range / BaseRange, 0.5f, 2.5f);
+                PlayAll(fx);
                 return true;
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinJudgmentFx] strike spawn failed: " + ex.Message));
+                Plugin.Log.LogWarning("[PaladinJudgmentFx] strike spawn failed: " + ex.Message);
                 return false;
             }
         }
 
         private static void PlayAll(GameObject go)
         {
-            ParticleSystem[] componentsInChildren = go.GetComponentsInChildren<ParticleSystem>(true);
-            foreach (ParticleSystem val in componentsInChildren)
+            foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
-                ParticleSystem.MainModule val2 = val.main;
+                ParticleSystem.MainModule main = ps.main;
                 // Hierarchy scaling lets the root scale set by SpawnStrike affect the particles.
                 // It is set before playing.
-                val2.scalingMode = ParticleSystemScalingMode.Hierarchy;
+                main.scalingMode = ParticleSystemScalingMode.Hierarchy;
             }
-            ParticleSystem[] componentsInChildren2 = go.GetComponentsInChildren<ParticleSystem>(true);
-            foreach (ParticleSystem val3 in componentsInChildren2)
+            foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
-                val3.Play(true);
+                ps.Play(true);
             }
         }
 
@@ -230,8 +227,8 @@ namespace JaldaRel.VFX
         /// </summary>
         internal static float SampleGroundY(Vector3 p, float rayY, float fallbackY)
         {
-            ZoneSystem instance = ZoneSystem.instance;
-            if ((UnityEngine.Object)(object)instance != (UnityEngine.Object)null && instance.GetSolidHeight(new Vector3(p.x, rayY, p.z), out var height, 0))
+            ZoneSystem zoneSystem = ZoneSystem.instance;
+            if (zoneSystem != null && zoneSystem.GetSolidHeight(new Vector3(p.x, rayY, p.z), out var height, 0))
             {
                 return height;
             }
@@ -242,35 +239,35 @@ namespace JaldaRel.VFX
         {
             try
             {
-                ZoneSystem instance = ZoneSystem.instance;
-                if ((UnityEngine.Object)(object)instance == (UnityEngine.Object)null)
+                ZoneSystem zoneSystem = ZoneSystem.instance;
+                if (zoneSystem == null)
                 {
                     return Vector3.up;
                 }
                 // Sample offset in metres, equal to GroundSampleRadius.
-                float num = 3f;
+                float offset = GroundSampleRadius;
                 // NaN marks a failed centre sample. Failed side samples fall back to the centre
                 // height instead, giving zero slope on that axis.
-                float num2 = SampleGroundY(p, rayY, float.NaN);
-                if (float.IsNaN(num2))
+                float centerY = SampleGroundY(p, rayY, float.NaN);
+                if (float.IsNaN(centerY))
                 {
                     return Vector3.up;
                 }
-                float num3 = SampleGroundY(p + new Vector3(num, 0f, 0f), rayY, num2);
-                float num4 = SampleGroundY(p - new Vector3(num, 0f, 0f), rayY, num2);
-                float num5 = SampleGroundY(p + new Vector3(0f, 0f, num), rayY, num2);
-                float num6 = SampleGroundY(p - new Vector3(0f, 0f, num), rayY, num2);
+                float eastY = SampleGroundY(p + new Vector3(offset, 0f, 0f), rayY, centerY);
+                float westY = SampleGroundY(p - new Vector3(offset, 0f, 0f), rayY, centerY);
+                float northY = SampleGroundY(p + new Vector3(0f, 0f, offset), rayY, centerY);
+                float southY = SampleGroundY(p - new Vector3(0f, 0f, offset), rayY, centerY);
                 // Central differences over 6 m. For example, with east 1.5 higher than west, x =
                 // -1.5 / 6 = -0.25, giving a normal tilted about 14 degrees.
-                Vector3 val = new Vector3((0f - (num3 - num4)) / (2f * num), 1f, (0f - (num5 - num6)) / (2f * num)).normalized;
-                float num7 = Vector3.Angle(Vector3.up, val);
-                if (num7 > 35f)
+                Vector3 normal = new Vector3((0f - (eastY - westY)) / (2f * offset), 1f, (0f - (northY - southY)) / (2f * offset)).normalized;
+                float tilt = Vector3.Angle(Vector3.up, normal);
+                if (tilt > MaxGroundTilt)
                 {
                     // Limits the tilt to MaxGroundTilt. For example, 50 degrees uses a slerp
                     // factor of 0.7, which gives 35 degrees.
-                    val = Vector3.Slerp(Vector3.up, val, 35f / num7);
+                    normal = Vector3.Slerp(Vector3.up, normal, MaxGroundTilt / tilt);
                 }
-                return val;
+                return normal;
             }
             catch
             {
@@ -288,7 +285,7 @@ namespace JaldaRel.VFX
             {
                 Load();
             }
-            if ((UnityEngine.Object)(object)_bundle == (UnityEngine.Object)null)
+            if (_bundle == null)
             {
                 return null;
             }
@@ -297,10 +294,10 @@ namespace JaldaRel.VFX
                 _guardTried = true;
                 try
                 {
-                    GameObject val = _bundle.LoadAsset<GameObject>("Judgment_Guard_Zone");
-                    if ((UnityEngine.Object)(object)val != (UnityEngine.Object)null && ShadersSupported(val, out var _))
+                    GameObject prefab = _bundle.LoadAsset<GameObject>(GuardPrefabName);
+                    if (prefab != null && ShadersSupported(prefab, out var _))
                     {
-                        _guardPrefab = val;
+                        _guardPrefab = prefab;
                     }
                 }
                 catch
@@ -329,48 +326,48 @@ namespace JaldaRel.VFX
             _tried = true;
             try
             {
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("JaldaRel.asset.Resources.paladinjudgment"))
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName))
                 {
                     if (stream == null)
                     {
-                        Plugin.Log.LogWarning((object)"[PaladinJudgmentFx] paladinjudgment embedded resource not found - fallback to vanilla effects");
+                        Plugin.Log.LogWarning("[PaladinJudgmentFx] paladinjudgment embedded resource not found - fallback to vanilla effects");
                         return;
                     }
                     MemoryStream memoryStream = new MemoryStream();
                     stream.CopyTo(memoryStream);
                     _bundle = AssetBundle.LoadFromMemory(memoryStream.ToArray());
                 }
-                if ((UnityEngine.Object)(object)_bundle == (UnityEngine.Object)null)
+                if (_bundle == null)
                 {
-                    Plugin.Log.LogWarning((object)"[PaladinJudgmentFx] paladinjudgment bundle load failed - fallback to vanilla effects");
+                    Plugin.Log.LogWarning("[PaladinJudgmentFx] paladinjudgment bundle load failed - fallback to vanilla effects");
                     return;
                 }
                 // A missing or unsupported prefab leaves only its own slot null. The other prefabs
                 // still load.
-                int num = 0;
+                int loaded = 0;
                 for (int i = 0; i < PrefabNames.Length; i++)
                 {
-                    GameObject val = _bundle.LoadAsset<GameObject>(PrefabNames[i]);
-                    if ((UnityEngine.Object)(object)val == (UnityEngine.Object)null)
+                    GameObject prefab = _bundle.LoadAsset<GameObject>(PrefabNames[i]);
+                    if (prefab == null)
                     {
-                        Plugin.Log.LogWarning((object)("[PaladinJudgmentFx] prefab not found in bundle: " + PrefabNames[i]));
+                        Plugin.Log.LogWarning("[PaladinJudgmentFx] prefab not found in bundle: " + PrefabNames[i]);
                         continue;
                     }
-                    if (!ShadersSupported(val, out var badShader))
+                    if (!ShadersSupported(prefab, out var badShader))
                     {
-                        Plugin.Log.LogWarning((object)$"[PaladinJudgmentFx] shader {badShader} unsupported on {SystemInfo.graphicsDeviceType} ({PrefabNames[i]})");
+                        Plugin.Log.LogWarning($"[PaladinJudgmentFx] shader {badShader} unsupported on {SystemInfo.graphicsDeviceType} ({PrefabNames[i]})");
                         continue;
                     }
-                    Prefabs[i] = val;
-                    num++;
+                    Prefabs[i] = prefab;
+                    loaded++;
                 }
-                Plugin.Log.LogInfo((object)$"[PaladinJudgmentFx] bundle loaded ({num}/{PrefabNames.Length} prefabs), graphics API={SystemInfo.graphicsDeviceType}");
+                Plugin.Log.LogInfo($"[PaladinJudgmentFx] bundle loaded ({loaded}/{PrefabNames.Length} prefabs), graphics API={SystemInfo.graphicsDeviceType}");
             }
             catch (System.Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[PaladinJudgmentFx] bundle load exception: " + ex.Message + " - fallback to vanilla effects"));
+                Plugin.Log.LogWarning("[PaladinJudgmentFx] bundle load exception: " + ex.Message + " - fallback to vanilla effects");
                 // After an exception, every slot is cleared, so all spawns return false.
-                Array.Clear((Array)Prefabs, 0, Prefabs.Length);
+                Array.Clear(Prefabs, 0, Prefabs.Length);
             }
         }
 
@@ -381,23 +378,21 @@ namespace JaldaRel.VFX
         private static bool ShadersSupported(GameObject prefab, out string badShader)
         {
             badShader = null;
-            Renderer[] componentsInChildren = prefab.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer val in componentsInChildren)
+            foreach (Renderer renderer in prefab.GetComponentsInChildren<Renderer>(true))
             {
-                Material[] sharedMaterials = val.sharedMaterials;
-                foreach (Material val2 in sharedMaterials)
+                foreach (Material material in renderer.sharedMaterials)
                 {
-                    if (!((UnityEngine.Object)(object)val2 == (UnityEngine.Object)null) && ((UnityEngine.Object)(object)val2.shader == (UnityEngine.Object)null || !val2.shader.isSupported))
+                    if (material != null && (material.shader == null || !material.shader.isSupported))
                     {
-                        badShader = (((UnityEngine.Object)(object)val2.shader != (UnityEngine.Object)null) ? ((UnityEngine.Object)val2.shader).name : "(null)");
+                        badShader = ((material.shader != null) ? material.shader.name : "(null)");
                         return false;
                     }
                 }
-                ParticleSystemRenderer particleSystemRenderer = val as ParticleSystemRenderer;
-                Material val3 = (((UnityEngine.Object)(object)particleSystemRenderer != (UnityEngine.Object)null) ? particleSystemRenderer.trailMaterial : null);
-                if ((UnityEngine.Object)(object)val3 != (UnityEngine.Object)null && ((UnityEngine.Object)(object)val3.shader == (UnityEngine.Object)null || !val3.shader.isSupported))
+                ParticleSystemRenderer particleSystemRenderer = renderer as ParticleSystemRenderer;
+                Material trailMaterial = ((particleSystemRenderer != null) ? particleSystemRenderer.trailMaterial : null);
+                if (trailMaterial != null && (trailMaterial.shader == null || !trailMaterial.shader.isSupported))
                 {
-                    badShader = (((UnityEngine.Object)(object)val3.shader != (UnityEngine.Object)null) ? ((UnityEngine.Object)val3.shader).name : "(null)");
+                    badShader = ((trailMaterial.shader != null) ? trailMaterial.shader.name : "(null)");
                     return false;
                 }
             }
@@ -409,30 +404,30 @@ namespace JaldaRel.VFX
         /// </summary>
         private static Vector3 EncodeUid(long uid)
         {
-            ulong num = (ulong)uid;
-            return new Vector3((float)(num & 0x3FFFFF), (float)((num >> 22) & 0x3FFFFF), (float)(num >> 44));
+            ulong bits = (ulong)uid;
+            return new Vector3((float)(bits & 0x3FFFFF), (float)((bits >> 22) & 0x3FFFFF), (float)(bits >> 44));
         }
 
         private static long DecodeUid(Vector3 v)
         {
-            ulong num = (ulong)(long)v.x | ((ulong)(long)v.y << 22) | ((ulong)(long)v.z << 44);
-            return (long)num;
+            ulong bits = (ulong)(long)v.x | ((ulong)(long)v.y << 22) | ((ulong)(long)v.z << 44);
+            return (long)bits;
         }
 
         private static long OwnerOf(Player p)
         {
-            ZNetView component = ((Component)p).GetComponent<ZNetView>();
-            ZDO val = ((((UnityEngine.Object)(object)component != (UnityEngine.Object)null) && component.IsValid()) ? component.GetZDO() : null);
-            return (val != null) ? val.GetOwner() : 0;
+            ZNetView nview = p.GetComponent<ZNetView>();
+            ZDO zdo = ((nview != null && nview.IsValid()) ? nview.GetZDO() : null);
+            return (zdo != null) ? zdo.GetOwner() : 0;
         }
 
         private static Player FindPlayerByOwner(long ownerUid)
         {
-            foreach (Player allPlayer in Player.GetAllPlayers())
+            foreach (Player player in Player.GetAllPlayers())
             {
-                if ((UnityEngine.Object)(object)allPlayer != (UnityEngine.Object)null && OwnerOf(allPlayer) == ownerUid)
+                if (player != null && OwnerOf(player) == ownerUid)
                 {
-                    return allPlayer;
+                    return player;
                 }
             }
             return null;
