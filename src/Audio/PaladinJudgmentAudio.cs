@@ -67,10 +67,10 @@ namespace JaldaRel.Audio
         private static void Broadcast(int kind, Vector3 pos)
         {
             // Without a routed-RPC instance the sound stays local.
-            if ((object)ZRoutedRpc.instance == null) return;
+            if (ZRoutedRpc.instance == null) return;
             // The third Vector3 is unused and sent as zero to match the registered signature.
             try { ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, kind, pos, Vector3.zero); }
-            catch (Exception ex) { Plugin.Log.LogWarning((object)("[심판의 일격] audio broadcast failed: " + ex.Message)); }
+            catch (Exception ex) { Plugin.Log.LogWarning("[심판의 일격] audio broadcast failed: " + ex.Message); }
         }
 
         internal static void OnReceive(long sender, int kind, Vector3 pos, Vector3 data)
@@ -124,7 +124,7 @@ namespace JaldaRel.Audio
             }
             catch (Exception ex)
             {
-                Log.LogWarning((object)("[심판의 일격] sfx play failed(" + name + "): " + ex.Message));
+                Log.LogWarning("[심판의 일격] sfx play failed(" + name + "): " + ex.Message);
                 return false;
             }
         }
@@ -136,8 +136,8 @@ namespace JaldaRel.Audio
             GameObject prefab = SimpleVFX.GetPrefab("sfx_oozebomb_explode");
             if (prefab == null) return null;
             _sfxGroupTried = true;
-            AudioSource componentInChildren = prefab.GetComponentInChildren<AudioSource>(true);
-            if (componentInChildren != null) _sfxGroup = componentInChildren.outputAudioMixerGroup;
+            AudioSource source = prefab.GetComponentInChildren<AudioSource>(true);
+            if (source != null) _sfxGroup = source.outputAudioMixerGroup;
             return _sfxGroup;
         }
 
@@ -163,7 +163,7 @@ namespace JaldaRel.Audio
                 {
                     if (stream == null)
                     {
-                        Log.LogWarning((object)("[심판의 일격] 효과음 리소스 없음: " + res + " - 바닐라 사운드만 재생"));
+                        Log.LogWarning("[심판의 일격] 효과음 리소스 없음: " + res + " - 바닐라 사운드만 재생");
                         return null;
                     }
                     MemoryStream ms = new MemoryStream();
@@ -173,7 +173,7 @@ namespace JaldaRel.Audio
             }
             catch (Exception ex)
             {
-                Log.LogWarning((object)("[심판의 일격] 효과음 로드 실패(" + name + "): " + ex.Message + " - 바닐라 사운드만 재생"));
+                Log.LogWarning("[심판의 일격] 효과음 로드 실패(" + name + "): " + ex.Message + " - 바닐라 사운드만 재생");
                 return null;
             }
         }
