@@ -75,9 +75,9 @@ public class TankerGuardHUD : MonoBehaviour
 	{
 		if (!(_instance != null))
 		{
-			GameObject gameObject = new GameObject("TankerGuardHUD");
-			gameObject.AddComponent<TankerGuardHUD>();
-			Object.DontDestroyOnLoad(gameObject);
+			GameObject hudObject = new GameObject("TankerGuardHUD");
+			hudObject.AddComponent<TankerGuardHUD>();
+			Object.DontDestroyOnLoad(hudObject);
 		}
 	}
 
@@ -147,7 +147,7 @@ public class TankerGuardHUD : MonoBehaviour
 		RefreshBannerText();
 		_root.SetActive(true);
 		// Visible only while the 5 s display plus 0.5 s fade has not run out.
-		_bannerGO.SetActive(_bannerElapsed < BannerShowSeconds + 0.5f);
+		_bannerGO.SetActive(_bannerElapsed < BannerShowSeconds + BannerFadeSeconds);
 		base.enabled = true;
 		// Refresh now so the ring is correct in the same frame.
 		UpdateTimer();
@@ -156,9 +156,9 @@ public class TankerGuardHUD : MonoBehaviour
 	private void RefreshBannerText()
 	{
 		// Rounded for display, e.g. 29.6 becomes 30.
-		int num = Mathf.RoundToInt(Tanker_Config.TankerGuardRedirectPercentValue);
+		int percent = Mathf.RoundToInt(Tanker_Config.TankerGuardRedirectPercentValue);
 		_bannerTitle.text = L.Get("tanker_guard_hud_title");
-		_bannerDesc.text = ((TankerGuardLink.LocalRole == TankerGuardLink.Role.Tanker) ? L.Get("tanker_guard_hud_desc_tanker", num) : L.Get("tanker_guard_hud_desc_protected", TankerGuardLink.OtherName, num));
+		_bannerDesc.text = ((TankerGuardLink.LocalRole == TankerGuardLink.Role.Tanker) ? L.Get("tanker_guard_hud_desc_tanker", percent) : L.Get("tanker_guard_hud_desc_protected", TankerGuardLink.OtherName, percent));
 	}
 
 	private void Update()
@@ -176,15 +176,15 @@ public class TankerGuardHUD : MonoBehaviour
 	private void UpdateTimer()
 	{
 		// Negative remaining time counts as 0.
-		float num = Mathf.Max(0f, TankerGuardLink.RemainingSeconds);
+		float remaining = Mathf.Max(0f, TankerGuardLink.RemainingSeconds);
 		float totalSeconds = TankerGuardLink.TotalSeconds;
 		// A total of 0.01 s or less gives an empty ring instead of dividing by almost zero.
-		_ringFill.fillAmount = ((totalSeconds > 0.01f) ? Mathf.Clamp01(num / totalSeconds) : 0f);
+		_ringFill.fillAmount = ((totalSeconds > 0.01f) ? Mathf.Clamp01(remaining / totalSeconds) : 0f);
 		// Rounded up, so "00:01" shows until time is fully out; e.g. 65.2 s gives 66 and "01:06".
-		int num2 = Mathf.CeilToInt(num);
-		_timeText.text = $"{num2 / 60:00}:{num2 % 60:00}";
+		int wholeSeconds = Mathf.CeilToInt(remaining);
+		_timeText.text = $"{wholeSeconds / 60:00}:{wholeSeconds % 60:00}";
 		// At 5 s or less, alpha pulses between 0.6 and 1.0 about every 0.7 s.
-		_ringGroup.alpha = ((num <= 5f) ? (0.8f + 0.2f * Mathf.Sin(Time.unscaledTime * 9f)) : 1f);
+		_ringGroup.alpha = ((remaining <= BlinkThreshold) ? (0.8f + 0.2f * Mathf.Sin(Time.unscaledTime * 9f)) : 1f);
 	}
 
 	private void UpdateBanner()
@@ -193,13 +193,13 @@ public class TankerGuardHUD : MonoBehaviour
 		{
 			// Elapsed time only advances while the banner is shown.
 			_bannerElapsed += Time.unscaledDeltaTime;
-			if (_bannerElapsed >= 5.5f)
+			if (_bannerElapsed >= BannerShowSeconds + BannerFadeSeconds)
 			{
 				_bannerGO.SetActive(false);
 				return;
 			}
 			// Full alpha for 5 s, then a linear fade: 0.5 at 5.25 s, hidden at 5.5 s.
-			_bannerGroup.alpha = ((_bannerElapsed <= 5f) ? 1f : (1f - (_bannerElapsed - 5f) / 0.5f));
+			_bannerGroup.alpha = ((_bannerElapsed <= BannerShowSeconds) ? 1f : (1f - (_bannerElapsed - BannerShowSeconds) / BannerFadeSeconds));
 		}
 	}
 
@@ -228,71 +228,71 @@ public class TankerGuardHUD : MonoBehaviour
 
 	private void BuildRing(Transform parent)
 	{
-		GameObject gameObject = new GameObject("Ring", typeof(RectTransform), typeof(CanvasGroup));
-		gameObject.transform.SetParent(parent, worldPositionStays: false);
-		RectTransform component = gameObject.GetComponent<RectTransform>();
+		GameObject ring = new GameObject("Ring", typeof(RectTransform), typeof(CanvasGroup));
+		ring.transform.SetParent(parent, worldPositionStays: false);
+		RectTransform rect = ring.GetComponent<RectTransform>();
 		// Anchored at the top-right corner; RingOffset moves it left and down from there.
-		component.anchorMin = (component.anchorMax = new Vector2(1f, 1f));
-		component.pivot = new Vector2(1f, 1f);
-		component.anchoredPosition = RingOffset;
-		component.sizeDelta = new Vector2(160f, 160f);
-		_ringGroup = gameObject.GetComponent<CanvasGroup>();
+		rect.anchorMin = (rect.anchorMax = new Vector2(1f, 1f));
+		rect.pivot = new Vector2(1f, 1f);
+		rect.anchoredPosition = RingOffset;
+		rect.sizeDelta = new Vector2(160f, 160f);
+		_ringGroup = ring.GetComponent<CanvasGroup>();
 		// The ring never takes clicks or input.
 		_ringGroup.blocksRaycasts = false;
 		_ringGroup.interactable = false;
 		// 항상 표시되는 정적 레이어(외곽선 → 반투명 디스크). 시간은 링 중앙에 표시한다.
-		CreateImage(gameObject.transform, "Outline", _thinRingSprite, AmberDark, 160f);
-		CreateImage(gameObject.transform, "Disc", _discSprite, new Color(0.04f, 0.04f, 0.05f, 0.6f), 150f);
-		Image image = CreateImage(gameObject.transform, "Fill", _ringSprite, Gold, 136f);
-		image.type = Image.Type.Filled;
-		image.fillMethod = Image.FillMethod.Radial360;
+		CreateImage(ring.transform, "Outline", _thinRingSprite, AmberDark, 160f);
+		CreateImage(ring.transform, "Disc", _discSprite, new Color(0.04f, 0.04f, 0.05f, 0.6f), 150f);
+		Image fill = CreateImage(ring.transform, "Fill", _ringSprite, Gold, 136f);
+		fill.type = Image.Type.Filled;
+		fill.fillMethod = Image.FillMethod.Radial360;
 		// For Radial360, origin 2 is the top, so the ring shrinks counter-clockwise from the top.
-		image.fillOrigin = 2;
-		image.fillClockwise = false;
-		image.fillAmount = 1f;
-		_ringFill = image;
-		_timeText = CreateText(gameObject.transform, "Time", "00:30", 40, FontStyle.Bold, Cream, new Vector2(0f, 8f), new Vector2(140f, 50f), TextAnchor.MiddleCenter);
+		fill.fillOrigin = 2;
+		fill.fillClockwise = false;
+		fill.fillAmount = 1f;
+		_ringFill = fill;
+		_timeText = CreateText(ring.transform, "Time", "00:30", 40, FontStyle.Bold, Cream, new Vector2(0f, 8f), new Vector2(140f, 50f), TextAnchor.MiddleCenter);
 		_timeText.gameObject.AddComponent<Outline>().effectColor = new Color(0f, 0f, 0f, 0.9f);
-		Text text = CreateText(gameObject.transform, "Label", L.Get("tanker_guard_hud_remaining"), 14, FontStyle.Normal, Cream, new Vector2(0f, -26f), new Vector2(130f, 22f), TextAnchor.MiddleCenter);
-		text.gameObject.AddComponent<Outline>().effectColor = new Color(0f, 0f, 0f, 0.8f);
+		Text label = CreateText(ring.transform, "Label", L.Get("tanker_guard_hud_remaining"), 14, FontStyle.Normal, Cream, new Vector2(0f, -26f), new Vector2(130f, 22f), TextAnchor.MiddleCenter);
+		label.gameObject.AddComponent<Outline>().effectColor = new Color(0f, 0f, 0f, 0.8f);
 	}
 
 	private void BuildBanner(Transform parent)
 	{
 		_bannerGO = new GameObject("Banner", typeof(RectTransform), typeof(CanvasGroup));
 		_bannerGO.transform.SetParent(parent, worldPositionStays: false);
-		RectTransform component = _bannerGO.GetComponent<RectTransform>();
-		component.anchorMin = (component.anchorMax = new Vector2(0f, 1f));
-		component.pivot = new Vector2(0f, 1f);
-		component.anchoredPosition = new Vector2(40f, -40f);
-		component.sizeDelta = new Vector2(560f, 86f);
+		RectTransform bannerRect = _bannerGO.GetComponent<RectTransform>();
+		bannerRect.anchorMin = (bannerRect.anchorMax = new Vector2(0f, 1f));
+		bannerRect.pivot = new Vector2(0f, 1f);
+		bannerRect.anchoredPosition = new Vector2(40f, -40f);
+		bannerRect.sizeDelta = new Vector2(560f, 86f);
 		_bannerGroup = _bannerGO.GetComponent<CanvasGroup>();
 		_bannerGroup.blocksRaycasts = false;
 		_bannerGroup.interactable = false;
 		// The background fills the whole banner; the gold bar is 5 px wide on the left edge, at
 		// full height.
 		Stretch(CreateImage(_bannerGO.transform, "Bg", null, new Color(0f, 0f, 0f, 0.55f)).rectTransform);
-		Image image = CreateImage(_bannerGO.transform, "GoldBar", null, Gold);
-		RectTransform rectTransform = image.rectTransform;
-		rectTransform.anchorMin = new Vector2(0f, 0f);
-		rectTransform.anchorMax = new Vector2(0f, 1f);
-		rectTransform.pivot = new Vector2(0f, 0.5f);
-		rectTransform.anchoredPosition = Vector2.zero;
-		rectTransform.sizeDelta = new Vector2(5f, 0f);
-		Image image2 = CreateImage(_bannerGO.transform, "Icon", _shieldSprite, Color.white, 54f);
-		image2.rectTransform.anchorMin = (image2.rectTransform.anchorMax = new Vector2(0f, 0.5f));
-		image2.rectTransform.pivot = new Vector2(0f, 0.5f);
-		image2.rectTransform.anchoredPosition = new Vector2(18f, 0f);
+		Image goldBar = CreateImage(_bannerGO.transform, "GoldBar", null, Gold);
+		RectTransform goldBarRect = goldBar.rectTransform;
+		goldBarRect.anchorMin = new Vector2(0f, 0f);
+		goldBarRect.anchorMax = new Vector2(0f, 1f);
+		goldBarRect.pivot = new Vector2(0f, 0.5f);
+		goldBarRect.anchoredPosition = Vector2.zero;
+		goldBarRect.sizeDelta = new Vector2(5f, 0f);
+		Image icon = CreateImage(_bannerGO.transform, "Icon", _shieldSprite, Color.white, 54f);
+		icon.rectTransform.anchorMin = (icon.rectTransform.anchorMax = new Vector2(0f, 0.5f));
+		icon.rectTransform.pivot = new Vector2(0f, 0.5f);
+		icon.rectTransform.anchoredPosition = new Vector2(18f, 0f);
 		_bannerTitle = CreateText(_bannerGO.transform, "Title", "", 24, FontStyle.Bold, Gold, new Vector2(88f, -10f), new Vector2(460f, 30f), TextAnchor.MiddleLeft);
 		_bannerDesc = CreateText(_bannerGO.transform, "Desc", "", 17, FontStyle.Normal, Cream, new Vector2(88f, -42f), new Vector2(460f, 34f), TextAnchor.UpperLeft);
 		// Anchored top-left so each pos is measured from the banner's top-left corner, e.g. the
 		// title sits 88 px in and 10 px down.
-		Text[] array = new Text[2] { _bannerTitle, _bannerDesc };
-		for (int i = 0; i < array.Length; i++)
+		Text[] texts = new Text[2] { _bannerTitle, _bannerDesc };
+		for (int i = 0; i < texts.Length; i++)
 		{
-			RectTransform rectTransform3 = array[i].rectTransform;
-			rectTransform3.anchorMin = (rectTransform3.anchorMax = new Vector2(0f, 1f));
-			rectTransform3.pivot = new Vector2(0f, 1f);
+			RectTransform textRect = texts[i].rectTransform;
+			textRect.anchorMin = (textRect.anchorMax = new Vector2(0f, 1f));
+			textRect.pivot = new Vector2(0f, 1f);
 		}
 		_bannerGO.SetActive(value: false);
 	}
@@ -311,40 +311,40 @@ public class TankerGuardHUD : MonoBehaviour
 	/// </summary>
 	private static Image CreateImage(Transform parent, string name, Sprite sprite, Color color, float size = 0f)
 	{
-		GameObject gameObject = new GameObject(name, typeof(RectTransform), typeof(Image));
-		gameObject.transform.SetParent(parent, worldPositionStays: false);
-		RectTransform rectTransform = gameObject.GetComponent<RectTransform>();
-		Vector2 vector = (rectTransform.pivot = new Vector2(0.5f, 0.5f));
-		rectTransform.anchorMax = (rectTransform.anchorMin = vector);
+		GameObject imageObject = new GameObject(name, typeof(RectTransform), typeof(Image));
+		imageObject.transform.SetParent(parent, worldPositionStays: false);
+		RectTransform rectTransform = imageObject.GetComponent<RectTransform>();
+		Vector2 center = (rectTransform.pivot = new Vector2(0.5f, 0.5f));
+		rectTransform.anchorMax = (rectTransform.anchorMin = center);
 		rectTransform.anchoredPosition = Vector2.zero;
 		rectTransform.sizeDelta = new Vector2(size, size);
-		Image component = gameObject.GetComponent<Image>();
-		component.sprite = sprite;
-		component.color = color;
-		component.raycastTarget = false;
-		return component;
+		Image image = imageObject.GetComponent<Image>();
+		image.sprite = sprite;
+		image.color = color;
+		image.raycastTarget = false;
+		return image;
 	}
 
 	private static Text CreateText(Transform parent, string name, string content, int fontSize, FontStyle style, Color color, Vector2 pos, Vector2 size, TextAnchor align)
 	{
-		GameObject gameObject = new GameObject(name, typeof(RectTransform), typeof(Text));
-		gameObject.transform.SetParent(parent, worldPositionStays: false);
-		RectTransform rectTransform = gameObject.GetComponent<RectTransform>();
-		Vector2 vector = (rectTransform.pivot = new Vector2(0.5f, 0.5f));
-		rectTransform.anchorMax = (rectTransform.anchorMin = vector);
+		GameObject textObject = new GameObject(name, typeof(RectTransform), typeof(Text));
+		textObject.transform.SetParent(parent, worldPositionStays: false);
+		RectTransform rectTransform = textObject.GetComponent<RectTransform>();
+		Vector2 center = (rectTransform.pivot = new Vector2(0.5f, 0.5f));
+		rectTransform.anchorMax = (rectTransform.anchorMin = center);
 		rectTransform.anchoredPosition = pos;
 		rectTransform.sizeDelta = size;
-		Text component = gameObject.GetComponent<Text>();
-		component.raycastTarget = false;
-		component.text = content;
-		component.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
-		component.fontSize = fontSize;
-		component.fontStyle = style;
-		component.color = color;
-		component.alignment = align;
-		component.horizontalOverflow = HorizontalWrapMode.Wrap;
-		component.verticalOverflow = VerticalWrapMode.Overflow;
-		return component;
+		Text text = textObject.GetComponent<Text>();
+		text.raycastTarget = false;
+		text.text = content;
+		text.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+		text.fontSize = fontSize;
+		text.fontStyle = style;
+		text.color = color;
+		text.alignment = align;
+		text.horizontalOverflow = HorizontalWrapMode.Wrap;
+		text.verticalOverflow = VerticalWrapMode.Overflow;
+		return text;
 	}
 
 	private void CreateSprites()
@@ -371,26 +371,26 @@ public class TankerGuardHUD : MonoBehaviour
 	{
 		Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false);
 		texture2D.wrapMode = TextureWrapMode.Clamp;
-		Color32[] array = new Color32[size * size];
+		Color32[] pixels = new Color32[size * size];
 		// The centre lies between pixels (127.5 for 256), so the shape is symmetric.
-		float num = (float)(size - 1) * 0.5f;
+		float center = (size - 1) * 0.5f;
 		for (int i = 0; i < size; i++)
 		{
 			for (int j = 0; j < size; j++)
 			{
-				float num2 = Mathf.Sqrt(((float)j - num) * ((float)j - num) + ((float)i - num) * ((float)i - num));
+				float distance = Mathf.Sqrt((j - center) * (j - center) + (i - center) * (i - center));
 				// Alpha fades over one pixel at each radius for smooth edges: 0.5 at distance 127,
 				// 1 at 126.5.
-				float num3 = Mathf.Clamp01(rOuter - num2 + 0.5f);
+				float alpha = Mathf.Clamp01(rOuter - distance + 0.5f);
 				if (rInner > 0f)
 				{
-					num3 = Mathf.Min(num3, Mathf.Clamp01(num2 - rInner + 0.5f));
+					alpha = Mathf.Min(alpha, Mathf.Clamp01(distance - rInner + 0.5f));
 				}
 				// White pixels, so Image.color sets the final colour.
-				array[i * size + j] = new Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, (byte)Mathf.RoundToInt(num3 * 255f));
+				pixels[i * size + j] = new Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, (byte)Mathf.RoundToInt(alpha * 255f));
 			}
 		}
-		texture2D.SetPixels32(array);
+		texture2D.SetPixels32(pixels);
 		// The CPU copy is dropped; the pixels cannot be read back after this.
 		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
 		return texture2D;
@@ -402,38 +402,38 @@ public class TankerGuardHUD : MonoBehaviour
 	{
 		Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false);
 		texture2D.wrapMode = TextureWrapMode.Clamp;
-		Color32[] array = new Color32[size * size];
+		Color32[] pixels = new Color32[size * size];
 		for (int i = 0; i < size; i++)
 		{
 			for (int j = 0; j < size; j++)
 			{
-				float num = 0f;
-				float num2 = 0f;
+				float outerCoverage = 0f;
+				float innerCoverage = 0f;
 				for (int k = 0; k < 2; k++)
 				{
 					for (int l = 0; l < 2; l++)
 					{
 						// u runs from -1 to 1 across the width and v from 1 at row 0 to 0. Four
 						// subsamples at quarter offsets each add 0.25 coverage.
-						float u = ((float)j + 0.25f + (float)l * 0.5f) / (float)size * 2f - 1f;
-						float v = 1f - ((float)i + 0.25f + (float)k * 0.5f) / (float)size;
+						float u = (j + 0.25f + l * 0.5f) / size * 2f - 1f;
+						float v = 1f - (i + 0.25f + k * 0.5f) / size;
 						if (InShield(u, v, 0.92f))
 						{
-							num += 0.25f;
+							outerCoverage += 0.25f;
 						}
 						// A smaller shape, offset by 0.02 in v, marks the gold interior.
 						if (InShield(u, v - 0.02f, 0.68f))
 						{
-							num2 += 0.25f;
+							innerCoverage += 0.25f;
 						}
 					}
 				}
 				// Inner coverage blends from the amber border to gold; outer coverage sets alpha.
-				Color color = Color.Lerp(AmberDark, Gold, num2);
-				array[i * size + j] = new Color32((byte)(color.r * 255f), (byte)(color.g * 255f), (byte)(color.b * 255f), (byte)(num * 255f));
+				Color color = Color.Lerp(AmberDark, Gold, innerCoverage);
+				pixels[i * size + j] = new Color32((byte)(color.r * 255f), (byte)(color.g * 255f), (byte)(color.b * 255f), (byte)(outerCoverage * 255f));
 			}
 		}
-		texture2D.SetPixels32(array);
+		texture2D.SetPixels32(pixels);
 		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
 		return texture2D;
 	}
@@ -446,7 +446,7 @@ public class TankerGuardHUD : MonoBehaviour
 		{
 			return false;
 		}
-		float num = ((v < 0.5f) ? 1f : (1f - Mathf.Pow((v - 0.5f) / 0.47f, 1.6f)));
-		return Mathf.Abs(u) <= num * scale;
+		float halfWidth = ((v < 0.5f) ? 1f : (1f - Mathf.Pow((v - 0.5f) / 0.47f, 1.6f)));
+		return Mathf.Abs(u) <= halfWidth * scale;
 	}
 }
