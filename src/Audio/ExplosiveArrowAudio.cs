@@ -87,8 +87,8 @@ namespace JaldaRel.Audio
             GameObject prefab = SimpleVFX.GetPrefab("sfx_oozebomb_explode");
             if (prefab == null) return null;
             _sfxGroupTried = true;
-            AudioSource componentInChildren = prefab.GetComponentInChildren<AudioSource>(true);
-            if (componentInChildren != null) _sfxGroup = componentInChildren.outputAudioMixerGroup;
+            AudioSource prefabSource = prefab.GetComponentInChildren<AudioSource>(true);
+            if (prefabSource != null) _sfxGroup = prefabSource.outputAudioMixerGroup;
             return _sfxGroup;
         }
 
@@ -101,22 +101,22 @@ namespace JaldaRel.Audio
             // A name that failed once is never retried, so a missing resource isn't reloaded and
             // logged on every play.
             if (Failed.Contains(name)) return null;
-            AudioClip audioClip = Load(name);
-            if (audioClip == null) Failed.Add(name);
-            else Cache[name] = audioClip;
-            return audioClip;
+            AudioClip loaded = Load(name);
+            if (loaded == null) Failed.Add(name);
+            else Cache[name] = loaded;
+            return loaded;
         }
 
         private static AudioClip Load(string name)
         {
-            string text = "JaldaRel.asset.Resources." + name + ".wav";
+            string resourceName = "JaldaRel.asset.Resources." + name + ".wav";
             try
             {
-                using (Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(text))
+                using (Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
                     if (manifestResourceStream == null)
                     {
-                        Log.LogWarning((object)("[폭발 화살] 효과음 리소스 없음: " + text + " - 바닐라 사운드로 폴백"));
+                        Log.LogWarning("[폭발 화살] 효과음 리소스 없음: " + resourceName + " - 바닐라 사운드로 폴백");
                         return null;
                     }
                     MemoryStream memoryStream = new MemoryStream();
@@ -126,7 +126,7 @@ namespace JaldaRel.Audio
             }
             catch (Exception ex)
             {
-                Log.LogWarning((object)("[폭발 화살] 효과음 로드 실패(" + name + "): " + ex.Message + " - 바닐라 사운드로 폴백"));
+                Log.LogWarning("[폭발 화살] 효과음 로드 실패(" + name + "): " + ex.Message + " - 바닐라 사운드로 폴백");
                 return null;
             }
         }
@@ -137,49 +137,49 @@ namespace JaldaRel.Audio
             if (b.Length < 44 || b[0] != 82 || b[1] != 73 || b[2] != 70 || b[3] != 70)
                 throw new InvalidDataException("RIFF 아님");
             // These defaults hold only if no fmt chunk comes before the data chunk.
-            int num = 1;
-            int num2 = 16000;
-            int num3 = 16;
-            int num4 = -1;
-            int num5 = 0;
+            int channels = 1;
+            int sampleRate = 16000;
+            int bitsPerSample = 16;
+            int dataOffset = -1;
+            int dataLength = 0;
             // Chunks start after the 12-byte RIFF header (tag, size, form type).
-            int num6 = 12;
-            while (num6 + 8 <= b.Length)
+            int offset = 12;
+            while (offset + 8 <= b.Length)
             {
-                string @string = System.Text.Encoding.ASCII.GetString(b, num6, 4);
-                int num7 = BitConverter.ToInt32(b, num6 + 4);
-                if (@string == "fmt ")
+                string chunkId = System.Text.Encoding.ASCII.GetString(b, offset, 4);
+                int chunkSize = BitConverter.ToInt32(b, offset + 4);
+                if (chunkId == "fmt ")
                 {
                     // Fields are counted from the chunk id: channel count at 10, sample rate at
                     // 12, bits per sample at 22.
-                    num = BitConverter.ToInt16(b, num6 + 10);
-                    num2 = BitConverter.ToInt32(b, num6 + 12);
-                    num3 = BitConverter.ToInt16(b, num6 + 22);
+                    channels = BitConverter.ToInt16(b, offset + 10);
+                    sampleRate = BitConverter.ToInt32(b, offset + 12);
+                    bitsPerSample = BitConverter.ToInt16(b, offset + 22);
                 }
-                else if (@string == "data")
+                else if (chunkId == "data")
                 {
-                    num4 = num6 + 8;
+                    dataOffset = offset + 8;
                     // Clamped to the bytes actually present, so an overstated size can't read past
                     // the buffer.
-                    num5 = Mathf.Min(num7, b.Length - num4);
+                    dataLength = Mathf.Min(chunkSize, b.Length - dataOffset);
                     break;
                 }
                 // Chunk bodies are padded to an even length, e.g. a 13-byte chunk advances 8 + 13
                 // + 1 = 22.
-                num6 += 8 + num7 + (num7 & 1);
+                offset += 8 + chunkSize + (chunkSize & 1);
             }
             // Only 16-bit data with at least one channel is accepted.
-            if (num4 < 0 || num3 != 16 || num < 1)
-                throw new InvalidDataException(string.Format("지원하지 않는 WAV(bits={0}, ch={1})", num3, num));
+            if (dataOffset < 0 || bitsPerSample != 16 || channels < 1)
+                throw new InvalidDataException(string.Format("지원하지 않는 WAV(bits={0}, ch={1})", bitsPerSample, channels));
             // Frames = bytes / (2 × channels), e.g. 88200 bytes of stereo data → 22050 frames. A
             // trailing partial frame is dropped.
-            int num8 = num5 / (2 * num);
-            float[] array = new float[num8 * num];
-            for (int i = 0; i < array.Length; i++)
-                array[i] = (float)BitConverter.ToInt16(b, num4 + i * 2) / 32768f;
-            AudioClip audioClip = AudioClip.Create("CST_" + name, num8, num, num2, false);
-            SetDataMethod.Invoke(audioClip, new object[] { array, 0 });
-            return audioClip;
+            int frames = dataLength / (2 * channels);
+            float[] samples = new float[frames * channels];
+            for (int i = 0; i < samples.Length; i++)
+                samples[i] = BitConverter.ToInt16(b, dataOffset + i * 2) / 32768f;
+            AudioClip clip = AudioClip.Create("CST_" + name, frames, channels, sampleRate, false);
+            SetDataMethod.Invoke(clip, new object[] { samples, 0 });
+            return clip;
         }
     }
 }
