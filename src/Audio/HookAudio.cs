@@ -28,7 +28,7 @@ namespace JaldaRel.Audio
         {
             PlayAt(Latch, pos, 1f, 25f, 70f);
             // Logged after PlayAt, so this reports whether the latch clip actually loaded.
-            Plugin.Log.LogInfo((object)("[HookAudio] latch played, clip=" + (Cache.ContainsKey(Latch) ? "ok" : "missing")));
+            Plugin.Log.LogInfo("[HookAudio] latch played, clip=" + (Cache.ContainsKey(Latch) ? "ok" : "missing"));
         }
 
         internal static void PlayRetract(Vector3 pos)
@@ -66,7 +66,7 @@ namespace JaldaRel.Audio
             }
             catch (Exception ex)
             {
-                Log.LogWarning((object)("[HookAudio] play failed (" + name + "): " + ex.Message));
+                Log.LogWarning("[HookAudio] play failed (" + name + "): " + ex.Message);
             }
         }
 
@@ -78,8 +78,8 @@ namespace JaldaRel.Audio
             GameObject prefab = SimpleVFX.GetPrefab("sfx_oozebomb_explode");
             if (prefab == null) return null;
             _sfxGroupTried = true;
-            AudioSource componentInChildren = prefab.GetComponentInChildren<AudioSource>(true);
-            if (componentInChildren != null) _sfxGroup = componentInChildren.outputAudioMixerGroup;
+            AudioSource prefabSource = prefab.GetComponentInChildren<AudioSource>(true);
+            if (prefabSource != null) _sfxGroup = prefabSource.outputAudioMixerGroup;
             return _sfxGroup;
         }
 
@@ -107,7 +107,7 @@ namespace JaldaRel.Audio
                     {
                         // A missing resource is logged only at info level, and the hook then plays
                         // without sound.
-                        Log.LogInfo((object)("[HookAudio] sound resource missing, skipped: " + res));
+                        Log.LogInfo("[HookAudio] sound resource missing, skipped: " + res);
                         return null;
                     }
                     MemoryStream ms = new MemoryStream();
@@ -117,7 +117,7 @@ namespace JaldaRel.Audio
             }
             catch (Exception ex)
             {
-                Log.LogWarning((object)("[HookAudio] sound load failed (" + name + "): " + ex.Message));
+                Log.LogWarning("[HookAudio] sound load failed (" + name + "): " + ex.Message);
                 return null;
             }
         }
