@@ -29,9 +29,9 @@ namespace JaldaRel.Audio
                 // Created lazily and kept across scene loads.
                 if (_instance == null)
                 {
-                    GameObject gameObject = new GameObject("HeroAwakensSoundManager");
-                    UnityEngine.Object.DontDestroyOnLoad(gameObject);
-                    _instance = gameObject.AddComponent<HeroAwakensSoundManager>();
+                    GameObject managerObject = new GameObject("HeroAwakensSoundManager");
+                    UnityEngine.Object.DontDestroyOnLoad(managerObject);
+                    _instance = managerObject.AddComponent<HeroAwakensSoundManager>();
                 }
                 return _instance;
             }
@@ -74,7 +74,7 @@ namespace JaldaRel.Audio
             {
                 if (stream == null)
                 {
-                    Log.LogWarning((object)"[HeroAwakensSound] 리소스를 찾을 수 없음: JaldaRel.asset.Resources.HeroAwakens");
+                    Log.LogWarning("[HeroAwakensSound] 리소스를 찾을 수 없음: JaldaRel.asset.Resources.HeroAwakens");
                     isLoading = false;
                     yield break;
                 }
@@ -92,7 +92,7 @@ namespace JaldaRel.Audio
             }
             catch (Exception ex)
             {
-                Log.LogError((object)("[HeroAwakensSound] 임시 파일 생성 실패: " + ex.Message));
+                Log.LogError("[HeroAwakensSound] 임시 파일 생성 실패: " + ex.Message);
                 isLoading = false;
                 yield break;
             }
@@ -116,12 +116,12 @@ namespace JaldaRel.Audio
                     }
                     else
                     {
-                        Log.LogError((object)"[HeroAwakensSound] AudioClip이 유효하지 않음");
+                        Log.LogError("[HeroAwakensSound] AudioClip이 유효하지 않음");
                     }
                 }
                 else
                 {
-                    Log.LogError((object)("[HeroAwakensSound] AudioClip 로드 실패: " + www.error));
+                    Log.LogError("[HeroAwakensSound] AudioClip 로드 실패: " + www.error);
                 }
             }
 
