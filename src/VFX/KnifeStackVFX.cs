@@ -281,7 +281,7 @@ namespace JaldaRel.VFX
         private static void Broadcast(int kind, Vector3 pos, float value)
         {
             // This compares the reference directly rather than through any overloaded equality.
-            if ((object)ZRoutedRpc.instance == null) return;
+            if (ZRoutedRpc.instance == null) return;
             try
             {
                 // The value field carries the aura duration or the stack count, depending on the
