@@ -93,7 +93,7 @@ namespace JaldaRel.VFX
                 VisEquipment ve = Traverse.Create(p).Field("m_visEquipment").GetValue<VisEquipment>();
                 if (ve != null)
                 {
-                    Transform t = Traverse.Create((object)ve).Field("m_rightHand").GetValue<Transform>();
+                    Transform t = Traverse.Create(ve).Field("m_rightHand").GetValue<Transform>();
                     if (t != null) return t;
                 }
                 Animator anim = p.GetComponentInChildren<Animator>();
