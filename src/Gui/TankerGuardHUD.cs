@@ -73,7 +73,7 @@ public class TankerGuardHUD : MonoBehaviour
 	/// </summary>
 	public static void EnsureCreated()
 	{
-		if (!(_instance != null))
+		if (_instance == null)
 		{
 			GameObject hudObject = new GameObject("TankerGuardHUD");
 			hudObject.AddComponent<TankerGuardHUD>();

@@ -180,7 +180,7 @@ namespace JaldaRel.SkillTree
                     return;
                 }
             }
-            if (!(Plugin.Instance == null))
+            if (Plugin.Instance != null)
             {
                 // The busy window covers cast time, the teleport wait timeout and 5 s of slack,
                 // e.g. a cast at t=100 blocks until t=123. The routine clears it on exit, so this
@@ -520,7 +520,7 @@ namespace JaldaRel.SkillTree
         /// </summary>
         private void Update()
         {
-            if (!(_countdownText == null) && !(Camera.main == null))
+            if (_countdownText != null && Camera.main != null)
             {
                 _countdownText.transform.parent.forward = Camera.main.transform.forward;
             }
@@ -587,7 +587,7 @@ namespace JaldaRel.SkillTree
         {
             Player player = other.GetComponent<Player>();
             // The 2 s guard also suppresses the deny message right after a teleport.
-            if (!(player == null) && !(player != Player.m_localPlayer) && !(Time.time - _lastTeleportTime < RetriggerCooldown))
+            if (player != null && player == Player.m_localPlayer && Time.time - _lastTeleportTime >= RetriggerCooldown)
             {
                 // Ownership is matched by player name.
                 if (player.GetPlayerName() != _ownerName)
