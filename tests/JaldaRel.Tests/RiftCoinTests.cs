@@ -95,9 +95,12 @@ public class RiftCoinTests
         Assert.Contains(GameHost.SentRpcs, r => r.target == carol && r.method == "CST_RiftCoinAdminReply" && (string)r.args[0] == "rcoin: denied (admin only)");
 
         // A listed player with no character (dead or loading) has id 0, which would reach everybody.
-        ZNet.instance.GetPeers().First(p => p.m_playerName == "Carol").m_characterID = ZDOID.None;
+        ZNetPeer carolPeer = ZNet.instance.GetPeers().First(p => p.m_playerName == "Carol");
+        ZDOID carolCharacter = carolPeer.m_characterID;
+        carolPeer.m_characterID = ZDOID.None;
         GameHost.SentRpcs.Clear();
         _host.Session.Run("rcoin reset Carol");
+        carolPeer.m_characterID = carolCharacter;
         Assert.DoesNotContain(GameHost.SentRpcs, r => r.method == "CST_RiftCoinAdmin");
     }
 
